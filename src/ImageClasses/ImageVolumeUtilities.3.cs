@@ -16,7 +16,7 @@ namespace ImageClasses
 
             float[] vals = new float[image.NrOfVoxelsZ];
 
-            if (image is ImageRW && ((ImageRW)image).boundaryMode == ImageRW.BoundaryMode.Constant)
+            if (image is ImageRW && ((ImageRW)image).boundaryMode == BoundaryType.zero)
             {
                 for (int y = 0; y < image.NrOfVoxelsY; y++)
                 {
@@ -79,7 +79,7 @@ namespace ImageClasses
 
             float[] vals = new float[image.NrOfVoxelsZ];
 
-            if (image is ImageRW && ((ImageRW)image).boundaryMode == ImageRW.BoundaryMode.Constant)
+            if (image is ImageRW && ((ImageRW)image).boundaryMode == BoundaryType.zero)
             {
                 for (int y = 0; y < image.NrOfVoxelsY; y++)
                 {

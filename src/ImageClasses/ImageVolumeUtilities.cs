@@ -2,7 +2,6 @@ using System;
 using System.Windows.Media;
 using System.Threading.Tasks;
 using Interfaces;
-using Utils;
 using Geometry;
 
 namespace ImageClasses

@@ -265,10 +265,10 @@ public static class Upsampling
 			{
 				for (var x = 0; x < ydimBig; x++)
 				{
-					p[0] = smallIm16.getPixelValue(zmin, x, y);
-					p[1] = smallIm16.getPixelValue(zsmall, x, y);
-					p[2] = smallIm16.getPixelValue(zmax1, x, y);
-					p[3] = smallIm16.getPixelValue(zmax2, x, y);
+					p[0] = smallIm16[zmin, x, y];
+					p[1] = smallIm16[zsmall, x, y];
+					p[2] = smallIm16[zmax1, x, y];
+					p[3] = smallIm16[zmax2, x, y];
 
 					var val = getCubicValue(p, zz);
 					bigIm[z0, x, y] = (int)Math.Round(val);

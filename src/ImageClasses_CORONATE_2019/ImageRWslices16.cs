@@ -6,7 +6,6 @@ using System.IO.Compression;
 using System.Windows.Media.Media3D;
 
 using Geometry;
-using VectorGeometryC;
 
 using System.Globalization;
 using System.Drawing;
@@ -315,7 +314,7 @@ namespace ImageClasses
             if (fileName.EndsWith(".ics")) fileName = fileName.Remove(fileName.Length - 4);
             if (fileName.EndsWith(".ids")) fileName = fileName.Remove(fileName.Length - 4);
 
-            ImageRWslices16 im32 = (ImageRWslices16)ImageFromFloat32subSampled(fileName);
+            ImageRWslices16 im32 = (ImageRWslices16)ImageFromFloat32(fileName);
             if (im32 != null)
             {
                 sliceData16 = im32.sliceData16;
@@ -1141,7 +1140,16 @@ namespace ImageClasses
 
         public static IImageVolume16bitSlices ImageFromFloat32(string fileName)
         {
-            return null;
+            FileInfo fi = new FileInfo(fileName + ".ics");
+            if (!fi.Exists || !File.ReadAllText(fi.FullName).Contains("representation\tformat\tfloat"))
+                return null;
+            ImageRWfloat imFloat = ImageRWfloat.readIdsImage(fileName);
+            ImageRWslices16 im = imFloat.newImageSlices16LikeThis();
+            for (int z = 0; z < im.NrOfVoxelsZ; z++)
+                for (int y = 0; y < im.NrOfVoxelsY; y++)
+                    for (int x = 0; x < im.NrOfVoxelsX; x++)
+                        im[z, y, x] = (int)Math.Max(0, Math.Min(ushort.MaxValue, Math.Round(imFloat[z, y, x])));
+            return im;
         }
 
         #endregion

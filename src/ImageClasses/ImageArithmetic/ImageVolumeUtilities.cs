@@ -496,7 +496,7 @@ namespace ImageClasses
             return kern;
         }
 
-        public static void convolveSliceX_managed(int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel)
+        public static void convolveSliceX(int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel)
         {
             int fil = (kernel.Length - 1) / 2;
             float[] helpArray = new float[image.NrOfVoxelsX];
@@ -607,7 +607,7 @@ namespace ImageClasses
         }
 
 
-        public static void convolveSliceY_managed(int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel)
+        public static void convolveSliceY(int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, float[] kernel)
         {
             int fil = (kernel.Length - 1) / 2;
             float[] helpArray = new float[image.NrOfVoxelsY];
@@ -647,6 +647,63 @@ namespace ImageClasses
                     {
                         smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(helpArray[y]));
                     }
+                }
+            }
+        }
+
+
+        // smooths along x inside the mask only; voxels outside the mask are kept
+        public static void convolveSliceX(int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, IImageVolume8bitSlices mask, float[] kernel)
+        {
+            int fil = (kernel.Length - 1) / 2;
+            float[] helpArray = new float[image.NrOfVoxelsX];
+            bool zeroBoundary = image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero;
+
+            for (int y = 0; y < image.NrOfVoxelsY; y++)
+            {
+                for (int x = 0; x < image.NrOfVoxelsX; x++)
+                {
+                    if (mask[z, y, x] == 0)
+                        continue;
+                    helpArray[x] = 0;
+                    for (int k = x - fil, kf = 0; k <= x + fil; k++, kf++)
+                    {
+                        if (!zeroBoundary || (k >= 0 && k < image.NrOfVoxelsX))
+                            helpArray[x] += image[z, y, Math.Min(image.NrOfVoxelsX - 1, Math.Max(0, k))] * kernel[kf];
+                    }
+                }
+                for (int x = 0; x < image.NrOfVoxelsX; x++)
+                {
+                    if (mask[z, y, x] != 0)
+                        smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(helpArray[x]));
+                }
+            }
+        }
+
+        // smooths along y inside the mask only; voxels outside the mask are kept
+        public static void convolveSliceY(int z, IImageVolume16bitSlices image, IImageVolume16bitSlices smoothIm, IImageVolume8bitSlices mask, float[] kernel)
+        {
+            int fil = (kernel.Length - 1) / 2;
+            float[] helpArray = new float[image.NrOfVoxelsY];
+            bool zeroBoundary = image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero;
+
+            for (int x = 0; x < image.NrOfVoxelsX; x++)
+            {
+                for (int y = 0; y < image.NrOfVoxelsY; y++)
+                {
+                    if (mask[z, y, x] == 0)
+                        continue;
+                    helpArray[y] = 0;
+                    for (int k = y - fil, kf = 0; k <= y + fil; k++, kf++)
+                    {
+                        if (!zeroBoundary || (k >= 0 && k < image.NrOfVoxelsY))
+                            helpArray[y] += image[z, Math.Min(image.NrOfVoxelsY - 1, Math.Max(0, k)), x] * kernel[kf];
+                    }
+                }
+                for (int y = 0; y < image.NrOfVoxelsY; y++)
+                {
+                    if (mask[z, y, x] != 0)
+                        smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(helpArray[y]));
                 }
             }
         }

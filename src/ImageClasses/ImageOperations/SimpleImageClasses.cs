@@ -3,7 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Interfaces;
 
-using UtilityLib;
 using Geometry;
 using System.Windows;
 using System.Windows.Media.Media3D;

@@ -290,7 +290,8 @@ namespace ImageClasses
                         int bValue = *row;
                         int gValue = *(row + 1);
                         int rValue = *(row + 2);
-                        sliceData16[count][i, j] = (ushort)((rValue + gValue + bValue) / 3);
+                        for (count = 0; count < NrOfVoxelsZ; count++)
+                            sliceData16[count][i, j] = (ushort)((rValue + gValue + bValue) / 3);
                         row += 3;
                     }
                 }

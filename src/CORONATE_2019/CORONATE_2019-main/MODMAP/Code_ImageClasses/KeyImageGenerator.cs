@@ -28,7 +28,7 @@ namespace ImageClasses
                 }
             }
 
-            return projectedImage.toBitmap(0, 0, 10);
+            return im.toBitmap(0, 0, 10);
         }
 
 

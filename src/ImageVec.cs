@@ -14,9 +14,9 @@ namespace ImageClasses
 		
 		public ImageVec(string fileName)
 		{
-			ImageRWfloat imH = new ImageRWfloatSlices(fileName + ".x");
-			ImageRWfloat imL = new ImageRWfloatSlices(fileName + ".y");
-			ImageRWfloat imS = new ImageRWfloatSlices(fileName + ".z");
+			ImageRWfloat imH = ImageRWfloat.readIdsImage(fileName + ".x");
+			ImageRWfloat imL = ImageRWfloat.readIdsImage(fileName + ".y");
+			ImageRWfloat imS = ImageRWfloat.readIdsImage(fileName + ".z");
 
 			this.NrOfVoxelsX = imH.NrOfVoxelsX;
 			this.NrOfVoxelsY = imH.NrOfVoxelsY;

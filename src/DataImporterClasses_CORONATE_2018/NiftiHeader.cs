@@ -257,7 +257,7 @@ namespace ImageClasses
         }
         private void parseHeader(NiftiHeader header, List<byte> byteList)
         {
-            bool littleEndian = false; // if the endianness is opposite, littleEndian=true
+            littleEndian = false; // if the endianness is opposite, littleEndian=true
             int offset = 0;
 
             //be careful that the order of variables is maintained

@@ -435,7 +435,7 @@ namespace ImageClasses
                                 bytes = new byte[] { allSliceBytes[byteLocation], allSliceBytes[byteLocation + 1] };
 
 							int temp = (int)BitConverter.ToInt16(bytes, 0);
-							temp = (int)(temp * header.scl_slope + header.scl_inter) + 1024;													
+							temp = (int)(header.scl_slope != 0 ? temp * header.scl_slope + header.scl_inter : temp) + 1024;													
 							if (temp < 0)
 								temp = 0;
 

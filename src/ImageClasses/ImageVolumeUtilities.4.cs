@@ -543,7 +543,7 @@ namespace ImageClasses
             return eigval;
         }
 
-        public static ImageRWslices8 erodeImageXYZ(IImageVolume8bitSlices image)
+        public static ImageRWslices8 dilateImageXYZ(IImageVolume8bitSlices image)
         {
             ImageRWslices8 im = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY, image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
 
@@ -569,7 +569,7 @@ namespace ImageClasses
             return im;
         }
 
-        public static ImageRWslices8 dilateImageXYZ(IImageVolume8bitSlices image)
+        public static ImageRWslices8 erodeImageXYZ(IImageVolume8bitSlices image)
         {
             ImageRWslices8 im = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY, image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
 
@@ -616,7 +616,7 @@ namespace ImageClasses
 
                             if (temp1 != 0 || temp2 != 0 || temp3 != 0 || temp4 != 0)
                             {
-                                int ctemp = Math.Min(Math.Min(temp1, temp2), Math.Min(temp3, temp4));
+                                int ctemp = Math.Max(Math.Max(temp1, temp2), Math.Max(temp3, temp4));
                                 layer[x + image.NrOfVoxelsX * y] = (byte)ctemp;
                             }
                         }

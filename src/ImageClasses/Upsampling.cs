@@ -152,7 +152,7 @@ public static class Upsampling
 
 					xx -= xsmall;
 					var val = getCubicValue(p, xx);
-					xIm[z, y, x0] = (int)Math.Round(val);
+					xIm[z, y, x0] = (int)Math.Max(0, Math.Min(65535, Math.Round(val)));
 
 				}
 			}
@@ -183,7 +183,7 @@ public static class Upsampling
 					yy -= ysmall;
 
 					var val = getCubicValue(p, yy);
-					xyIm[z, y0, x] = (int)Math.Round(val);
+					xyIm[z, y0, x] = (int)Math.Max(0, Math.Min(65535, Math.Round(val)));
 				}
 			}
 		});
@@ -214,7 +214,7 @@ public static class Upsampling
 					p[3] = xyIm[zmax2, y, x];
 
 					var val = getCubicValue(p, zz);
-					bigIm[z0, y, x] = (int)Math.Round(val);
+					bigIm[z0, y, x] = (int)Math.Max(0, Math.Min(65535, Math.Round(val)));
 				}
 			}
 		});
@@ -271,7 +271,7 @@ public static class Upsampling
 					p[3] = smallIm16[zmax2, x, y];
 
 					var val = getCubicValue(p, zz);
-					bigIm[z0, x, y] = (int)Math.Round(val);
+					bigIm[z0, x, y] = (int)Math.Max(0, Math.Min(65535, Math.Round(val)));
 				}
 			}
 		});

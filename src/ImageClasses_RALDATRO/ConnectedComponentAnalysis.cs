@@ -16,7 +16,7 @@ namespace ImageClasses
         public static List<IntPoint2D>[] doConnectedComponentAnalysis2D(byte[,] slice)
         {
             int[][] labelsImage = new int[slice.GetLength(0)][];
-            int[] unions = new int[(slice.GetLength(0) * slice.GetLength(1)) / 2 + 1];
+            int[] unions = new int[(slice.GetLength(0) * slice.GetLength(1) + 1) / 2 + 1];
             int nextLabel = 1;
             //go through the image line by line first pass
             for (int row = 0; row < slice.GetLength(0); row++)
@@ -116,7 +116,7 @@ namespace ImageClasses
         public static List<IntPoint2D>[] doConnectedComponentAnalysis2D(int[][] slice, int threshold)
         {
             int[][] labelsImage = new int[slice.Length][];
-            int[] unions = new int[(slice.Length * slice[0].Length) / 2 + 1];
+            int[] unions = new int[(slice.Length * slice[0].Length + 1) / 2 + 1];
             int nextLabel = 1;
             //go through the image line by line first pass
             for (int row = 0; row < slice.Length; row++)
@@ -217,7 +217,7 @@ namespace ImageClasses
         public static List<IntPoint2D>[] doConnectedComponentAnalysis2D(IImageVolume8bitSlices image, int sliceIdx, int threshold)
         {
             int[][] labelsImage = new int[image.NrOfVoxelsY][];
-            int[] unions = new int[(image.NrOfVoxelsY * image.NrOfVoxelsX) / 2 + 1];
+            int[] unions = new int[(image.NrOfVoxelsY * image.NrOfVoxelsX + 1) / 2 + 1];
             int nextLabel = 1;
             //go through the image line by line first pass
             for (int row = 0; row < image.NrOfVoxelsY; row++)
@@ -312,7 +312,7 @@ namespace ImageClasses
         public static List<List<IntPoint3D>> doConnectedComponentAnalysis3D(IImageVolume8bitSlices image, int threshold)
         {
             int[][][] labelsImage = new int[image.NrOfVoxelsZ][][];
-            int[] unions = new int[(image.NrOfVoxelsZ * image.NrOfVoxelsY) / 4 + 1];
+            int[] unions = new int[(image.NrOfVoxelsZ * image.NrOfVoxelsY * image.NrOfVoxelsX + 1) / 2 + 1];
             int nextLabel = 1;
             //Go through the image line by line first pass
             for (int a = 0; a < image.NrOfVoxelsZ; a++)
@@ -525,7 +525,7 @@ namespace ImageClasses
         public static List<List<IntPoint3D>> doConnectedComponentAnalysis3D(IImageVolume16bitSlices image, int threshold)
         {
             int[][][] labelsImage = new int[image.NrOfVoxelsZ][][];
-            int[] unions = new int[(image.NrOfVoxelsZ * image.NrOfVoxelsY) / 4 + 1];
+            int[] unions = new int[(image.NrOfVoxelsZ * image.NrOfVoxelsY * image.NrOfVoxelsX + 1) / 2 + 1];
             int nextLabel = 1;
             //Go through the image line by line first pass
             for (int a = 0; a < image.NrOfVoxelsZ; a++)
@@ -746,7 +746,7 @@ namespace ImageClasses
         public static List<List<IntPoint3D>> doConnectedComponentAnalysisSameValue3D(IImageVolume8bitSlices image)
         {
             int[][][] labelsImage = new int[image.NrOfVoxelsZ][][];
-            int[] unions = new int[(image.NrOfVoxelsZ * image.NrOfVoxelsY) / 4 + 1];
+            int[] unions = new int[image.NrOfVoxelsZ * image.NrOfVoxelsY * image.NrOfVoxelsX + 1];
             int nextLabel = 1;
             //Go through the image line by line first pass
             for (int a = 0; a < image.NrOfVoxelsZ; a++)

@@ -112,7 +112,7 @@ namespace ImageClasses.Filters
                         for (; v0 < nv && sum < vhalf; v0++)
                             sum += histImSub[v0, zs, xs];
                     }
-                    resultSliceSub[0, zs, xs] = v0 + minVal;
+                    resultSliceSub[0, zs, xs] = Math.Max(0, v0 - 1) + minVal;
                 }
         }
 

@@ -84,7 +84,7 @@ namespace ImageClasses.Filters
 						sliceIm[z, y, 0] = goodBlobLabel;
 						voxelList.Add(first);
 
-						bool oustide = false;
+						bool oustide = z <= 0 || z >= image.NrOfVoxelsZ - 1 || y <= 0 || y >= image.NrOfVoxelsY - 1;
 						IntPoint3D minBB = new IntPoint3D(xSag, y, z);
 						IntPoint3D maxBB = minBB;
 
@@ -254,7 +254,7 @@ namespace ImageClasses.Filters
 						sliceIm[z, y, 0] = goodBlobLabel;
 						voxelList.Add(first);
 
-						bool oustide = false;
+						bool oustide = z <= 0 || z >= image.NrOfVoxelsZ - 1 || y <= 0 || y >= image.NrOfVoxelsY - 1;
 						IntPoint3D minBB = new IntPoint3D(xSag, y, z);
 						IntPoint3D maxBB = minBB;
 

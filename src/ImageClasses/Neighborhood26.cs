@@ -63,6 +63,7 @@ namespace ImageClasses
 			public MyEnumerator(Neighborhood26 neighborhood)
 			{
 				this.neighborhood = neighborhood;
+				Reset();
 			}
 
             #region IEnumerator Members
@@ -85,8 +86,6 @@ namespace ImageClasses
             public bool MoveNext()
             {
                 p.x++;
-                if ((p.x == neighborhood.pOrigin.x) && (p.y == neighborhood.pOrigin.y) && (p.z == neighborhood.pOrigin.z))
-                    p.x++;
 
                 if (p.x > neighborhood.xmax)
                 {
@@ -102,6 +101,8 @@ namespace ImageClasses
                         }
                     }
                 }
+                if ((p.x == neighborhood.pOrigin.x) && (p.y == neighborhood.pOrigin.y) && (p.z == neighborhood.pOrigin.z))
+                    return MoveNext();
                 neighborhood.dist = neighborhood.distMatrix[(p.x - neighborhood.pOrigin.x + 1), (p.y - neighborhood.pOrigin.y + 1), (p.z - neighborhood.pOrigin.z + 1)];
                 return true;
             }

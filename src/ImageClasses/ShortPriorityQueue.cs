@@ -59,6 +59,27 @@ public class ShortPriorityQueue<T> where T : IComparable<T>
 		this.count = 0;
 	}
 
+	// adds an item at its place in the order, the highest priority (greatest by CompareTo) stays at data[0]
+	//   |D|B|A| if we add C, it becomes |D|C|B|A|
+	//   items of equal priority keep the order in which they were added
+	public void Add(T item)
+	{
+		if (count == capacity)
+		{
+			throw new InvalidOperationException("Cannot add item, queue is full.");
+		}
+
+		// shift all items of lower priority over one to the right
+		int i = this.count;
+		while (i > 0 && data[i - 1].CompareTo(item) < 0)
+		{
+			data[i] = data[i - 1];
+			i--;
+		}
+		data[i] = item;
+		count++;
+	}
+
 	public T Remove()
 	{
 		if (count == 0)

@@ -138,6 +138,8 @@ namespace ImageClasses
 			heap[nn] = default(T);
 			nn--;
 			sink(index);
+			if (index <= nn)
+				swim(index);
 			h.HeapPos = -1;
 			return true;
 		}

@@ -103,7 +103,6 @@ namespace ImageClasses
 		private IntPoint3D tryNext()
 		{
 			IntPoint3D p = pOrigin;
-			iter++;
 			if (iter >= nNeighborhood)
 			{
 				isValid = false;
@@ -113,6 +112,7 @@ namespace ImageClasses
 			p.x += (int)Math.Round(rays[iter, 0] * dist);
 			p.y += (int)Math.Round(rays[iter, 1] * dist);
 			p.z += (int)Math.Round(rays[iter, 2] * dist);
+			iter++;
 
 			if (p.x < 0 || p.y < 0 || p.z < 0 || p.x >= image.NrOfVoxelsX || p.y >= image.NrOfVoxelsY || p.z >= image.NrOfVoxelsZ)
 			{

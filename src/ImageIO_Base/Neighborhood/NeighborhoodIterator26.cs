@@ -54,8 +54,6 @@ namespace ImageClasses
 		public override IntPoint3D next()
 		{
 			pc.x++;
-			if ((pc.x == pOrigin.x) && (pc.y == pOrigin.y) && (pc.z == pOrigin.z))
-				pc.x++;
 
 			if (pc.x > xmax)
 			{
@@ -72,6 +70,8 @@ namespace ImageClasses
 					}
 				}
 			}
+			if ((pc.x == pOrigin.x) && (pc.y == pOrigin.y) && (pc.z == pOrigin.z))
+				return next();
 			dist = distMatrix[(pc.x - pOrigin.x + 1), (pc.y - pOrigin.y + 1), (pc.z - pOrigin.z + 1)];
 			return pc;
 		}

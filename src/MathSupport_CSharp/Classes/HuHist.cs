@@ -128,6 +128,7 @@ namespace ImageClasses
                 for ( int kk = this.nBins - 1; kk > 0 ; kk-- )
                     hh.hist[ kk ] = ( hh.hist[ kk ] + hh.hist[ kk - 1 ] ) / 2;
             }
+            hh.sumW = hh.hist.Sum();
             return hh;
         }
 
@@ -139,6 +140,7 @@ namespace ImageClasses
                 return null;
             for ( int ii = 0; ii < this.nBins; ii++ )
                 hh.hist[ ii ] = this.hist[ ii ] / max;
+            hh.sumW = hh.hist.Sum();
             return hh;
         }
 
@@ -152,8 +154,9 @@ namespace ImageClasses
                 s[ ii ] = this.hist[ ii ] + s[ ii - 1 ];
             int lBin, hBin;
             for ( int ii = 0; ii < this.nBins; ii++ )
-                hh.hist[ ii ] = ( s[ hBin = Math.Min( this.nBins - 1, ii + rBins ) ] - s[ lBin = Math.Max( 0, ii - rBins ) ] ) / ( hBin - lBin );
+                hh.hist[ ii ] = ( s[ hBin = Math.Min( this.nBins - 1, ii + rBins ) ] - s[ lBin = Math.Max( 0, ii - rBins ) ] + this.hist[ lBin ] ) / ( hBin - lBin + 1 );
             
+            hh.sumW = hh.hist.Sum();
             return hh;
         }
 
@@ -169,6 +172,7 @@ namespace ImageClasses
                 for ( int ii = 0; ii < this.nBins; ii++ )
                     hh.hist[ ii ] /= max;
             }
+            hh.sumW = hh.hist.Sum();
             return hh;
         }
 
@@ -198,7 +202,7 @@ namespace ImageClasses
             double xValMax = 0;
             for ( int ii = 0; ii < this.nBins; ii++ )
             {
-                double val = ( s[ hBin = Math.Min( this.nBins - 1, ii + rBins ) ] - s[ lBin = Math.Max( 0, ii - rBins ) ] ) / ( hBin - lBin );
+                double val = ( s[ hBin = Math.Min( this.nBins - 1, ii + rBins ) ] - s[ lBin = Math.Max( 0, ii - rBins ) ] + this.hist[ lBin ] ) / ( hBin - lBin + 1 );
                 if ( val > valMax )
                 {
                     valMax = val;

@@ -362,7 +362,7 @@ namespace ImageClasses
 
 		public bool SetVoxel(int x, int y, int z, int val)
 		{
-			sliceData32[z][y,x] = (UInt16)val;
+			sliceData32[z][y,x] = val;
 			return true;
 		}
 

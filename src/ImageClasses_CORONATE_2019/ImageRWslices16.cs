@@ -428,6 +428,7 @@ namespace ImageClasses
                     }
                 }
                 if (slopeIsNot1OrInterceptIsNot0) Intercept = -1024;
+                gzipStream.Close();
             }
             else
             {
@@ -1356,7 +1357,7 @@ namespace ImageClasses
             sw.WriteLine("layout\tsignificant_bits\t12");
             sw.WriteLine("representation\tformat\tinteger");
             sw.WriteLine("representation\tsign\tunsigned");
-            if (compress) sw.WriteLine("representation\tcompression\tcompressed");
+            if (compress) sw.WriteLine("representation\tcompression\tgzip");
             else sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1\t2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
@@ -1371,6 +1372,7 @@ namespace ImageClasses
         {
             string sDocument = fileToCompress.FullName;
             string tmpDoc = sDocument + ".tmp";
+            fileToCompress.Refresh();
             fileToCompress.MoveTo(tmpDoc);
 
             using (FileStream sourceFile = fileToCompress.OpenRead())

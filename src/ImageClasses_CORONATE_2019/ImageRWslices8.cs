@@ -626,6 +626,7 @@ namespace ImageClasses
 
 
             FileInfo fiRAW = new FileInfo(fileName + ".raw");
+            if (!fiRAW.Exists) fiRAW = new FileInfo(fileName + ".ids");
             BinaryReader br = new BinaryReader(fiRAW.OpenRead());
             if (noOfBits == 8)
             {
@@ -650,7 +651,7 @@ namespace ImageClasses
                     {
                         for (int x = 0; x < sizeX; x++)
                         {
-                            sliceData8[z][y, x] = (byte)br.ReadChar();
+                            sliceData8[z][y, x] = (byte)br.ReadUInt16();
                         }
                     }
 
@@ -1115,7 +1116,7 @@ namespace ImageClasses
             icsWriter.WriteLine("representation\tsign\tunsigned");
             if (compress == true)
             {
-                icsWriter.WriteLine("representation\tcompression\tcompressed");
+                icsWriter.WriteLine("representation\tcompression\tgzip");
             }
             else
             {

@@ -693,7 +693,7 @@ namespace ImageClasses
                 for (int zi = 0; zi < tNrOfVoxelsZ; zi++)
                     for (int xi = 0; xi < tNrOfVoxelsX; xi++)
                     {
-                        int val = im.GetVoxel(xi, s, zi);
+                        int val = im.GetVoxel(xi, s, tNrOfVoxelsZ - 1 - zi);
                         pix8[c] = (byte)(val % 256);
                         pix8[c + 1] = (byte)(val / 256);
                         c += 2;

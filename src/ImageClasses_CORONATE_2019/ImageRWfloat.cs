@@ -1336,6 +1336,7 @@ namespace ImageClasses
             int derivative = 0;
             float[] kernelX = KernelX(im, sigma, GaussSupport, derivative);
             float[] kernelY = KernelY(im, sigma, GaussSupport, derivative);
+            smoothIm.boundaryMode = boundaryMode;
             for (int z = 0; z < im.NrOfVoxelsZ; z++)
             {
                 convolveSliceX(z, im, smoothIm, kernelX);
@@ -1475,6 +1476,7 @@ namespace ImageClasses
             ImageRWfloat im2 = im.newImageLikeThis();
             Console.WriteLine("LaplaceGaussXYZ {0} {1} {2}  ", im.NrOfVoxelsX, im.NrOfVoxelsY, im.NrOfVoxelsZ);
             im.boundaryMode = boundaryMode;
+            im2.boundaryMode = boundaryMode;
             int derivative = 0;
             GaussSupport = 2.0f;
             double factor = 1.6;

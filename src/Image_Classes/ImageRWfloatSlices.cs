@@ -465,10 +465,7 @@ namespace ImageClasses
                 for (int y = 0; y < ny; y++) {
                     for (int x = 0; x < nx; x++) {
                         float word = GetVoxel(x, y, z);
-                        buf[bufInd + 0] = (byte)(word % 256);
-                        buf[bufInd + 1] = (byte)(word / Math.Pow(2, 8));
-                        buf[bufInd + 2] = (byte)(word / Math.Pow(2, 16));
-                        buf[bufInd + 3] = (byte)(word / Math.Pow(2, 32));
+                        Buffer.BlockCopy(BitConverter.GetBytes(word), 0, buf, bufInd, 4);
                         bufInd += 4;
                     }
                 }

@@ -233,9 +233,9 @@ namespace ImageClasses
             double fu2 = 2 * (Math.Min(clampHigh, image[p.z, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y, p.x + 1]) - tempSource);
             double fv2 = 2 * (Math.Min(clampHigh, image[p.z, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x]) - tempSource);
             double fw2 = 2 * (Math.Min(clampHigh, image[p.z - 1, p.y, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x]) - tempSource);
-            double fuv = Math.Min(clampHigh, image[p.z, p.y - 1, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y - 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y + 1, p.x - 1]);
-            double fuw = Math.Min(clampHigh, image[p.z - 1, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z - 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z + 1, p.y, p.x - 1]);
-            double fvw = Math.Min(clampHigh, image[p.z - 1, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z - 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z + 1, p.y - 1, p.x]);
+            double fuv = 0.5 * (Math.Min(clampHigh, image[p.z, p.y - 1, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y - 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y + 1, p.x - 1]));
+            double fuw = 0.5 * (Math.Min(clampHigh, image[p.z - 1, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z - 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z + 1, p.y, p.x - 1]));
+            double fvw = 0.5 * (Math.Min(clampHigh, image[p.z - 1, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z - 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z + 1, p.y - 1, p.x]));
 
             double lap = fu2 + fv2 + fw2;
 
@@ -248,6 +248,7 @@ namespace ImageClasses
             unit3 = unit3 - (surfNormal * unit3 * surfNormal);
             double discrGrad = (unit.x + unit2.y + unit3.z);
             double sumSq = unit.LengthSquared() + unit2.LengthSquared() + unit3.LengthSquared();
+            sumSq -= Math.Pow(surfNormal * new DoubleVector3D(unit.x, unit2.x, unit3.x), 2) + Math.Pow(surfNormal * new DoubleVector3D(unit.y, unit2.y, unit3.y), 2) + Math.Pow(surfNormal * new DoubleVector3D(unit.z, unit2.z, unit3.z), 2);
 
             double lambda1 = 0;
             double lambda2 = 0;
@@ -302,9 +303,9 @@ namespace ImageClasses
             double fyy = 2 * (Math.Min(clampHigh, image[p.z, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x]) - tempSource);
             double fzz = 2 * (Math.Min(clampHigh, image[p.z - 1, p.y, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x]) - tempSource);
             
-            double fxy = Math.Min(clampHigh, image[p.z, p.y - 1, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y - 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y + 1, p.x - 1]);
-            double fxz = Math.Min(clampHigh, image[p.z - 1, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z - 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z + 1, p.y, p.x - 1]);
-            double fyz = Math.Min(clampHigh, image[p.z - 1, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z - 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z + 1, p.y - 1, p.x]);
+            double fxy = 0.5 * (Math.Min(clampHigh, image[p.z, p.y - 1, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y - 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y + 1, p.x - 1]));
+            double fxz = 0.5 * (Math.Min(clampHigh, image[p.z - 1, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z - 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z + 1, p.y, p.x - 1]));
+            double fyz = 0.5 * (Math.Min(clampHigh, image[p.z - 1, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z - 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z + 1, p.y - 1, p.x]));
 
             double lap = fxx + fyy + fzz;
 
@@ -318,6 +319,7 @@ namespace ImageClasses
             unit3 = unit3 - (unit * unit3 * unit);
             double discrGrad = (unit1.x + unit2.y + unit3.z);
             double sumSq = unit1.LengthSquared() + unit2.LengthSquared() + unit3.LengthSquared();
+            sumSq -= Math.Pow(unit * new DoubleVector3D(unit1.x, unit2.x, unit3.x), 2) + Math.Pow(unit * new DoubleVector3D(unit1.y, unit2.y, unit3.y), 2) + Math.Pow(unit * new DoubleVector3D(unit1.z, unit2.z, unit3.z), 2);
 
             double lambda1 = 0;
             double lambda2 = 0;
@@ -370,9 +372,9 @@ namespace ImageClasses
             double fxx = 2 * (Math.Min(clampHigh, image[p.z, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y, p.x + 1]) - tempSource);
             double fyy = 2 * (Math.Min(clampHigh, image[p.z, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x]) - tempSource);
             double fzz = 2 * (Math.Min(clampHigh, image[p.z - 1, p.y, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x]) - tempSource);
-            double fxy = Math.Min(clampHigh, image[p.z, p.y - 1, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y - 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y + 1, p.x - 1]);
-            double fxz = Math.Min(clampHigh, image[p.z - 1, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z - 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z + 1, p.y, p.x - 1]);
-            double fyz = Math.Min(clampHigh, image[p.z - 1, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z - 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z + 1, p.y - 1, p.x]);
+            double fxy = 0.5 * (Math.Min(clampHigh, image[p.z, p.y - 1, p.x - 1]) + Math.Min(clampHigh, image[p.z, p.y + 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y - 1, p.x + 1]) - Math.Min(clampHigh, image[p.z, p.y + 1, p.x - 1]));
+            double fxz = 0.5 * (Math.Min(clampHigh, image[p.z - 1, p.y, p.x - 1]) + Math.Min(clampHigh, image[p.z + 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z - 1, p.y, p.x + 1]) - Math.Min(clampHigh, image[p.z + 1, p.y, p.x - 1]));
+            double fyz = 0.5 * (Math.Min(clampHigh, image[p.z - 1, p.y - 1, p.x]) + Math.Min(clampHigh, image[p.z + 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z - 1, p.y + 1, p.x]) - Math.Min(clampHigh, image[p.z + 1, p.y - 1, p.x]));
 
             double lap = fxx + fyy + fzz;
 
@@ -599,9 +601,9 @@ namespace ImageClasses
                 return null;
             }
 
-            double fxy = Math.Min(clampVal, im[z, y - 1, x - 1]) + Math.Min(clampVal, im[z, y + 1, x + 1]) - Math.Min(clampVal, im[z, y - 1, x + 1]) - Math.Min(clampVal, im[z, y + 1, x - 1]);
-            double fxz = Math.Min(clampVal, im[z - 1, y, x - 1]) + Math.Min(clampVal, im[z + 1, y, x + 1]) - Math.Min(clampVal, im[z - 1, y, x + 1]) - Math.Min(clampVal, im[z + 1, y, x - 1]);
-            double fyz = Math.Min(clampVal, im[z - 1, y - 1, x]) + Math.Min(clampVal, im[z + 1, y + 1, x]) - Math.Min(clampVal, im[z - 1, y + 1, x]) - Math.Min(clampVal, im[z + 1, y - 1, x]);
+            double fxy = 0.5 * (Math.Min(clampVal, im[z, y - 1, x - 1]) + Math.Min(clampVal, im[z, y + 1, x + 1]) - Math.Min(clampVal, im[z, y - 1, x + 1]) - Math.Min(clampVal, im[z, y + 1, x - 1]));
+            double fxz = 0.5 * (Math.Min(clampVal, im[z - 1, y, x - 1]) + Math.Min(clampVal, im[z + 1, y, x + 1]) - Math.Min(clampVal, im[z - 1, y, x + 1]) - Math.Min(clampVal, im[z + 1, y, x - 1]));
+            double fyz = 0.5 * (Math.Min(clampVal, im[z - 1, y - 1, x]) + Math.Min(clampVal, im[z + 1, y + 1, x]) - Math.Min(clampVal, im[z - 1, y + 1, x]) - Math.Min(clampVal, im[z + 1, y - 1, x]));
 
             fx2 *= 2;
             fy2 *= 2;

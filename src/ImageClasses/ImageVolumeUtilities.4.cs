@@ -126,7 +126,7 @@ namespace ImageClasses
 
             double d1;
 
-            d1 = ((p * p * p) / 9.0) + ((q * q) / 4.0);
+            d1 = ((p * p * p) / 27.0) + ((q * q) / 4.0);
 
             /* wenn p<=0 and d1<=0 in Ordnung */
             if (((d1 <= 0.000001) && (p <= 0)))
@@ -135,7 +135,7 @@ namespace ImageClasses
                 int i;
 
                 ul = Math.Abs(p);
-                x = (q / Math.Abs(q)) * Math.Sqrt(ul / 3.0);
+                x = (q < 0 ? -1.0 : 1.0) * Math.Sqrt(ul / 3.0);
                 ul = x * x * x;
                 ul = q / (2.0 * ul);
                 if (d1 > -0.000001)

@@ -472,7 +472,7 @@ namespace ImageClasses
 
 		public static IImageVolume16bitSlices getSlab (this IImageVolume16bitSlices image, int z0, int z1) {
 			z0 = Math.Max(0, z0);
-			z1 = Math.Min(image.NrOfVoxelsZ - 1, z1);
+			z1 = Math.Min(image.NrOfVoxelsZ, z1);
 			IImageVolume16bitSlices slabIm = new ImageRWslices16(image.NrOfVoxelsX, image.NrOfVoxelsY, z1 - z0, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ, false);
 			slabIm.Intercept = image.Intercept;
 			Parallel.For(0, slabIm.NrOfVoxelsZ, zz =>

@@ -40,7 +40,8 @@ namespace ImageClasses
                             }
                         }
                         for (int z = 0; z < image.NrOfVoxelsZ; z++)
-                            smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(vals[z]));
+                            if (mask[z, y, x] != 0)
+                                smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(vals[z]));
                     }
                 }
             }
@@ -67,7 +68,8 @@ namespace ImageClasses
                             }
                         }
                         for (int z = 0; z < image.NrOfVoxelsZ; z++)
-                            smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(vals[z]));
+                            if (mask[z, y, x] != 0)
+                                smoothIm[z, y, x] = (ushort)Math.Max(0, Math.Round(vals[z]));
                     }
                 }
             }

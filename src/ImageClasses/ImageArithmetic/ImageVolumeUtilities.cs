@@ -76,9 +76,9 @@ namespace ImageClasses
                     d = 0;
                     for (int k = 0; k < ydim; k++)
                     {
-                        if (!labelIm.isInside(i, k, j) || labelIm[(double)i, (double)k, (double)j] > 100 || im[(double)i, (double)k, (double)j] <= d)
+                        if (!labelIm.isInside(i, k, j) || labelIm[(double)j, (double)k, (double)i] > 100 || im[(double)j, (double)k, (double)i] <= d)
                             continue;
-                        d = im[(double)i, (double)k, (double)j];
+                        d = im[(double)j, (double)k, (double)i];
                     }
                     mipSlice[0, j, i] = (int)(ushort)(d + 0.5);
                 }
@@ -106,9 +106,9 @@ namespace ImageClasses
                     d = 0;
                     for (int k = 0; k < ydim; k++)
                     {
-                        if (image[i, k, j] - vesselImage[i, k, j] <= d)
+                        if (image[j, k, i] - vesselImage[j, k, i] <= d)
                             continue;
-                        d = image[i, k, j] - vesselImage[i, k, j];
+                        d = image[j, k, i] - vesselImage[j, k, i];
                     }
                     mipSlice[0, j, i] = (int)(ushort)(d + 0.5);
                 }
@@ -141,9 +141,9 @@ namespace ImageClasses
                     d = 0;
                     for (int k = 0; k < xdim; k++)
                     {
-                        if (!labelIm.isInside(k, i, j) || labelIm[(double)k, (double)i, (double)j] > 100 || im[(double)k, (double)i, (double)j] <= d)
+                        if (!labelIm.isInside(k, i, j) || labelIm[(double)j, (double)i, (double)k] > 100 || im[(double)j, (double)i, (double)k] <= d)
                             continue;
-                        d = im[(double)k, (double)i, (double)j];
+                        d = im[(double)j, (double)i, (double)k];
                     }
                     mipSlice[0, j, i] = (int)(ushort)(d + 0.5);
                 }
@@ -180,9 +180,9 @@ namespace ImageClasses
                     d = 0;
                     for (int k = ymin; k < ymax; k++)
                     {
-                        if (image[i, k, j] <= d)
+                        if (image[j, k, i] <= d)
                             continue;
-                        d = image[i, k, j];
+                        d = image[j, k, i];
                     }
                     mipSlice[0, j, i] = (int)(ushort)(d + 0.5);
                 }
@@ -337,7 +337,7 @@ namespace ImageClasses
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
 
-            Parallel.For(minZ, maxZ, z =>
+            Parallel.For(minZ, maxZ + 1, z =>
             {
                 convolveSliceX_BB(z, image, image, kernelX, minX, maxX, minY, maxY);
                 convolveSliceY_BB(z, image, image, kernelY, minX, maxX, minY, maxY);

@@ -25,7 +25,7 @@ namespace ImageClasses
         public static IImageVolume8bitSlices getSlab(this IImageVolume8bitSlices image, int z0, int z1)
         {
             z0 = Math.Max(0, z0);
-            z1 = Math.Min(image.NrOfVoxelsZ - 1, z1);
+            z1 = Math.Min(image.NrOfVoxelsZ, z1);
             IImageVolume8bitSlices slabIm = new ImageRWslices8(
                 image.NrOfVoxelsX, image.NrOfVoxelsY, z1 - z0,
                 image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
@@ -46,11 +46,11 @@ namespace ImageClasses
         public static IImageVolume16bitSlices getVoi(this IImageVolume16bitSlices image, int x0, int x1, int y0, int y1, int z0, int z1)
         {
             x0 = Math.Max(0, x0);
-            x1 = Math.Min(image.NrOfVoxelsX - 1, x1);
+            x1 = Math.Min(image.NrOfVoxelsX, x1);
             y0 = Math.Max(0, y0);
-            y1 = Math.Min(image.NrOfVoxelsY - 1, y1);
+            y1 = Math.Min(image.NrOfVoxelsY, y1);
             z0 = Math.Max(0, z0);
-            z1 = Math.Min(image.NrOfVoxelsZ - 1, z1);
+            z1 = Math.Min(image.NrOfVoxelsZ, z1);
 
             IImageVolume16bitSlices slabIm = new ImageRWslices16(
                 x1 - x0, y1 - y0, z1 - z0,
@@ -381,7 +381,7 @@ namespace ImageClasses
                 ym = yM = labelIm.NrOfVoxelsY / 2;
                 zm = zM = labelIm.NrOfVoxelsZ / 2;
                 bool wasSet = false;
-                for (int z = it; z < labelIm.NrOfVoxelsZ; z++)
+                for (int z = it; z <= it; z++)
                 {
                     for (int y = 0; y < labelIm.NrOfVoxelsY; y++)
                     {
@@ -430,8 +430,8 @@ namespace ImageClasses
                         }
                     }
                 }
-                bbmin[it] = new IntPoint3D(xm, ym, zm);
-                bbmax[it] = new IntPoint3D(xM, yM, zM);
+                bbmin[it] = wasSet ? new IntPoint3D(xm, ym, zm) : new IntPoint3D(int.MaxValue, int.MaxValue, int.MaxValue);
+                bbmax[it] = wasSet ? new IntPoint3D(xM, yM, zM) : new IntPoint3D(int.MinValue, int.MinValue, int.MinValue);
             });
             // get the max over all slices
             IntPoint3D p0 = bbmin[0];
@@ -463,6 +463,8 @@ namespace ImageClasses
                     p1.z = bbmax[it].z;
                 }
             }
+            if (p0.x > p1.x)
+                p0 = p1 = new IntPoint3D(labelIm.NrOfVoxelsX / 2, labelIm.NrOfVoxelsY / 2, labelIm.NrOfVoxelsZ / 2);
             // add margin
             p1.x = Math.Min(labelIm.NrOfVoxelsX - 1, p1.x + marginPix);
             p1.y = Math.Min(labelIm.NrOfVoxelsY - 1, p1.y + marginPix);

@@ -262,6 +262,13 @@ namespace ImageClasses
                     }
                 }
 
+                for (int x = 0; x < xdim; x++) {
+                    ushort[] row = new ushort[ydim];
+                    for (int y = 0; y < ydim; y++)
+                        row[y] = (ushort)((im[z, Math.Max(0, y - 2), x] + 4 * im[z, Math.Max(0, y - 1), x] + 6 * im[z, y, x] + 4 * im[z, Math.Min(ydim - 1, y + 1), x] + im[z, Math.Min(ydim - 1, y + 2), x]) / 16);
+                    for (int y = 0; y < ydim; y++)
+                        im[z, y, x] = row[y];
+                }
             });
             if (zdim >= 100)
                 System.Console.WriteLine("smoothBinomial5ParallelXY ... done ");
@@ -346,6 +353,13 @@ namespace ImageClasses
                         im[z, y, x] = (byte)col[x];
                     }
 
+                }
+                for (int x = 0; x < xdim; x++) {
+                    ushort[] row = new ushort[ydim];
+                    for (int y = 0; y < ydim; y++)
+                        row[y] = (ushort)((im[z, Math.Max(0, y - 2), x] + 4 * im[z, Math.Max(0, y - 1), x] + 6 * im[z, y, x] + 4 * im[z, Math.Min(ydim - 1, y + 1), x] + im[z, Math.Min(ydim - 1, y + 2), x]) / 16);
+                    for (int y = 0; y < ydim; y++)
+                        im[z, y, x] = (byte)row[y];
                 }
             });
             if (zdim >= 100)
@@ -477,6 +491,13 @@ namespace ImageClasses
                     }
                 }
 
+                for (int x = 0; x < xdim; x++) {
+                    ushort[] row = new ushort[ydim];
+                    for (int y = 0; y < ydim; y++)
+                        row[y] = (ushort)((im[z, Math.Max(0, y - 1), x] + 2 * im[z, y, x] + im[z, Math.Min(ydim - 1, y + 1), x]) / 4);
+                    for (int y = 0; y < ydim; y++)
+                        im[z, y, x] = row[y];
+                }
             });
             if (zdim >= 100)
                 System.Console.WriteLine("smoothBinomial3ParallelXY ... done ");
@@ -506,6 +527,13 @@ namespace ImageClasses
                         im[z, y, x] = col[x];
                     }
 
+                }
+                for (int x = 0; x < xdim; x++) {
+                    ushort[] row = new ushort[ydim];
+                    for (int y = 0; y < ydim; y++)
+                        row[y] = (ushort)((im[z, Math.Max(0, y - 1), x] + 10 * im[z, y, x] + im[z, Math.Min(ydim - 1, y + 1), x]) / 12);
+                    for (int y = 0; y < ydim; y++)
+                        im[z, y, x] = row[y];
                 }
             });
             if (zdim >= 100)

@@ -4,18 +4,12 @@ using System.Linq;
 using Xunit;
 using Geometry;
 using ImageClasses;
+using static ImageClasses.Tests.TempFiles;
 
 namespace ImageClasses.Tests
 {
     public class BuildTests
     {
-        static string TempBase(string name)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "ImageClassesTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, name);
-        }
-
         [Fact]
         public void WriteIdsImage16IsReadBackByFileConstructor()
         {

@@ -4,18 +4,12 @@ using System.Linq;
 using Xunit;
 using Geometry;
 using ImageClasses;
+using static ImageClasses.Tests.TempFiles;
 
 namespace ImageClasses.Tests
 {
     public class FloatVolumeTests
     {
-        static string TempBase(string name)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "ImageClassesTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, name);
-        }
-
         static ImageRWfloatSlices Vol(int nx, int ny, int nz, Func<int, int, int, float> f, double sx = 1, double sy = 1, double sz = 1)
         {
             var im = new ImageRWfloatSlices(nx, ny, nz, sx, sy, sz);

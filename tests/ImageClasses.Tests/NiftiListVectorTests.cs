@@ -9,18 +9,12 @@ using Xunit;
 using Geometry;
 using Interfaces;
 using ImageClasses;
+using static ImageClasses.Tests.TempFiles;
 
 namespace ImageClasses.Tests
 {
     public class NiftiListVectorTests
     {
-        static string TempBase(string name)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "ImageClassesTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, name);
-        }
-
         // 3 x 2 x 2 float ramp, voxel sizes 0.5 / 0.75 / 2
         static ImageRWfloatSlices Ramp(float offset, double vs = 0)
         {

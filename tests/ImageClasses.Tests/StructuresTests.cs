@@ -6,6 +6,7 @@ using Xunit;
 using Geometry;
 using ImageClasses;
 using static ImageClasses.PointDistance;
+using static ImageClasses.Tests.TempFiles;
 
 namespace ImageClasses.Tests
 {
@@ -305,9 +306,7 @@ namespace ImageClasses.Tests
             Assert.Equal(new double[] { 0, 10, 20, 30, 40 }, plot.Select(p => p.x));
             Assert.Equal(new[] { 0.25, 0.5, 0.75, 0, 1 }, plot.Select(p => p.y));
 
-            string dir = Path.Combine(Path.GetTempPath(), "ImageClassesTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            string file = Path.Combine(dir, "hist.xls");
+            string file = TempBase("hist.xls");
             r.saveToXls(file);
             Assert.Equal(new[] { "0\t 0.25", "10\t 0.5", "20\t 0.75", "30\t 0", "40\t 1" }, File.ReadAllLines(file));
             r.saveToXls(file, false); // overwrites

@@ -6,18 +6,12 @@ using System.Text;
 using Xunit;
 using Geometry;
 using ImageClasses;
+using static ImageClasses.Tests.TempFiles;
 
 namespace ImageClasses.Tests
 {
     public class VolumeFormatsTests
     {
-        static string TempBase(string name)
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "ImageClassesTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return Path.Combine(dir, name);
-        }
-
         // a 3 x 2 x 1 ICS header with the given bit depth and extra lines
         static void WriteIcs(string b, int bits, string extra) =>
             File.WriteAllText(b + ".ics", "\t\nics_version\t1.0\nlayout\tsizes\t" + bits + "\t3\t2\t1\nparameter\tscale\t1\t1\t1\t1\n" + extra);

@@ -5,6 +5,7 @@ using Xunit;
 using Geometry;
 using Interfaces;
 using ImageClasses;
+using static ImageClasses.Tests.TempFiles;
 
 namespace ImageClasses.Tests
 {
@@ -166,14 +167,13 @@ namespace ImageClasses.Tests
         [Fact]
         public void WriteIdsImageOfBothDepthsIsReadBack()
         {
-            string dir = Path.Combine(Path.GetTempPath(), "ImageClassesTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
+            string s16 = TempBase("s16"), b8 = TempBase("b8");
             IImageVolume16bitSlices s = Ramp16(3, 2, 2);
             s.Intercept = -1024;   // the file keeps HU + 1024
-            s.writeIdsImage(Path.Combine(dir, "s16"));
-            s.clampTo8bit().writeIdsImage(Path.Combine(dir, "b8"));
-            Assert.Equal(Vals(s), Vals(new ImageRWslices16(Path.Combine(dir, "s16.ics"))));
-            Assert.Equal(Vals(s), Vals(new ImageRWslices16(Path.Combine(dir, "b8.ics"))));   // 8 bit written with 16 bits per voxel
+            s.writeIdsImage(s16);
+            s.clampTo8bit().writeIdsImage(b8);
+            Assert.Equal(Vals(s), Vals(new ImageRWslices16(s16 + ".ics")));
+            Assert.Equal(Vals(s), Vals(new ImageRWslices16(b8 + ".ics")));   // 8 bit written with 16 bits per voxel
         }
 
         [Fact]

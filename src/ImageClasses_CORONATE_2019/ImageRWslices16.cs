@@ -392,7 +392,7 @@ namespace ImageClasses
             if (icsH.OriginX != 0.0 && icsH.OriginY != 0.0 && icsH.OriginZ != 0.0)
             {
                 this.imagePositionPatientList = new DoublePoint3D[1];
-                this.imagePositionPatientList[0] = new DoublePoint3D(icsH.OriginX, icsH.OriginY, icsH.OriginZ);
+                this.imagePositionPatientList[0] = this.ImagePositionPatient = new DoublePoint3D(icsH.OriginX, icsH.OriginY, icsH.OriginZ);
             }
 
             FileInfo ids_fi = new FileInfo(fileName + ".ids");
@@ -428,7 +428,7 @@ namespace ImageClasses
                         }
                     }
                 }
-                if (slopeIsNot1OrInterceptIsNot0) Intercept = -1024;
+                if (slopeIsNot1OrInterceptIsNot0 || icsH.Signed) Intercept = -1024;
                 gzipStream.Close();
             }
             else
@@ -470,7 +470,7 @@ namespace ImageClasses
                         }
                     }
                 }
-                if (slopeIsNot1OrInterceptIsNot0) Intercept = -1024;
+                if (slopeIsNot1OrInterceptIsNot0 || icsH.Signed) Intercept = -1024;
                 res.Close();
             }
         }

@@ -566,6 +566,15 @@ namespace ImageClasses
                     break;
                 }
             }
+            bool dataIsCompressed = false;
+            tr.Close();
+            tr = fiMHD.OpenText();
+            while ((str = tr.ReadLine()) != null)
+            {
+                strArray = str.Split(new char[] { '\t', ' ' });
+                if (strArray[0] == "CompressedData" && strArray.Length > 2)
+                    dataIsCompressed = strArray[2].ToLower().IndexOf("true") >= 0;
+            }
             tr.Close();
 
 
@@ -627,7 +636,7 @@ namespace ImageClasses
 
             FileInfo fiRAW = new FileInfo(fileName + ".raw");
             if (!fiRAW.Exists) fiRAW = new FileInfo(fileName + ".ids");
-            BinaryReader br = new BinaryReader(fiRAW.OpenRead());
+            BinaryReader br = new BinaryReader(dataIsCompressed ? (Stream)new System.IO.Compression.GZipStream(fiRAW.OpenRead(), System.IO.Compression.CompressionMode.Decompress) : fiRAW.OpenRead());
             if (noOfBits == 8)
             {
                 for (int z = 0; z < sizeZ; z++)

@@ -123,7 +123,7 @@ namespace ImageClasses
                 Parallel.For(0, NrOfVoxelsZ, zz => {
                     for (int yy = 0; yy < NrOfVoxelsY; yy++) {
                         for (int xx = 0; xx < NrOfVoxelsX; xx++) {
-                            this[zz, yy, xx] = (float)((im16[zz, yy, xx] + im16.Intercept) * im16.Slope);
+                            this[zz, yy, xx] = (float)(im16[zz, yy, xx] * im16.Slope + im16.Intercept);
                         }
                     }
                 });

@@ -53,7 +53,7 @@ namespace ImageClasses.Tests
             im16[1, 1, 2] = 1100;
             var hu = new ImageRWfloatSlices(im16); // v + intercept
             Assert.Equal(new[] { 76f, -1024f }, new[] { hu[1, 1, 2], hu[0, 0, 0] });
-            Assert.Equal(152f, new ImageRWfloatSlices(im16, true)[1, 1, 2]); // (v + intercept) * slope
+            Assert.Equal(1176f, new ImageRWfloatSlices(im16, true)[1, 1, 2]); // v * slope + intercept
             Assert.Equal(555f, new ImageRWfloatSlices(im16, 10f, 0.5f)[1, 1, 2]); // scale * (v + offset)
             ImageRWfloat raw = ImageRWfloatSlices.rawCopy(im16);
             Assert.Equal(new[] { 1100f, 0f, 2f }, new[] { raw[1, 1, 2], raw[0, 0, 0], (float)raw.VoxelSizeZ });

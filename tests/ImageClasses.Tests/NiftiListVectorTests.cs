@@ -100,6 +100,8 @@ namespace ImageClasses.Tests
             AssertSame(a, all[0]);
             AssertSame(b, all[1]);
             AssertSame(b, NiftiImageReader.readNiftiVolumeFloat(two, 1));
+            NiftiImageReader.writeNiftiVolume(two, a);   // a smaller file over it replaces it whole
+            Assert.Equal(File.ReadAllBytes(one), File.ReadAllBytes(two));
         }
 
         [Fact]
@@ -214,12 +216,12 @@ namespace ImageClasses.Tests
         [Fact]
         public void HandMadeInt16AndFloat64FilesAreScaledOnlyByANonZeroSlope()
         {
-            // int16 with scl_slope 2, scl_inter -1000: 2 * raw - 1000, stored + 1024 and clipped at 0
+            // int16 with scl_slope 2, scl_inter -1000: 2 * raw - 1000, stored + 1024 (so intercept -1024, slope 1) and clipped at 0
             string scaled = WriteNii(TempBase("scaled.nii"), Header(4, 16, 1, 2f, -1000f, false), false,
                 RawValues(-50).Select(v => BitConverter.GetBytes((short)v)));
             var s = NiftiImageReader.readNiftiVolume16(scaled);
             Assert.Equal(new[] { 0, 2 * 50 + 24, 2 * 62 + 24 }, new[] { s[0, 0, 0], s[1, 0, 0], s[1, 1, 2] });
-            Assert.Equal(new[] { -1000.0, 2.0 }, new[] { s.Intercept, s.Slope });
+            Assert.Equal(new[] { -1024.0, 1.0 }, new[] { s.Intercept, s.Slope });
 
             // scl_slope 0 means no scaling
             string plain = WriteNii(TempBase("plain.nii"), Header(4, 16, 1, 0f, 0f, false), false,

@@ -41,6 +41,16 @@ namespace ImageClasses.Tests
                         im[z, y, x] = v;
         }
 
+        // the smallest ImageRW: an int per voxel, 1 mm voxels
+        class IntVolume : ImageRW
+        {
+            readonly int[,,] v;
+            public IntVolume(int nx, int ny, int nz) { v = new int[nz, ny, nx]; NrOfVoxelsX = nx; NrOfVoxelsY = ny; NrOfVoxelsZ = nz; VoxelSizeX = VoxelSizeY = VoxelSizeZ = 1; }
+            public override bool SetVoxel(int x, int y, int z, int val) { v[z, y, x] = val; return true; }
+            public override int GetVoxel(int x, int y, int z) => v[z, y, x];
+            public override bool HasVoxelData => true;
+        }
+
         static int[] Row(ImageRWslices16 im, int z, int y)
         {
             var r = new int[im.NrOfVoxelsX];
@@ -206,6 +216,12 @@ namespace ImageClasses.Tests
             Assert.True(im.Signed);
             Assert.Equal(new[] { 924, 1024, 1524 }, Row(im, 0, 0));
             Assert.Equal(new[] { 0, 0, 31024 }, Row(im, 0, 1));
+            Assert.Equal(new[] { -100.0, 500 }, new[] { im.toHUVal(im[0, 0, 0]), im.toHUVal(im[0, 0, 2]) });
+            byte[] signedRaw = File.ReadAllBytes(b + ".ids");   // the same gzipped
+            WriteIcs(b, 16, "representation\tsign\tsigned\nrepresentation\tbyte_order\t2\t1\nrepresentation\tcompression\tgzip\n");
+            using (var gz = new GZipStream(File.Create(b + ".ids"), CompressionMode.Compress)) gz.Write(signedRaw, 0, signedRaw.Length);
+            im = new ImageRWslices16(b);
+            Assert.Equal(new[] { -100.0, 500 }, new[] { im.toHUVal(im[0, 0, 0]), im.toHUVal(im[0, 0, 2]) });
 
             // history rescale: raw * slope + intercept + 1024, stored with intercept -1024, plain and gzip
             string history = "history\trescale_slope\t2\nhistory\trescale_intercept\t-1000\n";
@@ -319,7 +335,6 @@ namespace ImageClasses.Tests
                 Assert.Equal(new[] { 9, 40000, -1000 }, new[] { q[0, 0, 1], q[1, 2, 3], (int)q.Intercept });
                 q = new ImageRWslices16(b8 + ".mhd");   // MET_UCHAR
                 Assert.Equal(new[] { 9, 200, 0 }, new[] { q[0, 0, 1], q[1, 2, 3], q[1, 2, 2] });
-                if (compress) continue;   // the 8-bit class reads uncompressed MetaImage only
                 var q8 = new ImageRWslices8(b8 + ".mhd");
                 Assert.Equal(new[] { 0.5, 1.0, 2.0 }, Sizes(q8));
                 Assert.Equal(new byte[] { 9, 200, 0 }, new[] { q8[0, 0, 1], q8[1, 2, 3], q8[1, 2, 2] });
@@ -406,6 +421,13 @@ namespace ImageClasses.Tests
             w.OriginY = 0;   // the origin is written only when no coordinate is 0
             w.writeICS(b + ".ics");
             Assert.Equal(0.0, new ICSHeader(b).OriginX);
+
+            // the volume writers' ImagePositionPatient line is read as the origin, and kept by reading and writing again
+            var vol = new ImageRWslices16(2, 2, 1, 1, 1, 1) { ImagePositionPatient = new DoublePoint3D(10.5, -20, 30) };
+            vol.WriteIdsImage(b);
+            new ImageRWslices16(b).WriteIdsImage(b);
+            h = new ICSHeader(b);
+            Assert.Equal(new[] { 10.5, -20, 30 }, new[] { h.OriginX, h.OriginY, h.OriginZ });
         }
 
         [Fact]
@@ -448,6 +470,11 @@ namespace ImageClasses.Tests
                     rgb.SetVoxel(x, y, 1, 3000);
             rgb.distanceTransform();
             Assert.Equal(new byte[] { 0, 100, 200, 100, 0 }, new[] { 0, 1, 2, 3, 4 }.Select(x => rgb.GetRGB(x, 2, 1)[0]));
+            // and through a plain ImageRW, on the planes x, y, z = 0 too: all object but (5, 1, 1)
+            var iv = new IntVolume(6, 3, 3);
+            for (int i = 0; i < 54; i++) iv.SetVoxel(i % 6, i / 6 % 3, i / 18, i == 29 ? 0 : 30000);
+            iv.distanceTransform();
+            Assert.Equal(new[] { 500, 173 }, new[] { iv.GetVoxel(0, 1, 1), iv.GetVoxel(4, 0, 0) });
         }
 
         [Fact]

@@ -96,7 +96,7 @@ namespace ImageClasses
                         voxelSizeZ = Double.Parse(entries[5],
                             ImageRW.culture_en_US); ;
                     }
-                    else if (entries[1] == "origin")
+                    else if (entries[1] == "origin" || entries[1] == "ImagePositionPatient")
                     {
                         xOrigin = Double.Parse(entries[3], ImageRW.culture_en_US);
                         yOrigin = Double.Parse(entries[4], ImageRW.culture_en_US); ;

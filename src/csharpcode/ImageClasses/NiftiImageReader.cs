@@ -372,8 +372,8 @@ namespace ImageClasses
             else if (nBytes == 2)
             {
                 im16 = new ImageRWslices16(xdim, ydim, zdim, header.VoxelSizeX, header.VoxelSizeY, header.VoxelSizeZ,false);
-                im16.Intercept = header.scl_inter;
-                im16.Slope = header.scl_slope;
+                im16.Intercept = header.datatype == 4 ? -1024 : header.scl_inter;
+                im16.Slope = header.datatype == 4 ? 1 : header.scl_slope;
             }
             else if (nBytes == 1)
             {
@@ -527,7 +527,7 @@ namespace ImageClasses
         {
             NiftiHeader head = new NiftiHeader(oldHeaderFileName);
 
-            FileStream f = new FileInfo(newFileName).OpenWrite();
+            FileStream f = File.Create(newFileName);
             GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
@@ -551,7 +551,7 @@ namespace ImageClasses
             NiftiHeader head = new NiftiHeader(oldHeaderFileName);
             if (head.nChannels != channelIms.Count)
                 return;
-            FileStream f = new FileInfo(newFileName).OpenWrite();
+            FileStream f = File.Create(newFileName);
             GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
@@ -623,7 +623,7 @@ namespace ImageClasses
             head.pixdim[3] = (float)channelIms[0].VoxelSizeZ;
             head.generateHeaderBytes();
 
-            FileStream f = new FileInfo(fileName).OpenWrite();
+            FileStream f = File.Create(fileName);
             GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
@@ -701,7 +701,7 @@ namespace ImageClasses
             head.pixdim[3] = (float)channelIms[0].VoxelSizeZ;
             head.generateHeaderBytes();
 
-            FileStream f = new FileInfo(fileName).OpenWrite();
+            FileStream f = File.Create(fileName);
             GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
@@ -754,7 +754,7 @@ namespace ImageClasses
 
             head.generateHeaderBytes();
 
-            FileStream f = new FileInfo(fileName).OpenWrite();
+            FileStream f = File.Create(fileName);
             GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
@@ -811,7 +811,7 @@ namespace ImageClasses
 
             head.generateHeaderBytes();
 
-            FileStream f = new FileInfo(fileName).OpenWrite();
+            FileStream f = File.Create(fileName);
             GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);

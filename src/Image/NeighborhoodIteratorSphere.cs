@@ -42,7 +42,7 @@ namespace ImageClasses
             shell = Math.Sqrt(xdist * xdist + ydist * ydist + zdist * zdist);
 
             radius2 = dist * dist;
-            radius1 = (dist - shell) * (dist - shell);
+            radius1 = Math.Max(0, dist - shell) * Math.Max(0, dist - shell);
 
             pOrigin.x = pp.x;
             pOrigin.y = pp.y;
@@ -94,11 +94,6 @@ namespace ImageClasses
             p.x++;
             iter++;
 
-            if (p.x == pOrigin.x && p.y == pOrigin.y && p.z == pOrigin.z)
-            {
-                p.x++;
-                iter++;
-            }
             if (p.x > (xmax))
             {
                 p.x = xmin;
@@ -114,6 +109,8 @@ namespace ImageClasses
                     }
                 }
             }
+            if (p.x == pOrigin.x && p.y == pOrigin.y && p.z == pOrigin.z)
+                return tryNext();
             DoublePoint3D dp = new DoublePoint3D(
                 (p.x - pOrigin.x) * xdist,
                 (p.y - pOrigin.y) * ydist,

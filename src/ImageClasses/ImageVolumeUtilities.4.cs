@@ -270,7 +270,7 @@ namespace ImageClasses
 
             for (Loop = 1; Loop <= 20; Loop++)
             {
-                if ((((_lambda + p) > c) || ((_lambda + p) < a)) || (Math.Abs(2.0 * x) > Math.Abs(_k * u)))
+                if ((((_lambda - x / u) > c) || ((_lambda - x / u) < a)) || (Math.Abs(2.0 * x) > Math.Abs(_k * u)))
                 {
                     p = (c - a) / 2.0;
                     _lambda = a + p;

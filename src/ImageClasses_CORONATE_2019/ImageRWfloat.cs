@@ -1172,11 +1172,11 @@ namespace ImageClasses
                             / (Math.Sqrt(2 * Math.PI) * sigma));
                         break;
                     case 1:
-                        kernel[x] = (float)(-xx * Math.Exp(-xx * xx / (2 * sigma * sigma))
+                        kernel[x] = (float)(xx * image.VoxelSizeX * Math.Exp(-xx * xx / (2 * sigma * sigma))
                             / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
                         break;
                     case 2:
-                        kernel[x] = (float)((xx - sigma) * (xx + sigma) * Math.Exp(-xx * xx / (2 * sigma * sigma))
+                        kernel[x] = (float)((xx - sigma) * (xx + sigma) * image.VoxelSizeX * Math.Exp(-xx * xx / (2 * sigma * sigma))
                             / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma * sigma * sigma));
                         break;
                 }
@@ -1208,11 +1208,11 @@ namespace ImageClasses
                             / (Math.Sqrt(2 * Math.PI) * sigma));
                         break;
                     case 1:
-                        kernel[x] = (float)(-xx * Math.Exp(-xx * xx / (2 * sigma * sigma))
+                        kernel[x] = (float)(xx * image.VoxelSizeY * Math.Exp(-xx * xx / (2 * sigma * sigma))
                             / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
                         break;
                     case 2:
-                        kernel[x] = (float)((xx - sigma) * (xx + sigma) * Math.Exp(-xx * xx / (2 * sigma * sigma))
+                        kernel[x] = (float)((xx - sigma) * (xx + sigma) * image.VoxelSizeY * Math.Exp(-xx * xx / (2 * sigma * sigma))
                             / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma * sigma * sigma));
                         break;
                 }
@@ -1244,11 +1244,11 @@ namespace ImageClasses
                             / (Math.Sqrt(2 * Math.PI) * sigma));
                         break;
                     case 1:
-                        kernel[x] = (float)(-xx * Math.Exp(-xx * xx / (2 * sigma * sigma))
+                        kernel[x] = (float)(xx * image.VoxelSizeZ * Math.Exp(-xx * xx / (2 * sigma * sigma))
                             / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma));
                         break;
                     case 2:
-                        kernel[x] = (float)((xx - sigma) * (xx + sigma) * Math.Exp(-xx * xx / (2 * sigma * sigma))
+                        kernel[x] = (float)((xx - sigma) * (xx + sigma) * image.VoxelSizeZ * Math.Exp(-xx * xx / (2 * sigma * sigma))
                             / (Math.Sqrt(2 * Math.PI) * sigma * sigma * sigma * sigma * sigma));
                         break;
                 }
@@ -2692,15 +2692,15 @@ namespace ImageClasses
             DoublePoint3D g;
             g = new DoublePoint3D();
             if (p.x > 0 && p.x < NrOfVoxelsX - 1)
-                g.x = (this[p.z, p.y, p.x + 1] - this[p.z, p.y, p.x - 1]) / VoxelSizeX;
+                g.x = (this[p.z, p.y, p.x + 1.0] - this[p.z, p.y, p.x - 1.0]) / VoxelSizeX;
             else
                 g.x = 0;
             if (p.y > 0 && p.y < NrOfVoxelsY - 1)
-                g.y = (this[p.z, p.y + 1, p.x] - this[p.z, p.y - 1, p.x]) / VoxelSizeY;
+                g.y = (this[p.z, p.y + 1.0, p.x] - this[p.z, p.y - 1.0, p.x]) / VoxelSizeY;
             else
                 g.y = 0;
             if (p.z > 0 && p.z < NrOfVoxelsZ - 1)
-                g.z = (this[p.z + 1, p.y, p.x] - this[p.z - 1, p.y, p.x]) / VoxelSizeZ;
+                g.z = (this[p.z + 1.0, p.y, p.x] - this[p.z - 1.0, p.y, p.x]) / VoxelSizeZ;
             else
                 g.z = 0;
             return g;

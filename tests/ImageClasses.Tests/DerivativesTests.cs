@@ -192,6 +192,7 @@ namespace ImageClasses.Tests
             Near(new double[] { 3, 1, 1 }, ImageVolumeUtilities.pfh_cl_eigenVec3D(new double[,] { { 2, 1, 0 }, { 1, 2, 0 }, { 0, 0, 1 } }), 6);
 
             Near(new double[] { 5, 3, 1 }, ImageVolumeUtilities.eigenValuesNewtonRaphson(2, 1, 0, 2, 0, 5), 4);
+            Near(new double[] { -5, 4, -1 }, ImageVolumeUtilities.eigenValuesNewtonRaphson(0, -3, -1, -2, 3, 0), 9);   // needs Newton steps
 
             var ev = new double[] { 0.5, 2, -3 };   // needs all three swaps
             ImageVolumeUtilities.orderEigenvalues(ev);
@@ -216,6 +217,7 @@ namespace ImageClasses.Tests
             g = im.gradient(new DoublePoint3D(2.5, 3.5, 3));   // interpolated
             Assert.Equal(new double[] { 40, 40, 30 }, new[] { g.x, g.y, g.z });
             Assert.Equal(Math.Sqrt(4100), im.gradientMag(new DoublePoint3D(3, 3, 3)), 9);
+            Assert.Equal(Math.Sqrt(4100), im.gradientMag(new DoublePoint3D(5, 5, 5)), 9);   // p + 1 on the last plane
             Vec(20, 40, 60, im.GetGradVectorSimple(3, 3, 3));
             Vec(20, 40, 60, im.GetGradVectorSimple(new DoublePoint3D(2.5, 3.5, 3)));
             Vec(0, 0, 0, im.GetGradVectorSimple(0, 3, 3));

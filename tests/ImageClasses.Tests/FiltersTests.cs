@@ -173,6 +173,10 @@ namespace ImageClasses.Tests
             MorphologicalOperations.dilateSliceWise(im, 0);   // times 0: one step
             Assert.Equal(new[] { 0,0,0,0,0, 0,0,7,3,0, 0,7,7,3,0, 0,0,7,3,0, 0,0,0,0,0 }, Plane(im, 1));
             Assert.Equal(new int[25], Plane(im, 0));
+            im = Vol8(7, 5, 1);   // a pixel between two labels stays 0: across x, x - 1 and y + 1, y + 1 and y - 1
+            im[0, 2, 1] = 9; im[0, 2, 3] = 5; im[0, 2, 4] = 9; im[0, 3, 5] = 5; im[0, 0, 1] = 5;
+            MorphologicalOperations.dilateSliceWise(im, 0);
+            Assert.Equal(new[] { 0, 0, 0 }, new int[] { im[0, 2, 2], im[0, 2, 5], im[0, 1, 1] });
 
             im = Vol8(7, 7, 1);
             for (int y = 1; y < 6; y++) for (int x = 1; x < 6; x++) im[0, y, x] = 4;
@@ -187,9 +191,11 @@ namespace ImageClasses.Tests
             ImageRWslices8 eroded = ImageVolumeUtilities.erodeImageXYZ(block);
             Assert.Equal(new[] { 1 }, Enumerable.Range(0, 5).SelectMany(z => Plane(eroded, z)).Where(v => v != 0));
             Assert.Equal(1, eroded[2, 2, 2]);
-            MorphologicalOperations.erode(block, 1);
-            Assert.Equal(new[] { 4 }, Enumerable.Range(0, 5).SelectMany(z => Plane(block, z)).Where(v => v != 0));
-            Assert.Equal(4, block[2, 2, 2]);
+            var cube = Vol8(7, 7, 7);
+            for (int z = 1; z < 6; z++) for (int y = 1; y < 6; y++) for (int x = 1; x < 6; x++) cube[z, y, x] = 4;
+            MorphologicalOperations.erode(cube, 1);   // times 1: two passes, 5 -> 3 -> 1
+            Assert.Equal(new[] { 4 }, Enumerable.Range(0, 7).SelectMany(z => Plane(cube, z)).Where(v => v != 0));
+            Assert.Equal(4, cube[3, 3, 3]);
 
             var spot = Vol8(5, 5, 5);
             spot[2, 2, 2] = 7;

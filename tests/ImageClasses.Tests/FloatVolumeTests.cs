@@ -266,8 +266,10 @@ namespace ImageClasses.Tests
             Near(g.Skip(1).Take(5).ToArray(), k.KernelZ(k, 1, 2, 0), 4);
             Near(k.KernelZ(k, 1, 2, 0), k.KernelY(k, 2, 2, 0), 4); // 2 mm in 2 mm voxels
             Assert.Equal(9, k.KernelX(k, 1, 2, 0).Length); // 2 mm in 0.5 mm voxels
-            Near(F(0.108f, 0.242f, 0, -0.242f, -0.108f), k.KernelZ(k, 1, 2, 1));
+            Near(F(-0.108f, -0.242f, 0, 0.242f, 0.108f), k.KernelZ(k, 1, 2, 1)); // -g': correlating gives +df/dz
             Near(F(0.162f, 0, -0.3989f, 0, 0.162f), k.KernelZ(k, 1, 2, 2));
+            var z2 = new ImageRWfloatSlices(1, 1, 1, 1, 1, 2); // times the voxel size: sigma 2 on 2 mm voxels, per mm
+            Near(F(-0.054f, -0.121f, 0, 0.121f, 0.054f, 0.040f, 0, -0.100f, 0, 0.040f), k.KernelZ(z2, 2, 2, 1).Concat(k.KernelZ(z2, 2, 2, 2)).ToArray());
 
             Func<int, ImageRWfloatSlices> spot = nz => Vol(7, 7, nz, (x, y, z) => x == 3 && y == 3 && z == nz / 2 ? 1 : 0);
             float[] xy = g.Select(v => v * g[2]).ToArray(); // row 2 of the 2-D Gaussian
@@ -343,18 +345,22 @@ namespace ImageClasses.Tests
         [Fact]
         public void DerivativesOfRampsAndPeaks()
         {
-            var r = Vol(9, 3, 1, (x, y, z) => x);
-            r.GradientGaussX(1, BoundaryType.continued); // correlation with g': -sum k g'(k)
-            Near(F(-0.4579f, -0.9159f), F(r[0, 1, 0], r[0, 1, 4]), 4);
-            r = Vol(3, 9, 1, (x, y, z) => 2 * y);
+            // correlation with -g' times the voxel size: slope per mm times sum 0.5 k^2 g(k), k = -2, -1.5 .. 2, on 0.5 mm voxels
+            var r = Vol(9, 3, 1, (x, y, z) => x, 0.5); // 2 per mm
+            r.GradientGaussX(1, BoundaryType.continued);
+            Near(F(0.8374f, 1.6747f), F(r[0, 1, 0], r[0, 1, 4]), 3);
+            r = Vol(3, 9, 1, (x, y, z) => 2 * y, 1, 0.5); // 4 per mm
             r.GradientGaussY(1, BoundaryType.continued);
-            Assert.Equal(-1.8317f, r[0, 4, 1], 4);
+            Assert.Equal(3.3495f, r[0, 4, 1], 3);
             r = Vol(9, 9, 1, (x, y, z) => x * y);
             r.GradientGaussXY(1, BoundaryType.continued); // d/dy of d/dx: 0.9159 squared
             Assert.Equal(0.8389f, r[0, 4, 4], 3);
             r = Vol(9, 9, 1, (x, y, z) => x * x + y * y);
             r.LaplaceGaussXY(1, BoundaryType.reflected);
             Assert.Equal(3.99f, r[0, 4, 2], 2);
+            r = Vol(17, 17, 1, (x, y, z) => (x * x + y * y) / 4f, 0.5, 0.5); // the same in mm on 0.5 mm voxels
+            r.LaplaceGaussXY(1, BoundaryType.reflected);
+            Assert.Equal(3.97f, r[0, 8, 4], 2);
 
             var f = Vol(5, 5, 5, (x, y, z) => x + 10 * y + 100 * z, 0.5, 2, 4);
             Assert.Equal(F(2, 5, 25), F(f.gradient(1)[2, 2, 2], f.gradient(2)[2, 2, 2], f.gradient(3)[2, 2, 2]));
@@ -367,7 +373,8 @@ namespace ImageClasses.Tests
             Func<double, double, double, DoubleVector3D> V = (x, y, z) => new DoubleVector3D(x, y, z);
             Assert.Equal(new[] { V(4, 10, 50), V(0, 10, 0), V(2, 20, 200), V(0, 20, 0), V(2, 20, 200), V(2, 20, 0), V(0, 20, 0) },
                 new[] { f.gradient(p), f.gradient(e), f.gradientSimple(p), f.gradientSimple(e), f.gradientXYZ(p), f.gradientXY(p), f.gradientXY(e) });
-            Assert.Equal(new DoublePoint3D(4, 10, 50), f.gradient(new FloatPoint3D(2.5f, 1.5f, 2)));
+            Assert.Equal(new[] { new DoublePoint3D(4, 10, 50), new DoublePoint3D(4, 10, 50) },
+                new[] { f.gradient(new FloatPoint3D(2.5f, 1.5f, 2)), f.gradient(new FloatPoint3D(3, 3, 3)) }); // p + 1 on the last plane
             Assert.Equal(new[] { 4.0, 0.0 }, new[] { f.projectedGradient(p, P(0, 2, 2)), f.projectedGradient(p, p) });
             Assert.Equal(new[] { P(0, 0, 2), P(0, 0, 0) }, new[] { f.voxelGradient(p, 2), new ImageRWfloatSlices(5, 5, 5, 1, 1, 1).voxelGradient(p) });
 

@@ -110,6 +110,10 @@ namespace ImageClasses.Tests
             Assert.Equal(14, a.Count);
             Assert.Contains(P(3, 3, 2), a);
             Assert.DoesNotContain(P(3, 3, 1), a);
+            // dist below the voxel diagonal: the shell is the whole ball, without the origin also on x = 0
+            var flat = new NeighborhoodIteratorSphere(new ImageRWslices16(9, 9, 9, 0.5, 0.5, 3));
+            flat.dist = 1;
+            Assert.Equal(new[] { 12, 8 }, new[] { Walk(flat, P(4, 4, 4)).Count, Walk(flat, P(0, 4, 4)).Count });
 
             var lab = new ImageRWslices8(7, 7, 7, 1, 1, 1);
             var ball = sp.fillSphere(lab, P(0, 3, 3), 1.0, 5);
@@ -139,6 +143,8 @@ namespace ImageClasses.Tests
             var shell = it.fillSphereGiveShellList(lab, P(4, 4, 4), 3.0, 9);
             Assert.Equal(123, Count(lab, 9));
             Assert.Equal(116, shell.Count);
+            // radius below the voxel diagonal: the shell is the whole ball
+            Assert.Equal(13, it.fillSphereGiveShellList(new ImageRWslices8(9, 9, 9, 0.5, 0.5, 3), P(4, 4, 4), 1.0, 9).Count);
         }
 
         static HeapVoxel HV(int x, float d)
@@ -305,6 +311,8 @@ namespace ImageClasses.Tests
             var plot = r.getHistForPlotting();
             Assert.Equal(new double[] { 0, 10, 20, 30, 40 }, plot.Select(p => p.x));
             Assert.Equal(new[] { 0.25, 0.5, 0.75, 0, 1 }, plot.Select(p => p.y));
+            Assert.Equal(new[] { (0.0, 1.0), (10, 2), (20, 3), (30, 0), (40, 4) }, r.getHistForPlotting(false).Select(p => (p.x, p.y)));
+            Assert.Null(new HuHist(0, 50, 10).getHistForPlotting()); // empty: nothing to normalise by
 
             string file = TempBase("hist.xls");
             r.saveToXls(file);

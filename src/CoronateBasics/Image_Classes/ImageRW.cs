@@ -443,7 +443,7 @@ namespace ImageClasses
 
         public virtual double gradientMag(DoublePoint3D pp)  // use the same convention as the this[DoublePoint3D x]
         {
-            FloatPoint3D p = new FloatPoint3D((float)pp.x, (float)pp.y, (float)pp.z);
+            DoublePoint3D p = pp;
 
             DoublePoint3D g = new DoublePoint3D();
             // don't care about things on the boundary ???

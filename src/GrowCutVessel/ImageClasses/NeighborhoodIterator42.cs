@@ -184,7 +184,7 @@ namespace ImageClasses
 			List<IntPoint3D> getpoints = new List<IntPoint3D>();
 			double vdist = Math.Sqrt(labelIm.VoxelSizeX * labelIm.VoxelSizeX + labelIm.VoxelSizeY * labelIm.VoxelSizeY + labelIm.VoxelSizeZ * labelIm.VoxelSizeZ);
 			double r2 = radius * radius;
-			double r2min = (radius - vdist)*(radius-vdist);
+			double r2min = Math.Max(0, radius - vdist)*Math.Max(0, radius-vdist);
 			for (int z = Math.Max(0, p.z - zmax); z <= Math.Min(labelIm.NrOfVoxelsZ - 1, p.z + zmax); z++)
 			{
 				double zz = (z - p.z) * labelIm.VoxelSizeZ;

@@ -19,19 +19,19 @@ namespace ImageClasses
                                 Int32 value = 0;
                                 if (image[z, y, x + 1] != 0)
                                 { value = image[z, y, x + 1]; }
-                                else if (image[z, y, x - 1] != 0)
+                                if (image[z, y, x - 1] != 0)
                                 {
                                     if (value != 0 && image[z, y, x - 1] != value)
                                         continue;
                                     value = image[z, y, x - 1];
                                 }
-                                else if (image[z, y + 1, x] != 0)
+                                if (image[z, y + 1, x] != 0)
                                 {
                                     if (value != 0 && image[z, y + 1, x] != value)
                                         continue;
                                     value = image[z, y + 1, x];
                                 }
-                                else if (image[z, y - 1, x] != 0)
+                                if (image[z, y - 1, x] != 0)
                                 {
                                     if (value != 0 && image[z, y - 1, x] != value)
                                         continue;
@@ -75,7 +75,7 @@ namespace ImageClasses
         {
             ImageRWslices8 newImg = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY, image.NrOfVoxelsZ, image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
 
-            for (int t = 0; t < 1; t++)
+            for (int t = 0; t < times + 1; t++)
             {
                 for (int z = 1; z < image.NrOfVoxelsZ - 1; z++)
                     for (int y = 1; y < image.NrOfVoxelsY - 1; y++)

@@ -61,10 +61,10 @@ namespace ImageClasses
         {
             List< DoublePoint2D > lp = new List<DoublePoint2D>();
             double max = this.hist.Max();
-            if ( ( max != 0.0 ) & normalized )
+            if ( ( max != 0.0 ) | !normalized )
             {
                 for ( int ii = 0; ii < this.nBins; ii++ )
-                    lp.Add( new DoublePoint2D( ii * this.histBinSize + this.histMinHU, this.hist[ ii ] / max ) );
+                    lp.Add( new DoublePoint2D( ii * this.histBinSize + this.histMinHU, this.hist[ ii ] / ( normalized ? max : 1.0 ) ) );
             }
             else
                 return null;

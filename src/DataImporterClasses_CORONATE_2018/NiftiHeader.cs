@@ -236,8 +236,8 @@ namespace ImageClasses
             if (sizeof_hdr != 348) return;
 
             nDimensions = BitConverter.ToInt16(byteList.GetRange(40, 2).ToArray(), 0);
-            dim = new short[nDimensions+1];
-            for (int i=0;i<nDimensions+1;i++)
+            dim = new short[8];
+            for (int i=0;i<dim.Length;i++)
             {
                 dim[i] = BitConverter.ToInt16(byteList.GetRange(40+i*2, 2).ToArray(), 0);
             }
@@ -246,8 +246,8 @@ namespace ImageClasses
             NrOfVoxelsY = dim[2];
             NrOfVoxelsZ = dim[3];
 
-            pixdim = new float[nDimensions];
-            for(int i=0;i<nDimensions;i++)
+            pixdim = new float[8];
+            for(int i=0;i<pixdim.Length;i++)
             {
                 pixdim[i] = BitConverter.ToSingle(byteList.GetRange(76 + i * 4, 4).ToArray(), 0);
             }
@@ -275,12 +275,10 @@ namespace ImageClasses
 
             piece = byteList.GetRange(offset, 10).ToArray();
             offset += piece.Length;
-            if (littleEndian) Array.Reverse(piece);
-            header.data_type = BitConverter.ToString(piece, 0).ToCharArray();
+            header.data_type = piece.Select(b => (char)b).ToArray();
             piece = byteList.GetRange(offset, 18).ToArray();
             offset += piece.Length;
-            if (littleEndian) Array.Reverse(piece);
-            header.db_name = BitConverter.ToString(piece, 0).ToCharArray();
+            header.db_name = piece.Select(b => (char)b).ToArray();
             piece = byteList.GetRange(offset, 4).ToArray();
             offset += piece.Length;
             if (littleEndian) Array.Reverse(piece);
@@ -407,12 +405,10 @@ namespace ImageClasses
             header.glmin = BitConverter.ToInt32(piece, 0);
             piece = byteList.GetRange(offset, 80).ToArray();
             offset += piece.Length;
-            if (littleEndian) Array.Reverse(piece);
-            header.descrip = BitConverter.ToString(piece, 0).ToCharArray();
+            header.descrip = piece.Select(b => (char)b).ToArray();
             piece = byteList.GetRange(offset, 24).ToArray();
             offset += piece.Length;
-            if (littleEndian) Array.Reverse(piece);
-            header.aux_file = BitConverter.ToString(piece, 0).ToCharArray();
+            header.aux_file = piece.Select(b => (char)b).ToArray();
             piece = byteList.GetRange(offset, 2).ToArray();
             offset += piece.Length;
             if (littleEndian) Array.Reverse(piece);
@@ -471,12 +467,10 @@ namespace ImageClasses
             }
             piece = byteList.GetRange(offset, 16).ToArray();
             offset += piece.Length;
-            if (littleEndian) Array.Reverse(piece);
-            header.intent_name = BitConverter.ToString(piece, 0).ToCharArray();
+            header.intent_name = piece.Select(b => (char)b).ToArray();
             piece = byteList.GetRange(offset, 4).ToArray();
             offset += piece.Length;
-            if (littleEndian) Array.Reverse(piece);
-            header.magic = BitConverter.ToString(piece, 0).ToCharArray();
+            header.magic = piece.Select(b => (char)b).ToArray();
 
             #region - figure out the datatype
 
@@ -571,7 +565,7 @@ namespace ImageClasses
                     if (read > 0) {
                         ms.Write(block, 0, read);
                         }
-                } while (read == 0);
+                } while (read > 0 && ms.Length < block.Length);
                 return ms.ToArray();
             }
         }
@@ -589,7 +583,7 @@ namespace ImageClasses
                     {
                         ms.Write(block, 0, read);
                     }
-                } while (read == 0);
+                } while (read > 0 && ms.Length < block.Length);
                 return ms.ToArray();
             }
         }

@@ -58,7 +58,7 @@ public class TamarListVolumeReader
 		var imageProps = new System.Collections.Generic.List<double>();
 		for (int j = 0; j < 12; j++)  // read first 12 numbers (not sure what they are, perhaps spacing etc)
 		{
-			imageProps.Add(Convert.ToDouble(spacing[j]));
+			imageProps.Add(Convert.ToDouble(spacing[j], System.Globalization.CultureInfo.InvariantCulture));
 		}
 
 		Console.WriteLine(x);
@@ -136,12 +136,12 @@ public class TamarListVolumeReader
 	//Some auxilliary functions to read different sized ints etc.
 	private static int readUint16(byte[] buff, int i)
 	{
-		return BitConverter.ToInt16(new byte[] { buff[i], buff[i + 1] }, 0);
+		return BitConverter.ToUInt16(new byte[] { buff[i], buff[i + 1] }, 0);
 	}
 
 	private static int readUint16Reverse(byte[] buff, int i)
 	{
-		return BitConverter.ToInt16(new byte[] { buff[i + 1], buff[i] }, 0);
+		return BitConverter.ToUInt16(new byte[] { buff[i + 1], buff[i] }, 0);
 	}
 
 	private static int readUint32(byte[] buff, int i)

@@ -136,6 +136,7 @@ namespace ImageClasses.Tests
             Assert.Null(l16);
             Assert.Equal(new byte[] { 112, 143 }, l8.Select(v => v[1, 1, 1]).ToArray());
             Assert.Equal(new byte[] { 3, 252 }, l8.Select(v => v[0, 0, 2]).ToArray());
+            Assert.Equal(new[] { 112f, 143f }, NiftiImageReader.readNiftiFloatAllChannels(two + ".nii.gz").Select(v => v[1, 1, 1]).ToArray());
 
             string s16 = TempBase("s16");
             NiftiImageReader.writeNiftiVolume(s16, (IImageVolume16bitSlices)s);
@@ -145,6 +146,7 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { 3, 2, 2 }, new[] { r16.NrOfVoxelsX, r16.NrOfVoxelsY, r16.NrOfVoxelsZ });
             Assert.Equal(new[] { 5, 1007, 31006 }, new[] { r16[0, 0, 0], r16[0, 1, 2], r16[1, 1, 1] });
             Assert.Equal(31006f, NiftiImageReader.readNiftiVolumeFloat(s16)[1, 1, 1]);
+            Assert.Equal(31006f, NiftiImageReader.readNiftiFloatAllChannels(s16).Single()[1, 1, 1]);
         }
 
         [Fact]
@@ -171,6 +173,19 @@ namespace ImageClasses.Tests
             string dst3 = TempBase("dst3.nii.gz");
             NiftiImageReader.writeNiftiVolumeFromExistingHeader(two + ".nii.gz", dst3, new List<ImageRWfloat> { b });
             Assert.False(File.Exists(dst3));
+
+            // a 3-D template with dim[4] 0 takes one channel; 8-bit and int32 templates get voxels of their own type
+            string t3 = WriteNii(TempBase("t3.nii"), Header(16, 32, 0, 0f, 0f, false), false, new byte[0][]);
+            NiftiImageReader.writeNiftiVolumeFromExistingHeader(t3, dst3, new List<ImageRWfloat> { b });
+            AssertSame(b, NiftiImageReader.readNiftiVolumeFloat(dst3));
+            foreach (string t in new[] { WriteNii(TempBase("t8.nii"), Header(2, 8, 1, 0f, 0f, false), false, new byte[0][]),
+                                         WriteNii(TempBase("t32.nii"), Header(8, 32, 1, 0f, 0f, false), false, new byte[0][]) })
+            {
+                NiftiImageReader.writeNiftiVolumeFromExistingHeader(t, dst, a);
+                AssertSame(a, NiftiImageReader.readNiftiVolumeFloat(dst));
+                NiftiImageReader.writeNiftiVolumeFromExistingHeader(t, dst2, new List<ImageRWfloat> { a });
+                AssertSame(a, NiftiImageReader.readNiftiVolumeFloat(dst2));
+            }
         }
 
         [Fact]
@@ -200,6 +215,7 @@ namespace ImageClasses.Tests
             Assert.Contains("short datatype\t70B\t2B\t8\n", text);
             Assert.Contains("short[] dim\t40B\t16B\t3\t3\t2\t2\t1\t0\t0\t0\n", text);
             Assert.Contains("short qform_code\t252B\t2B\t1\n", text);
+            Assert.Equal("n+1\0", new string(back.magic));
 
             // against a float file of the same size: datatype, bitpix, units, qform code and quatern_d differ
             string other = TempBase("float");
@@ -241,6 +257,14 @@ namespace ImageClasses.Tests
             Array.Copy(BitConverter.GetBytes(9000f), 0, bad, 108, 4);
             string badName = WriteNii(TempBase("bad.nii"), bad, false, new byte[0][]);
             Assert.Throws<InvalidDataException>(() => new NiftiHeader(badName));
+
+            // empty files, plain or compressed: an error, not an endless read
+            foreach (string empty in new[] { "empty.nii", "empty.nii.gz" })
+            {
+                string emptyName = WriteNii(TempBase(empty), new byte[0], false, new byte[0][]);
+                var read = System.Threading.Tasks.Task.Run(() => new NiftiHeader(emptyName));
+                Assert.Throws<AggregateException>(() => read.Wait(10000));
+            }
         }
 
         [Fact]
@@ -253,6 +277,7 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { -0.5f, 11.5f, 110.5f }, new[] { f[0, 0, 0], f[0, 1, 2], f[1, 1, 1] });
             NiftiImageReader.readNiftiGeneric_chunk(f32, out ImageRWfloat c32, out IImageVolume16bitSlices c16, out IImageVolume8bitSlices c8);
             Assert.Equal(110.5f, c32[1, 1, 1]);
+            Assert.Equal("n+1\0", new string(new NiftiHeader(f32).magic));
 
             string i16 = WriteNii(TempBase("be16.nii"), Header(4, 16, 1, 1f, 0f, true), true,
                 RawValues(-50).Select(v => BitConverter.GetBytes((short)v)));

@@ -73,7 +73,7 @@ namespace ImageClasses
                 im16 = im32.newImageSlices16LikeThis();
                 float min = im32.min();
                 float max = im32.max();
-                float range = max - min;
+                float range = max > min ? max - min : 1f;
                 Parallel.For(0, im32.NrOfVoxelsZ, z =>
                 {
                     for (int y = 0; y < im32.NrOfVoxelsY; y++)
@@ -96,7 +96,7 @@ namespace ImageClasses
                 im16 = ImageVolumeUtilities.newImageSlices16LikeThis(im8);
                 double min = im8.Min();
                 double max = im8.Max();
-                double range = max - min;
+                double range = max > min ? max - min : 1d;
                 Parallel.For(0, im8.NrOfVoxelsZ, z =>
                 {
                     for (int y = 0; y < im8.NrOfVoxelsY; y++)
@@ -122,7 +122,7 @@ namespace ImageClasses
         {
             NiftiHeader head = new NiftiHeader(fileName);
             List<ImageRWfloat> ims = new List<ImageRWfloat>();
-            for (int c = 0; c < head.nChannels; c++)
+            for (int c = 0; c < Math.Max(head.nChannels, 1); c++)
             {
                 ImageRWfloat im32;
                 IImageVolume16bitSlices im16;
@@ -141,6 +141,8 @@ namespace ImageClasses
             List<IImageVolume16bitSlices> im16s = new List<IImageVolume16bitSlices>();
             List<IImageVolume8bitSlices> im8s = new List<IImageVolume8bitSlices>();
             readNiftiGenericAllChannels(fileName, out ims, out im16s, out im8s);
+            if (im16s != null || im8s != null)
+                ims = Enumerable.Range(0, Math.Max(head.nChannels, 1)).Select(c => readNiftiVolumeFloat(fileName, c)).ToList();
             return ims;
         }
 
@@ -149,7 +151,7 @@ namespace ImageClasses
         {
             NiftiHeader head = new NiftiHeader(fileName);
             byte[][] allBytes = new byte[head.NrOfVoxelsZ][];
-            FileStream fileOpen = new FileInfo(fileName).OpenRead();
+            using FileStream fileOpen = new FileInfo(fileName).OpenRead();
 
             {
                 if (fileName.EndsWith(".gz"))
@@ -189,7 +191,7 @@ namespace ImageClasses
 
                 allBytes[i] = new byte[head.NrOfVoxelsZ][];
             }
-            FileStream fileOpen = new FileInfo(fileName).OpenRead();
+            using FileStream fileOpen = new FileInfo(fileName).OpenRead();
             if (fileName.EndsWith(".gz"))
             {
                 GZipStream decompressor = new GZipStream(fileOpen, CompressionMode.Decompress);
@@ -239,7 +241,7 @@ namespace ImageClasses
         {
             NiftiHeader head = new NiftiHeader(fileName);
             byte[] allBytes = null;
-            FileStream fileOpen = new FileInfo(fileName).OpenRead();
+            using FileStream fileOpen = new FileInfo(fileName).OpenRead();
             if (fileName.EndsWith(".gz"))
             {
                 GZipStream decompressor = new GZipStream(fileOpen, CompressionMode.Decompress);
@@ -527,15 +529,19 @@ namespace ImageClasses
         {
             NiftiHeader head = new NiftiHeader(oldHeaderFileName);
 
-            FileStream f = File.Create(newFileName);
-            GZipStream zip = new GZipStream(f, CompressionMode.Compress);
+            using FileStream f = File.Create(newFileName);
+            using GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
 
             for (int z = 0; z < floatIm.NrOfVoxelsZ; z++)
             {
-                if (head.nBytesPerVoxel == 2)
+                if (head.nBytesPerVoxel == 1)
+                    writeBytesIntoGZ(zip, floatIm, z);
+                else if (head.nBytesPerVoxel == 2)
                     writeShortsIntoGZ(zip, floatIm,z);
+                else if (head.nBytesPerVoxel == 4 && head.datatype == 8)
+                    writeIntsIntoGZ(zip, floatIm, z);
 				else if (head.nBytesPerVoxel == 4)
 					WriteFloatsIntoGZ(zip, floatIm, z);
                 else if (head.nBytesPerVoxel == 8)
@@ -549,10 +555,10 @@ namespace ImageClasses
         public static void writeNiftiVolumeFromExistingHeader(string oldHeaderFileName, string newFileName, List<ImageRWfloat> channelIms)
         {
             NiftiHeader head = new NiftiHeader(oldHeaderFileName);
-            if (head.nChannels != channelIms.Count)
+            if (Math.Max(head.nChannels, 1) != channelIms.Count)
                 return;
-            FileStream f = File.Create(newFileName);
-            GZipStream zip = new GZipStream(f, CompressionMode.Compress);
+            using FileStream f = File.Create(newFileName);
+            using GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
             for (int c = 0; c < channelIms.Count; c++)
@@ -560,8 +566,12 @@ namespace ImageClasses
                 ImageRWfloat floatIm = channelIms[c];
                 for (int z = 0; z < floatIm.NrOfVoxelsZ; z++)
                 {
-                    if (head.nBytesPerVoxel == 2)
+                    if (head.nBytesPerVoxel == 1)
+                        writeBytesIntoGZ(zip, floatIm, z);
+                    else if (head.nBytesPerVoxel == 2)
                         writeShortsIntoGZ(zip, floatIm, z);
+                    else if (head.nBytesPerVoxel == 4 && head.datatype == 8)
+                        writeIntsIntoGZ(zip, floatIm, z);
 					else if (head.nBytesPerVoxel == 4)
 						WriteFloatsIntoGZ(zip, floatIm, z);
                     else if (head.nBytesPerVoxel == 8)
@@ -623,8 +633,8 @@ namespace ImageClasses
             head.pixdim[3] = (float)channelIms[0].VoxelSizeZ;
             head.generateHeaderBytes();
 
-            FileStream f = File.Create(fileName);
-            GZipStream zip = new GZipStream(f, CompressionMode.Compress);
+            using FileStream f = File.Create(fileName);
+            using GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
 
@@ -701,8 +711,8 @@ namespace ImageClasses
             head.pixdim[3] = (float)channelIms[0].VoxelSizeZ;
             head.generateHeaderBytes();
 
-            FileStream f = File.Create(fileName);
-            GZipStream zip = new GZipStream(f, CompressionMode.Compress);
+            using FileStream f = File.Create(fileName);
+            using GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
 
@@ -754,8 +764,8 @@ namespace ImageClasses
 
             head.generateHeaderBytes();
 
-            FileStream f = File.Create(fileName);
-            GZipStream zip = new GZipStream(f, CompressionMode.Compress);
+            using FileStream f = File.Create(fileName);
+            using GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
 
@@ -811,8 +821,8 @@ namespace ImageClasses
 
             head.generateHeaderBytes();
 
-            FileStream f = File.Create(fileName);
-            GZipStream zip = new GZipStream(f, CompressionMode.Compress);
+            using FileStream f = File.Create(fileName);
+            using GZipStream zip = new GZipStream(f, CompressionMode.Compress);
             //first write header
             zip.Write(head.headerBytes, 0, head.headerBytes.Length);
 
@@ -839,6 +849,38 @@ namespace ImageClasses
                 for (int xx = 0; xx < labelIm.NrOfVoxelsX; xx++)
                 {
                     byte[] bytes = new byte[] { labelIm[zz, yy, xx] };
+                    Array.Copy(bytes, 0, bytesBuffer, byteCount, bytes.Length);
+                    byteCount += bytes.Length;
+                }
+            }
+            zip.Write(bytesBuffer, 0, bytesBufferLength);
+        }
+        private static void writeBytesIntoGZ(GZipStream zip, ImageRWfloat floatIm, int zz)
+        {
+            int bytesBufferLength = floatIm.NrOfVoxelsX * floatIm.NrOfVoxelsY;
+            byte[] bytesBuffer = new byte[bytesBufferLength];
+            int byteCount = 0;
+            for (int yy = 0; yy < floatIm.NrOfVoxelsY; yy++)
+            {
+                for (int xx = 0; xx < floatIm.NrOfVoxelsX; xx++)
+                {
+                    bytesBuffer[byteCount] = (byte)floatIm[zz, yy, xx];
+                    byteCount++;
+                }
+            }
+            zip.Write(bytesBuffer, 0, bytesBufferLength);
+        }
+        private static void writeIntsIntoGZ(GZipStream zip, ImageRWfloat floatIm, int zz)
+        {
+            int sizeofTransfer = BitConverter.GetBytes((int)floatIm[zz, 0, 0]).Length;
+            int bytesBufferLength = floatIm.NrOfVoxelsX * floatIm.NrOfVoxelsY * sizeofTransfer;
+            byte[] bytesBuffer = new byte[bytesBufferLength];
+            int byteCount = 0;
+            for (int yy = 0; yy < floatIm.NrOfVoxelsY; yy++)
+            {
+                for (int xx = 0; xx < floatIm.NrOfVoxelsX; xx++)
+                {
+                    byte[] bytes = BitConverter.GetBytes((int)floatIm[zz, yy, xx]);
                     Array.Copy(bytes, 0, bytesBuffer, byteCount, bytes.Length);
                     byteCount += bytes.Length;
                 }

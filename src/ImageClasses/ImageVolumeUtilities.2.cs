@@ -357,9 +357,7 @@ namespace ImageClasses
 			{
 				for (int yy = 0; yy < image.NrOfVoxelsY; yy++) {
 					for (int xx = 0; xx < image.NrOfVoxelsX; xx++) {
-						if (image[zz, yy, xx] >= thresh)
-							image[zz, yy, xx] = thresh;
-						else
+						if (image[zz, yy, xx] < thresh)
 							image[zz, yy, xx] = 0;
 					}
 				}

@@ -163,7 +163,7 @@ namespace ImageClasses
 
         public static void drawLine(this IImageVolume16bitSlices image, IntPoint3D p, IntPoint3D pp, int fillVal)
         {
-            int NN = Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z));
+            int NN = Math.Max(1, Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z)));
 
             for (double NNN = 0; NNN <= NN; NNN++)
             {
@@ -182,7 +182,7 @@ namespace ImageClasses
         public static List<DoublePoint3D> drawLineCollectPoints(this IImageVolume16bitSlices image, IntPoint3D p, IntPoint3D pp)
         {
             List<DoublePoint3D> points = new List<DoublePoint3D>();
-            int NN = Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z));
+            int NN = Math.Max(1, Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z)));
 
             for (double NNN = 0; NNN <= NN; NNN++)
             {
@@ -203,7 +203,7 @@ namespace ImageClasses
         {
             List<DoublePoint3D> points = new List<DoublePoint3D>();
             double minPixDistance = Math.Min(Math.Min(Math.Abs(image.VoxelSizeX), Math.Abs(image.VoxelSizeY)), Math.Abs(image.VoxelSizeZ));
-            int NN = (int)Math.Round(Math.Sqrt((x - x2) * (x - x2) + (y - y2) * (y - y2) + (z - z2) * (z - z2)) / minPixDistance);
+            int NN = Math.Max(1, (int)Math.Round(Math.Sqrt((x - x2) * (x - x2) + (y - y2) * (y - y2) + (z - z2) * (z - z2)) / minPixDistance));
 
             for (double NNN = 0; NNN <= NN; NNN++)
             {

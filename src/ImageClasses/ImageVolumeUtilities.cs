@@ -120,8 +120,8 @@ namespace ImageClasses
               ((image as ImageRW).origin).y / 2, ((image as ImageRW).origin).z);
 
         ((subImXY as ImageRW).originMM)
-         = new DoublePoint3D(((image as ImageRW).originMM).x / 2,
-              ((image as ImageRW).originMM).y / 2, ((image as ImageRW).originMM).z);
+         = new DoublePoint3D(((image as ImageRW).originMM).x,
+              ((image as ImageRW).originMM).y, ((image as ImageRW).originMM).z);
       }
 
       if (dimZ > 100)

@@ -442,7 +442,7 @@ public static class Upsampling
 					var c = -0.5 * p0 + 0.5 * p2;
 					var d = p1;
 
-					isoIm[z, y, x] = (int)Math.Max(0, Math.Round(a * zz * zz * zz + b * zz * zz + c * zz + d));
+					isoIm[z, y, x] = (int)Math.Max(0, Math.Min(65535, Math.Round(a * zz * zz * zz + b * zz * zz + c * zz + d)));
 				}
 			}
 		});

@@ -108,7 +108,7 @@ namespace ImageClasses.Tests
             hf.filterDominantModeCoronal(mix, 1, 0, 400, 4, 3);
             Assert.Equal(100, hf.getResultVal(new IntPoint3D(3, 1, 3)));
             hf.filterDominantModeCoronal(mix, 1, 0, 101, 4, 3);   // 200 left out; 100 fills the top bin
-            Assert.Equal(101, hf.getResultVal(new IntPoint3D(3, 1, 3)));
+            Assert.Equal(100, hf.getResultVal(new IntPoint3D(3, 1, 3)));
 
             IImageVolume16bitSlices orig = hf.getOriginalSlice();
             Assert.Equal(new[] { 8, 8 }, new[] { orig.NrOfVoxelsX, orig.NrOfVoxelsY });
@@ -149,7 +149,7 @@ namespace ImageClasses.Tests
 
             im = IslandVolume();
             var filter = new IslandFilter();
-            var islands = filter.filterIslandsSagittal(im, 1, 300, 100, 1.0, 4);   // min area 1 voxel: C is left out
+            var islands = filter.filterIslandsSagittal(im, 1, 300, 100, 1.6, 4);   // min area 1 voxel (1 x 2 mm in y-z): C is left out
             AssertIsBlobA(Assert.Single(islands));
             Assert.Equal(500, im[2, 0, 1]);
 
@@ -157,7 +157,7 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { 7, 7, 0, 0 }, new[] { filter.islandVolumeIm[5, 3, 1], filter.islandVolumeIm[6, 4, 1], filter.islandVolumeIm[8, 7, 1], filter.islandVolumeIm[2, 0, 1] });
 
             // Laplacian: in A 4*400 - 2*400 - 2*100 (air filled to 100) = 600
-            AssertIsBlobA(Assert.Single(filter.filterIslandsLapSagittal(im, 1, 400, 500, 100, 1.0, 4)));
+            AssertIsBlobA(Assert.Single(filter.filterIslandsLapSagittal(im, 1, 400, 500, 100, 1.6, 4)));
             Assert.Empty(filter.filterIslandsLapSagittal(im, 1, 200, 500, 100, 1.0, 4));
             // vessel threshold below the air fill: the outside air joins everything into one border blob
             Assert.Empty(filter.filterIslandsSagittal(im, 1, 50, 100, 1.0, 4));
@@ -351,6 +351,7 @@ namespace ImageClasses.Tests
             string libDir = Path.GetDirectoryName(new Uri(typeof(MonoEnergy).Assembly.CodeBase).LocalPath);   // not the shadow copy
             Assert.True(File.Exists(Path.Combine(libDir, "calc_scatter_and_photo_image_coefs_for_the_mix.m")));
             string cwd = Directory.GetCurrentDirectory();
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             Directory.SetCurrentDirectory(libDir);   // the table is read from the working directory
             try
             {
@@ -383,9 +384,13 @@ namespace ImageClasses.Tests
 
                 Assert.Equal(0, MonoEnergy.generateMonoEnergyIm("75", 0, scatter, photo)[0, 0, 0]);   // kV not in the table: left empty
                 Assert.Null(MonoEnergy.generateMonoEnergyIm("40", 0, null, photo));
+
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");   // decimal comma; the table has dots
+                Assert.Equal(887, MonoEnergy.generateMonoEnergyIm("40", 0, scatter, photo)[0, 0, 1]);
             }
             finally
             {
+                System.Threading.Thread.CurrentThread.CurrentCulture = culture;
                 Directory.SetCurrentDirectory(cwd);
             }
         }

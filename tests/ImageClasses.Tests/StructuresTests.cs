@@ -209,6 +209,10 @@ namespace ImageClasses.Tests
             Assert.True(IsHeap(heap.getElementArray()));
             Assert.Equal(new[] { 2f, 4, 10, 12 }, heap.getElements().Select(i => i.SortVal).OrderBy(v => v));
             Assert.False(heap.delete(items[0]));
+            var fresh = new Item { SortVal = 0 }; // never inserted: position 0
+            Assert.False(heap.contains(fresh));
+            Assert.False(heap.delete(fresh));
+            Assert.Equal(new[] { 2f, 4, 10, 12 }, heap.getElements().Select(i => i.SortVal).OrderBy(v => v));
         }
 
         [Fact]
@@ -448,6 +452,17 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { "a" }, gn.getNeighbors(Q(3, 2, 2), 10));
             gn.Clear();
             Assert.Empty(gn.getNeighbors(Q(3, 2, 2), 30));
+
+            gn.Add(Q(1, 1, 1)); // a coordinate on its own, then an element in the same box
+            gn.Add("e", Q(2, 1, 1));
+            gn.Add(Q(2, 2, 25)); // outside: ignored
+            Assert.Equal(new[] { "e" }, gn.getNeighbors(Q(1, 1, 1), 3));
+            Assert.Null(gn.getClosestNeighbor(Q(1, 1, 1), 0.5));
+            Assert.Equal(new[] { "e" }, gn.getNeighborsBlock(Q(1, 1, 1), 3));
+            Assert.Equal(2, gn.getNeighborCoordinates(Q(1, 1, 1), 3).Count);
+            Assert.True(gn.Remove("e", Q(2, 1, 1)));
+            Assert.Equal(new[] { Q(1, 1, 1) }, gn.getNeighborCoordinates(Q(1, 1, 1), 3));
+            Assert.Empty(gn.getNeighbors(Q(1, 1, 1), 3));
         }
 
         [Fact]

@@ -49,7 +49,7 @@ namespace ImageClasses.Tests
         {
             var im = Vol16(3, 1, 1, 100, 200, 300);
             im.thresh(200);
-            Assert.Equal(new[] { 0, 200, 200 }, Vals(im));
+            Assert.Equal(new[] { 0, 200, 300 }, Vals(im));
             im = Vol16(3, 1, 1, 100, 200, 300); im.add(-150);
             Assert.Equal(new[] { 0, 50, 150 }, Vals(im));
             im.subtract(60);
@@ -244,6 +244,12 @@ namespace ImageClasses.Tests
             var pm = mm.drawLineCollectPointsMM(0, 0, 9.5, 0, 0, 0);   // 9.5 mm in z, 1 mm steps
             Assert.Equal(new[] { 11, 0.0, 0.95, 9.5 }, new[] { pm.Count, pm[0].z, pm[1].z, pm[10].z }.Select(v => Math.Round(v, 9)));
             Assert.Equal(10, mm.drawLineCollectPointsMM(0, 0, 14, 0, 0, 0).Count);   // stops at z = 10 mm
+
+            // both ends on one voxel, or closer than a voxel: the ends themselves
+            im.Clear(); im.drawLine(P(2, 1, 0), P(2, 1, 0), 7);
+            Assert.Equal(7, im[0, 1, 2]);
+            Assert.Equal(new[] { D(2, 1, 0) }, im.drawLineCollectPoints(P(2, 1, 0), P(2, 1, 0)).Distinct());
+            Assert.Equal(new[] { D(1, 1, 1), D(1, 1, 1.2) }, mm.drawLineCollectPointsMM(1, 1, 1.2, 1, 1, 1));
         }
 
         [Fact]

@@ -64,7 +64,7 @@ namespace ImageClasses
 		//Returns whether element is in the heap.
 		public bool contains(T h)
 		{
-			if (h.HeapPos < 0 || h.HeapPos > nn) {
+			if (h.HeapPos < 1 || h.HeapPos > nn) {
 				return false;
 			}
 			return heap[h.HeapPos].Equals(h);
@@ -75,7 +75,7 @@ namespace ImageClasses
 		//O(log n).
 		public bool decreaseSortVal(T h)
 		{
-			if (h.HeapPos < 0 || h.HeapPos > nn) {
+			if (h.HeapPos < 1 || h.HeapPos > nn) {
 				return false;
 			}
 			swim(h.HeapPos);
@@ -84,7 +84,7 @@ namespace ImageClasses
 
 		public bool increaseSortVal(T h)
 		{
-			if (h.HeapPos < 0 || h.HeapPos > nn) {
+			if (h.HeapPos < 1 || h.HeapPos > nn) {
 				return false;
 			}
 			sink(h.HeapPos);
@@ -115,7 +115,7 @@ namespace ImageClasses
 		//O(log n)
 		public bool changeSortVal(T h)
 		{
-			if (h.HeapPos < 0 || h.HeapPos > nn) {
+			if (h.HeapPos < 1 || h.HeapPos > nn) {
 				return false;
 			}
 			swim(h.HeapPos);
@@ -128,7 +128,7 @@ namespace ImageClasses
 		//to delete. O(log n).
 		public bool delete(T h)
 		{
-			if (h.HeapPos < 0 || h.HeapPos > nn) {
+			if (h.HeapPos < 1 || h.HeapPos > nn) {
 				return false;
 			}
 

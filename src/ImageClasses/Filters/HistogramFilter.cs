@@ -130,7 +130,7 @@ namespace ImageClasses.Filters
                     if (histImSub[0, zs, xs] > 0.5 * sum)
                         resultSliceSub[0, zs, xs] = minVal;
                     else if (histImSub[nv - 1, zs, xs] > 0.5 * sum)
-                        resultSliceSub[0, zs, xs] = maxVal;
+                        resultSliceSub[0, zs, xs] = maxVal - 1;
                     else
                     {
                         float hMax = 0;

@@ -242,6 +242,7 @@ namespace ImageClasses
             double support = 4;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
+            if (image is ImageRWslices16) (image as ImageRWslices16).boundaryMode = boundaryMode;
 
             convolveSliceX(sliceNr, image, image, kernelX);
             convolveSliceY(sliceNr, image, image, kernelY);
@@ -255,6 +256,7 @@ namespace ImageClasses
             double support = 4;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
+            if (image is ImageRWslices16) (image as ImageRWslices16).boundaryMode = boundaryMode;
 
             Parallel.For(0, image.NrOfVoxelsZ, z =>
             {
@@ -376,6 +378,8 @@ namespace ImageClasses
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
+            if (image is ImageRWslices16) (image as ImageRWslices16).boundaryMode = boundaryMode;
+            if (smoothedIm is ImageRWslices16) (smoothedIm as ImageRWslices16).boundaryMode = boundaryMode;
 
             Parallel.For(0, image.NrOfVoxelsZ, z =>
             {
@@ -501,7 +505,7 @@ namespace ImageClasses
             int fil = (kernel.Length - 1) / 2;
             float[] helpArray = new float[image.NrOfVoxelsX];
 
-            if (image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero)
+            if (image is ImageRWslices16 && (image as ImageRWslices16).boundaryMode == BoundaryType.zero)
             {
                 for (int y = 0; y < image.NrOfVoxelsY; y++)
                 {
@@ -612,7 +616,7 @@ namespace ImageClasses
             int fil = (kernel.Length - 1) / 2;
             float[] helpArray = new float[image.NrOfVoxelsY];
 
-            if (image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero)
+            if (image is ImageRWslices16 && (image as ImageRWslices16).boundaryMode == BoundaryType.zero)
             {
                 for (int x = 0; x < image.NrOfVoxelsX; x++)
                 {
@@ -780,7 +784,7 @@ namespace ImageClasses
             int fil = (kernel.Length - 1) / 2;
             float[] helpArray = new float[image.NrOfVoxelsZ];
 
-            if (image is ImageRW && (image as ImageRW).boundaryMode == BoundaryType.zero)
+            if (image is ImageRWslices16 && (image as ImageRWslices16).boundaryMode == BoundaryType.zero)
             {
                 for (int y = 0; y < image.NrOfVoxelsY; y++)
                 {

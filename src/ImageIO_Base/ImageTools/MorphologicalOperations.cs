@@ -10,7 +10,7 @@ namespace ImageClasses
             {
                 for (int i = 0; i < times + 1; i++)
                 {
-                    byte[,] n = new byte[image.NrOfVoxelsY, image.NrOfVoxelsX];
+                    byte[,] n = (byte[,])image.GetSlice(z).Clone();
 
                     for (int y = 1; y < image.NrOfVoxelsY - 1; y++)
                         for (int x = 1; x < image.NrOfVoxelsX - 1; x++)

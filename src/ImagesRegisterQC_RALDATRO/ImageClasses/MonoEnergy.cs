@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.IO;
+using System.Globalization;
 
 using Interfaces;
 
@@ -127,9 +128,9 @@ namespace ImageClasses
                         if (ee.Length > 0)
                             sss.Add(ee);
                     }
-                    double kv = Convert.ToDouble(sss[0]);
-                    double c1 = Convert.ToDouble(sss[1]);
-                    double c2 = Convert.ToDouble(sss[2]);
+                    double kv = Convert.ToDouble(sss[0], CultureInfo.InvariantCulture);
+                    double c1 = Convert.ToDouble(sss[1], CultureInfo.InvariantCulture);
+                    double c2 = Convert.ToDouble(sss[2], CultureInfo.InvariantCulture);
                     if (kv == kV)
                         return new double[] { c1, c2 };
                 }

@@ -78,11 +78,11 @@ namespace ImageClasses
             if (coo[z, y, x] == null)
                 coo[z, y, x] = new List<DoublePoint3D>();
             vol[z, y, x].Add(element);
-            coo[z, y, x].Add(pMM);
+            coo[z, y, x].Insert(vol[z, y, x].Count - 1, pMM); // before any coordinates added on their own, so indices match
         }
 
         /// <summary>
-        /// you can add coordinates without adding the same-index element
+        /// you can add coordinates without adding the same-index element; only the coordinate queries return them
         /// </summary>
         /// <param name="pMM"></param>
         public void Add(DoublePoint3D pMM)
@@ -90,6 +90,10 @@ namespace ImageClasses
             int x = (int)Math.Floor(pMM.x / boxMM);
             int y = (int)Math.Floor(pMM.y / boxMM);
             int z = (int)Math.Floor(pMM.z / boxMM);
+            if ((x < 0) || (x >= vol.xdim) || (y < 0) || (y >= vol.ydim) || (z < 0) || (z >= vol.zdim))
+                return; // pMM is out of range
+            if (vol[z, y, x] == null)
+                vol[z, y, x] = new List<T>();
             if (coo[z, y, x] == null)
                 coo[z, y, x] = new List<DoublePoint3D>();
             coo[z, y, x].Add(pMM);
@@ -108,6 +112,8 @@ namespace ImageClasses
             int x = (int)Math.Floor(pMM.x / boxMM);
             int y = (int)Math.Floor(pMM.y / boxMM);
             int z = (int)Math.Floor(pMM.z / boxMM);
+            if ((x < 0) || (x >= vol.xdim) || (y < 0) || (y >= vol.ydim) || (z < 0) || (z >= vol.zdim))
+                return false; // pMM is out of range
             if (vol[z, y, x] != null)
             {
                 for (int ii = 0; ii < vol[z, y, x].Count; ii++)
@@ -174,7 +180,7 @@ namespace ImageClasses
                             if ((boxMM * new DoublePoint3D(xx + 0.5, yy + 0.5, zz + 0.5) - pMM).Length() <= radMM + halfBoxDiagMM)
                             {
                                 double d;
-                                for (int ii = 0; ii < coo[zz, yy, xx].Count; ii++)
+                                for (int ii = 0; ii < vol[zz, yy, xx].Count; ii++)
                                     if ((d = (coo[zz, yy, xx][ii] - pMM).Length()) <= minDist)
                                     {
                                         best = vol[zz, yy, xx][ii];
@@ -204,7 +210,7 @@ namespace ImageClasses
                             // compute if the center of the box sits inside the neighborhood sphere
                             if ((boxMM * new DoublePoint3D(xx + 0.5, yy + 0.5, zz + 0.5) - pMM).Length() <= radMM + halfBoxDiagMM)
                             {
-                                for (int ii = 0; ii < coo[zz, yy, xx].Count; ii++)
+                                for (int ii = 0; ii < vol[zz, yy, xx].Count; ii++)
                                     if ((coo[zz, yy, xx][ii] - pMM).Length() <= radMM)
                                         neighbors.Add(vol[zz, yy, xx][ii]);
                             }

@@ -385,6 +385,7 @@ namespace ImageClasses
                 slicePointers[z] = slices[z].AddrOfPinnedObject();
             }
 
+            try {
             Parallel.For(0, ydim, yy =>
                 {
                     unsafe {
@@ -416,10 +417,11 @@ namespace ImageClasses
 
                     }
                 });
-
-        
+            }
+            finally {
                 for (int i = 0; i < zdim; i++)
                     slices[i].Free();
+            }
 
             if (zdim >= 100)
                 System.Console.WriteLine("smoothBinomial5ParallelZ ... done ");

@@ -53,7 +53,7 @@ namespace ImageClasses.Filters
 			int generation = 4;
 			int label = 0;
 
-			int minAreaInPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeX * image.VoxelSizeZ));
+			int minAreaInPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeY * image.VoxelSizeZ));
 
 			Island outSideLung = null; //to be removed in the end
 
@@ -178,8 +178,8 @@ namespace ImageClasses.Filters
 			this.image = image;
 
 			this.outSideLung = null;
-			int minAreaInPixels = (int)Math.Round(Math.PI * minAreaDiamMM * minAreaDiamMM / (4 * image.VoxelSizeX * image.VoxelSizeZ));
-			int maxBBinPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeX * image.VoxelSizeZ));
+			int minAreaInPixels = (int)Math.Round(Math.PI * minAreaDiamMM * minAreaDiamMM / (4 * image.VoxelSizeY * image.VoxelSizeZ));
+			int maxBBinPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeY * image.VoxelSizeZ));
 
 			if (sliceIm is null || sliceIm.NrOfVoxelsX != 1 || sliceIm.NrOfVoxelsY != image.NrOfVoxelsY || sliceIm.NrOfVoxelsZ != image.NrOfVoxelsZ)
 			{
@@ -378,8 +378,8 @@ namespace ImageClasses.Filters
 			this.image = image;
 			//-----CLEANING-------
 			outSideLung = null;
-			int minAreaInPixels = (int)Math.Round(Math.PI * minAreaDiamMM * minAreaDiamMM / (4 * image.VoxelSizeX * image.VoxelSizeZ));
-			int maxBBinPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeX * image.VoxelSizeZ));
+			int minAreaInPixels = (int)Math.Round(Math.PI * minAreaDiamMM * minAreaDiamMM / (4 * image.VoxelSizeY * image.VoxelSizeZ));
+			int maxBBinPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeY * image.VoxelSizeZ));
 
 			if (sliceIm is null || sliceIm.NrOfVoxelsX != 1 || sliceIm.NrOfVoxelsY != image.NrOfVoxelsY || sliceIm.NrOfVoxelsZ != image.NrOfVoxelsZ)
 			{

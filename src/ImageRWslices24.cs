@@ -84,6 +84,7 @@ namespace ImageClasses
 				sliceData24[z][y,x,0] =(byte)( val & byte0);
 				sliceData24[z][y,x,1] =(byte)((val & byte1) >> 8);
 				sliceData24[z][y,x,2] =(byte)((val & byte2) >> 16);
+				samplePoint4 = samplePoint3 = new IntPoint3D(-1, -1, -1);
 				return true;
 			}
 			return false;
@@ -96,6 +97,7 @@ namespace ImageClasses
 				sliceData24[z][y,x,0] = R;
 				sliceData24[z][y,x,1] = G;
 				sliceData24[z][y,x,2] = B;
+				samplePoint4 = samplePoint3 = new IntPoint3D(-1, -1, -1);
 				return true;
 			}
 			return false;

@@ -33,7 +33,7 @@ namespace ImageClasses
 					sliceData[z] = new DoubleVector3D[NrOfVoxelsY,NrOfVoxelsX];
 			}
 			catch
-			{}
+			{ throw; }
 			for(int z = 0; z < NrOfVoxelsZ; z++)
 			{
 				for(int y = 0; y < NrOfVoxelsY; y++)
@@ -65,7 +65,7 @@ namespace ImageClasses
 					sliceData[z] = new DoubleVector3D[NrOfVoxelsY,NrOfVoxelsX];
 			}
 			catch
-			{}
+			{ throw; }
 
 		}
 		

@@ -435,7 +435,7 @@ namespace ImageClasses
             imSlices = new ImageRWfloatSlices(sizeX, sizeY, sizeZ, VoxelSizeX, VoxelSizeY, VoxelSizeZ);
 
             FileInfo idsInfo = new FileInfo(fileName + ".ids");
-            BinaryReader br = new BinaryReader(idsInfo.OpenRead());
+            using BinaryReader br = new BinaryReader(idsInfo.OpenRead());
             for (int z = 0; z < sizeZ; z++)
             {
                 for (int y = 0; y < sizeY; y++)
@@ -453,8 +453,10 @@ namespace ImageClasses
 
         public static ImageRWfloat readFloatImageSlice4Byte(string fileName, int NrOfVoxelsX, int NrOfVoxelsY)
         {
+            if (fileName.EndsWith(".ics"))
+                fileName = fileName.Remove(fileName.Length - 4);
             ImageRWfloatSlices imSlices = null;
-            FileInfo icsInfo = new FileInfo(fileName);
+            FileInfo icsInfo = new FileInfo(fileName + ".ics");
             if (!icsInfo.Exists)
                 return null;
             TextReader reader = icsInfo.OpenText();
@@ -502,7 +504,7 @@ namespace ImageClasses
             imSlices = new ImageRWfloatSlices(sizeX, sizeY, sizeZ, VoxelSizeX, VoxelSizeY, VoxelSizeZ);
 
             FileInfo idsInfo = new FileInfo(fileName + ".ids");
-            BinaryReader br = new BinaryReader(idsInfo.OpenRead());
+            using BinaryReader br = new BinaryReader(idsInfo.OpenRead());
             for (int z = 0; z < sizeZ; z++)
             {
                 for (int y = 0; y < sizeY; y++)
@@ -1452,9 +1454,9 @@ namespace ImageClasses
             Console.WriteLine("LaplaceGaussXY {0} {1} {2}  ", im.NrOfVoxelsX, im.NrOfVoxelsY, im.NrOfVoxelsZ);
             im.boundaryMode = boundaryMode;
             int derivative = 2;
-            GaussSupport = 4.0f;
-            float[] kernelX = KernelX(im, sigma, GaussSupport, derivative);
-            float[] kernelY = KernelY(im, sigma, GaussSupport, derivative);
+            double support = 4.0;
+            float[] kernelX = KernelX(im, sigma, support, derivative);
+            float[] kernelY = KernelY(im, sigma, support, derivative);
             for (int z = 0; z < im.NrOfVoxelsZ; z++)
             {
                 convolveSliceX(z, im, im2, kernelX);
@@ -1478,20 +1480,20 @@ namespace ImageClasses
             im.boundaryMode = boundaryMode;
             im2.boundaryMode = boundaryMode;
             int derivative = 0;
-            GaussSupport = 2.0f;
+            double support = 2.0;
             double factor = 1.6;
-            float[] kernelX = KernelX(im, sigma / factor, GaussSupport, derivative);
-            float[] kernelY = KernelY(im, sigma / factor, GaussSupport, derivative);
-            float[] kernelZ = KernelZ(im, sigma / factor, GaussSupport, derivative);
+            float[] kernelX = KernelX(im, sigma / factor, support, derivative);
+            float[] kernelY = KernelY(im, sigma / factor, support, derivative);
+            float[] kernelZ = KernelZ(im, sigma / factor, support, derivative);
             for (int z = 0; z < im.NrOfVoxelsZ; z++)
             {
                 convolveSliceX(z, im, im2, kernelX);
                 convolveSliceY(z, im2, im2, kernelY);
             }
             convolveZ(im2, im2, kernelZ);
-            kernelX = KernelX(im, sigma, GaussSupport, derivative);
-            kernelY = KernelY(im, sigma, GaussSupport, derivative);
-            kernelZ = KernelZ(im, sigma, GaussSupport, derivative);
+            kernelX = KernelX(im, sigma, support, derivative);
+            kernelY = KernelY(im, sigma, support, derivative);
+            kernelZ = KernelZ(im, sigma, support, derivative);
             for (int z = 0; z < im.NrOfVoxelsZ; z++)
             {
                 convolveSliceX(z, im, im, kernelX);
@@ -1529,7 +1531,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1568,8 +1570,8 @@ namespace ImageClasses
             sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1	2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
-            sw.WriteLine("sampling\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
-            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
+            sw.WriteLine("sampling\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
+            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
             sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             sw.Close();
         }
@@ -1586,7 +1588,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1625,8 +1627,8 @@ namespace ImageClasses
             sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1	2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
-            sw.WriteLine("sampling\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
-            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
+            sw.WriteLine("sampling\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
+            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
             sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             sw.Close();
         }
@@ -1646,7 +1648,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1674,7 +1676,7 @@ namespace ImageClasses
                     }
                 }
                 float floatZero = 0f;
-                float scale = 1000.0f / maxV;
+                float scale = maxV > 0 ? 1000.0f / maxV : 0f;
                 for (int y = 0; y < imSizeY; y++)
                 {
                     for (int x = 0; x < imSizeX; x++)
@@ -1700,8 +1702,8 @@ namespace ImageClasses
             sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1	2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
-            sw.WriteLine("sampling\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
-            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
+            sw.WriteLine("sampling\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
+            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
             sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             sw.Close();
         }
@@ -1717,7 +1719,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1756,8 +1758,8 @@ namespace ImageClasses
             sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1	2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
-            sw.WriteLine("sampling\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
-            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
+            sw.WriteLine("sampling\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
+            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
             sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             sw.Close();
         }
@@ -1774,7 +1776,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1813,8 +1815,8 @@ namespace ImageClasses
             sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1	2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
-            sw.WriteLine("sampling\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeZ.ToString() + "\t" + VoxelSizeY.ToString());
-            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeZ.ToString() + "\t" + VoxelSizeY.ToString());
+            sw.WriteLine("sampling\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US));
+            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US));
             sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             sw.Close();
         }
@@ -1865,7 +1867,7 @@ namespace ImageClasses
             Console.Write("float minVal " + minV + "   ");
             Console.WriteLine("float maxVal " + maxV);
             {
-                float scale = 1000.0f / maxV;
+                float scale = maxV != 0 ? 1000.0f / maxV : 0f;
                 WriteIdsImageScaled(fileName, 0, scale);
             }
         }
@@ -1876,11 +1878,11 @@ namespace ImageClasses
             BinaryWriter bw;
             try
             {
-                bw = new BinaryWriter(idsInfo.OpenWrite());
+                bw = new BinaryWriter(idsInfo.Create());
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRWfloat im = this;
             if (im == null) return;
@@ -1911,13 +1913,13 @@ namespace ImageClasses
             sw.WriteLine("filename\tunknown");
             sw.WriteLine("layout\tparameters\t4");
             sw.WriteLine("layout\torder\tbits\tx\ty\tz");
-            sw.WriteLine("layout\tsizes\t16\t" + imSizeX.ToString() + "\t" + imSizeY.ToString() + "\t" + imSizeZ.ToString());
+            sw.WriteLine("layout\tsizes\t32\t" + imSizeX.ToString() + "\t" + imSizeY.ToString() + "\t" + imSizeZ.ToString());
             sw.WriteLine("representation\tformat\tfloat");
             sw.WriteLine("representation\tcompression\tuncompressed");
             sw.WriteLine("representation\tbyte_order\t1	2");
             sw.WriteLine("representation\tSCIL_TYPE\tg3d");
-            sw.WriteLine("sampling\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
-            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString() + "\t" + VoxelSizeY.ToString() + "\t" + VoxelSizeZ.ToString());
+            sw.WriteLine("sampling\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
+            sw.WriteLine("parameter\tscale\t1\t" + VoxelSizeX.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t" + VoxelSizeZ.ToString(ImageRW.culture_en_US));
             sw.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
             sw.Close();
         }

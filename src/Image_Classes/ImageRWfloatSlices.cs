@@ -58,7 +58,7 @@ namespace ImageClasses
             }
             catch (OutOfMemoryException e) {
                 Console.WriteLine("DEFINITELY out of memory" + e.Message);
-                return;
+                throw;
             }
             catch (Exception e) {
                 Console.WriteLine("probably not enough memory" + e.Message);
@@ -103,7 +103,7 @@ namespace ImageClasses
             }
             catch (OutOfMemoryException e) {
                 Console.WriteLine("DEFINITELY out of memory" + e.Message);
-                return;
+                throw;
             }
             catch (Exception e) {
                 Console.WriteLine("probably not enough memory" + e.Message);
@@ -146,7 +146,7 @@ namespace ImageClasses
             }
             catch (OutOfMemoryException e) {
                 Console.WriteLine("DEFINITELY out of memory" + e.Message);
-                return;
+                throw;
             }
             catch (Exception e) {
                 Console.WriteLine("probably not enough memory" + e.Message);
@@ -355,6 +355,7 @@ namespace ImageClasses
                 }
             }
             if (bitsPerPixel != 32) {
+                tr.Close();
                 return;
             }
 
@@ -411,9 +412,8 @@ namespace ImageClasses
                 catch (OutOfMemoryException e2) {
                     Console.WriteLine("DEFINITELY out of memory" + e2.Message);
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
-                    return;
+                    throw;
                 }
-                return;
             }
             catch (Exception e) {
                 Console.WriteLine("probably not enough memory" + e.Message);
@@ -445,7 +445,7 @@ namespace ImageClasses
                 bw = new BinaryWriter(fi.OpenWrite());
             }
             catch {
-                return;
+                throw;
             }
 
             if (this == null) {

@@ -135,7 +135,7 @@ namespace ImageClasses
                 {
                     Console.WriteLine("DEFINITELY out of memory" + e2.Message);
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException"); 
-                    return;
+                    throw;
                 }
 
             }
@@ -207,8 +207,8 @@ namespace ImageClasses
             this.NrOfVoxelsZ = ny;
 
             FileInfo fiIds = new FileInfo(fileName + ".ids");
-            if (fiIds.Exists && sizeX > 0 && sizeY > 0 && sizeZ > 0 &&
-                fiIds.Length / sizeof(uint) / ((sizeX + 31) / 32) / sizeY < sizeZ)
+            if (!fiIds.Exists || (sizeX > 0 && sizeY > 0 && sizeZ > 0 &&
+                fiIds.Length / sizeof(uint) / ((sizeX + 31) / 32) / sizeY < sizeZ))
             {
                 return;
             }
@@ -246,9 +246,8 @@ namespace ImageClasses
                 {
                     Console.WriteLine("DEFINITELY out of memory" + e2.Message);
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
-                   return;
+                   throw;
                 }
-                return;
             }
             catch (Exception e)
             {
@@ -288,7 +287,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             if (this == null)
             {

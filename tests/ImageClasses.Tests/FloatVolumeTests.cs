@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Xunit;
 using Geometry;
 using ImageClasses;
@@ -37,6 +39,15 @@ namespace ImageClasses.Tests
 
         static float[] Row(ImageRWfloat im, int z, int y) => Enumerable.Range(0, im.NrOfVoxelsX).Select(x => im[z, y, x]).ToArray();
 
+        // runs write under a culture with a decimal comma
+        static void UnderDeDE(Action write)
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+            try { write(); }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
         static void Near(float[] expected, float[] actual, int digits = 3)
         {
             Assert.Equal(expected.Length, actual.Length);
@@ -55,6 +66,8 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { 76f, -1024f }, new[] { hu[1, 1, 2], hu[0, 0, 0] });
             Assert.Equal(1176f, new ImageRWfloatSlices(im16, true)[1, 1, 2]); // v * slope + intercept
             Assert.Equal(555f, new ImageRWfloatSlices(im16, 10f, 0.5f)[1, 1, 2]); // scale * (v + offset)
+            var big16 = new ImageRWslices16(70000, 70000, 1, 1, 1, 1, true); // too large to convert: no half-built volume
+            Assert.Throws<OutOfMemoryException>(() => new ImageRWfloatSlices(big16));
             ImageRWfloat raw = ImageRWfloatSlices.rawCopy(im16);
             Assert.Equal(new[] { 1100f, 0f, 2f }, new[] { raw[1, 1, 2], raw[0, 0, 0], (float)raw.VoxelSizeZ });
 
@@ -107,15 +120,21 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { 0.5, 0.75, 2.0 }, new[] { back.VoxelSizeX, back.VoxelSizeY, back.VoxelSizeZ });
             Assert.Null(ImageRWfloat.readIdsImage(n + "_missing"));
 
-            // the header is read under the name given, the data from name + ".ids"
-            File.Copy(n + ".ics", n);
-            Assert.Equal(All(g), All(ImageRWfloat.readFloatImageSlice4Byte(n, 3, 2)));
+            // base name with or without ".ics": header from base + ".ics", data from base + ".ids"
+            foreach (string name in new[] { n, n + ".ics" })
+                Assert.Equal(All(g), All(ImageRWfloat.readFloatImageSlice4Byte(name, 3, 2)));
+
+            // a header written under a decimal-comma culture reads back the same voxel sizes
+            UnderDeDE(() => g.WriteIdsImageFloat(n));
+            back = (ImageRWfloatSlices)ImageRWfloat.readIdsImage(n);
+            Assert.Equal(new[] { 0.5, 0.75, 2.0 }, new[] { back.VoxelSizeX, back.VoxelSizeY, back.VoxelSizeZ });
 
             string n32 = TempBase("w32");
             g.WriteIdsImage32(n32);
             ImageRWfloat back32 = ImageRWfloat.readIdsImage(n32);
             Assert.Equal(All(g), All(back32));
             Assert.Equal(0.75, back32.VoxelSizeY);
+            Assert.ThrowsAny<Exception>(() => g.WriteIdsImage32(Path.Combine(n32 + "_missing", "w32")));
         }
 
         [Fact]
@@ -157,6 +176,8 @@ namespace ImageClasses.Tests
             Assert.Equal(new[] { 2, 12, 14, 30, 32, 34, 210, 212, 214, 230, 232, 32000 }, All(s));
             Assert.Equal(new[] { 0.5, 0.75, 2.5 }, new[] { s.VoxelSizeX, s.VoxelSizeY, s.VoxelSizeZ });
             Assert.Equal(new[] { 0, 0, 0, 0, 2, 4, 180, 182, 184, 200, 202, 32000 }, All(roundTrip(n => f.WriteIdsImageScaled(n, 10f, 2f))));
+            s = roundTrip(n => UnderDeDE(() => f.WriteIdsImageScaled(n, 10f, 2f)));
+            Assert.Equal(new[] { 0.5, 0.75, 2.5 }, new[] { s.VoxelSizeX, s.VoxelSizeY, s.VoxelSizeZ });
 
             f[1, 1, 2] = 112; // maximum 112 maps to 1000
             Assert.Equal(new[] { 0, 8, 17, 89, 98, 107, 892, 901, 910, 982, 991, 1000 }, All(roundTrip(f.WriteIdsImageScaled)));

@@ -130,6 +130,8 @@ namespace ImageClasses.Tests
 
             File.WriteAllBytes(b + ".ids", new byte[10]);   // shorter than the header says
             Assert.False(new ImageRWslices1(b).HasVoxelData);
+            Assert.ThrowsAny<Exception>(() => im.WriteIdsImage1bit(Path.Combine(b + "_missing", "mask1")));
+            Assert.Throws<OutOfMemoryException>(() => new ImageRWslices1(70000 * 32, 70000, 1, 1, 1, 1));   // too large: no half-built volume
         }
 
         [Fact]
@@ -177,6 +179,13 @@ namespace ImageClasses.Tests
             im.WriteIdsImage8bit(b);   // 10 * R clipped to 255
             var q8 = new ImageRWslices8(b + ".ics");
             Assert.Equal(new byte[] { 10, 120, 210, 255 }, new[] { q8[0, 0, 0], q8[0, 2, 3], q8[1, 2, 0], q8[1, 2, 3] });
+
+            // voxel sizes written under a decimal-comma culture read back the same
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            try { new ImageRWslices24(2, 2, 1, 0.5, 0.75, 1.5).WriteIdsImage(b); }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(new[] { 0.5, 0.75, 1.5 }, Sizes(new ImageRWslices16(b)));
         }
 
         [Fact]

@@ -260,9 +260,9 @@ namespace ImageClasses
         TriCatmullRomInterpolator triCatmullRomInterpolator = new TriCatmullRomInterpolator();
         TriFranzQuadraticCubicInterpolator triFranzQuadraticCubicInterpolator = new TriFranzQuadraticCubicInterpolator();
         TriQuadraticInterpolator triQuadraticInterpolator = new TriQuadraticInterpolator();
-        IntPoint3D samplePoint4 = new IntPoint3D(-1, -1, -1);
+        protected IntPoint3D samplePoint4 = new IntPoint3D(-1, -1, -1);
         double[][][] sample4=null;
-        IntPoint3D samplePoint3 = new IntPoint3D(-1, -1, -1);
+        protected IntPoint3D samplePoint3 = new IntPoint3D(-1, -1, -1);
         double[][][] sample3 = null;
 
         public virtual int this[double zd, double yd, double xd] // allow subpixel locatino access
@@ -565,7 +565,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRW im = this;
             if (this == null) return;
@@ -604,10 +604,10 @@ namespace ImageClasses
             icsOut.WriteLine("representation	compression	uncompressed");
             icsOut.WriteLine("representation	byte_order	1	2");
             icsOut.WriteLine("representation	SCIL_TYPE	g3d");
-            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString() + "	" + tVoxelSizeY.ToString() + "	" + tVoxelSizeZ.ToString());
+            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString(culture_en_US) + "	" + tVoxelSizeY.ToString(culture_en_US) + "	" + tVoxelSizeZ.ToString(culture_en_US));
             icsOut.WriteLine("parameter	units	relative	mm	mm	mm");
             DoublePoint3D ippr = this.ImagePositionPatient;
-            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000") + "	" + ippr.y.ToString("0.000") + "	" + ippr.z.ToString("0.000"));
+            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000", culture_en_US) + "	" + ippr.y.ToString("0.000", culture_en_US) + "	" + ippr.z.ToString("0.000", culture_en_US));
             icsOut.Close();
         }
         public virtual void WriteIdsImageInvertedY(String fileName)
@@ -622,7 +622,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRW im = this;
             if (this == null) return;
@@ -661,10 +661,10 @@ namespace ImageClasses
             icsOut.WriteLine("representation	compression	uncompressed");
             icsOut.WriteLine("representation	byte_order	1	2");
             icsOut.WriteLine("representation	SCIL_TYPE	g3d");
-            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString() + "	" + tVoxelSizeY.ToString() + "	" + tVoxelSizeZ.ToString());
+            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString(culture_en_US) + "	" + tVoxelSizeY.ToString(culture_en_US) + "	" + tVoxelSizeZ.ToString(culture_en_US));
             icsOut.WriteLine("parameter	units	relative	mm	mm	mm");
             DoublePoint3D ippr = this.ImagePositionPatient;
-            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000") + "	" + ippr.y.ToString("0.000") + "	" + ippr.z.ToString("0.000"));
+            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000", culture_en_US) + "	" + ippr.y.ToString("0.000", culture_en_US) + "	" + ippr.z.ToString("0.000", culture_en_US));
             icsOut.Close();
         }
         public virtual void WriteIdsImageCoronalInvertedZ(String fileName)
@@ -679,7 +679,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRW im = this;
             if (this == null) return;
@@ -718,10 +718,10 @@ namespace ImageClasses
             icsOut.WriteLine("representation	compression	uncompressed");
             icsOut.WriteLine("representation	byte_order	1	2");//10
             icsOut.WriteLine("representation	SCIL_TYPE	g3d");
-            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString() + "	" + tVoxelSizeZ.ToString() + "	" + tVoxelSizeY.ToString());//12
+            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString(culture_en_US) + "	" + tVoxelSizeZ.ToString(culture_en_US) + "	" + tVoxelSizeY.ToString(culture_en_US));//12
             icsOut.WriteLine("parameter	units	relative	mm	mm	mm");//13
             DoublePoint3D ippr = this.ImagePositionPatient;
-            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000") + "	" + ippr.y.ToString("0.000") + "	" + ippr.z.ToString("0.000"));
+            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000", culture_en_US) + "	" + ippr.y.ToString("0.000", culture_en_US) + "	" + ippr.z.ToString("0.000", culture_en_US));
             icsOut.Close();
         }
         public virtual void WriteIdsImageSagittal(String fileName)
@@ -736,7 +736,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRW im = this;
             if (this == null) return;
@@ -775,10 +775,10 @@ namespace ImageClasses
             icsOut.WriteLine("representation	compression	uncompressed");
             icsOut.WriteLine("representation	byte_order	1	2");//10
             icsOut.WriteLine("representation	SCIL_TYPE	g3d");
-            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeY.ToString() + "	" + tVoxelSizeZ.ToString() + "	" + tVoxelSizeX.ToString());//12
+            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeY.ToString(culture_en_US) + "	" + tVoxelSizeZ.ToString(culture_en_US) + "	" + tVoxelSizeX.ToString(culture_en_US));//12
             icsOut.WriteLine("parameter	units	relative	mm	mm	mm");//13
             DoublePoint3D ippr = this.ImagePositionPatient;
-            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000") + "	" + ippr.y.ToString("0.000") + "	" + ippr.z.ToString("0.000"));
+            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000", culture_en_US) + "	" + ippr.y.ToString("0.000", culture_en_US) + "	" + ippr.z.ToString("0.000", culture_en_US));
             icsOut.Close();
         }
         public virtual void WriteIdsImageSagittalInvertedZ(String fileName)
@@ -793,7 +793,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRW im = this;
             if (this == null) return;
@@ -832,10 +832,10 @@ namespace ImageClasses
             icsOut.WriteLine("representation	compression	uncompressed");
             icsOut.WriteLine("representation	byte_order	1	2");//10
             icsOut.WriteLine("representation	SCIL_TYPE	g3d");
-            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeY.ToString() + "	" + tVoxelSizeZ.ToString() + "	" + tVoxelSizeX.ToString());//12
+            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeY.ToString(culture_en_US) + "	" + tVoxelSizeZ.ToString(culture_en_US) + "	" + tVoxelSizeX.ToString(culture_en_US));//12
             icsOut.WriteLine("parameter	units	relative	mm	mm	mm");//13
             DoublePoint3D ippr = this.ImagePositionPatient;
-            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000") + "	" + ippr.y.ToString("0.000") + "	" + ippr.z.ToString("0.000"));
+            icsOut.WriteLine("parameter	ImagePositionPatient	1	" + ippr.x.ToString("0.000", culture_en_US) + "	" + ippr.y.ToString("0.000", culture_en_US) + "	" + ippr.z.ToString("0.000", culture_en_US));
             icsOut.Close();
         }
         public virtual void WriteIdsImage8bit(String fileName)
@@ -850,7 +850,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             ImageRW im = this;
             if (this == null) return;
@@ -888,7 +888,7 @@ namespace ImageClasses
             icsOut.WriteLine("representation	sign	unsigned");
             icsOut.WriteLine("representation	compression	uncompressed");
             icsOut.WriteLine("representation	SCIL_TYPE	l3d");
-            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString() + "	" + tVoxelSizeY.ToString() + "	" + tVoxelSizeZ.ToString());//12
+            icsOut.WriteLine("parameter	scale	1	" + tVoxelSizeX.ToString(culture_en_US) + "	" + tVoxelSizeY.ToString(culture_en_US) + "	" + tVoxelSizeZ.ToString(culture_en_US));//12
             icsOut.WriteLine("parameter	units	relative	mm	mm	mm");//13
             icsOut.Close();
         }

@@ -304,7 +304,6 @@ namespace ImageClasses
 					Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
 					return;
 				}
-				return;
 			}
 			catch(Exception e)
 			{

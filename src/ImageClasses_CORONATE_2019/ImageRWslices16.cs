@@ -380,6 +380,9 @@ namespace ImageClasses
             catch (Exception e)
             {
                 Console.WriteLine("probably not enough memory" + e.Message);
+                NrOfVoxelsX = 0;
+                NrOfVoxelsY = 0;
+                NrOfVoxelsZ = 0;
                 return;
             }
             this.fileName = fi.Name;
@@ -389,7 +392,7 @@ namespace ImageClasses
 
             this.signed = icsH.Signed;
 
-            if (icsH.OriginX != 0.0 && icsH.OriginY != 0.0 && icsH.OriginZ != 0.0)
+            if (icsH.OriginX != 0.0 || icsH.OriginY != 0.0 || icsH.OriginZ != 0.0)
             {
                 this.imagePositionPatientList = new DoublePoint3D[1];
                 this.imagePositionPatientList[0] = this.ImagePositionPatient = new DoublePoint3D(icsH.OriginX, icsH.OriginY, icsH.OriginZ);
@@ -405,7 +408,9 @@ namespace ImageClasses
                 for (int sliceNr = 0; sliceNr < NrOfVoxelsZ; sliceNr++)
                 {
                     int cnt = 0;
-                    gzipStream.Read(data, 0, data.Length);
+                    int read, filled = 0;
+                    while (filled < data.Length && (read = gzipStream.Read(data, filled, data.Length - filled)) > 0)
+                        filled += read;
                     for (int y = 0; y < NrOfVoxelsY; y++)
                     {
                         for (int x = 0; x < NrOfVoxelsX; x++)
@@ -554,7 +559,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (Exception e)
             {
@@ -680,7 +684,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return null;
                 }
-                return null;
             }
             catch (Exception e)
             {
@@ -711,7 +714,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
             if (this == null) return;
 
@@ -890,7 +893,6 @@ namespace ImageClasses
                     Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return null;
                 }
-                return null;
             }
             catch (Exception e)
             {
@@ -1301,7 +1303,7 @@ namespace ImageClasses
                 icsIds_fi.Delete();
             BinaryWriter icsIds_bw = null;
             try { icsIds_bw = new BinaryWriter(icsIds_fi.OpenWrite()); }
-            catch { return; }
+            catch { throw; }
             if (this == null) return;
             int dimx = NrOfVoxelsX;
             int dimy = NrOfVoxelsY;
@@ -1394,7 +1396,7 @@ namespace ImageClasses
                 ids_fi.Delete();
             BinaryWriter bw;
             try { bw = new BinaryWriter(ids_fi.OpenWrite()); }
-            catch { return; }
+            catch { throw; }
 
             if (this == null) return;
 
@@ -1460,7 +1462,7 @@ namespace ImageClasses
                 ids_fi.Delete();
             BinaryWriter bw;
             try { bw = new BinaryWriter(ids_fi.OpenWrite()); }
-            catch { return; }
+            catch { throw; }
             if (this == null) return;
 
             int dimx = NrOfVoxelsX;

@@ -246,7 +246,6 @@ namespace ImageClasses
                         System.Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                         return;
                     }
-                    return;
                 }
                 catch (System.Exception e)
                 {
@@ -274,7 +273,9 @@ namespace ImageClasses
                     for (int z = 0; z < NrOfVoxelsZ; z++)
                     {
                         int cnt = 0;
-                        zipStream.Read(tmpByteArray, 0, tmpByteArray.Length);
+                        int filled = 0, read;
+                        while (filled < tmpByteArray.Length && (read = zipStream.Read(tmpByteArray, filled, tmpByteArray.Length - filled)) > 0)
+                            filled += read;
                         for (int y = 0; y < NrOfVoxelsY; y++)
                         {
                             for (int x = 0; x < NrOfVoxelsX; x++)
@@ -289,7 +290,7 @@ namespace ImageClasses
                 else
                 {
                     //uncompressed:
-                    BinaryReader br = new BinaryReader(fiIDS.OpenRead());
+                    using BinaryReader br = new BinaryReader(fiIDS.OpenRead());
                     if (fiIDS.Length >= 2 * NrOfVoxelsX * NrOfVoxelsY * NrOfVoxelsZ)
                     {
                         //2 bytes per pixel:
@@ -341,7 +342,7 @@ namespace ImageClasses
         private void readVsrImage(string vsrFileName)
         {
             FileInfo fi = new FileInfo(vsrFileName);
-            BinaryReader br = new BinaryReader(fi.OpenRead());
+            using BinaryReader br = new BinaryReader(fi.OpenRead());
 
             //Read Header:
             int Type = (int)br.ReadInt32();
@@ -439,7 +440,6 @@ namespace ImageClasses
                     System.Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (System.Exception e)
             {
@@ -624,7 +624,6 @@ namespace ImageClasses
                     System.Console.WriteLine("ImageRWslices16 allocation OutOfMemoryException");
                     return;
                 }
-                return;
             }
             catch (System.Exception e)
             {
@@ -636,7 +635,7 @@ namespace ImageClasses
 
             FileInfo fiRAW = new FileInfo(fileName + ".raw");
             if (!fiRAW.Exists) fiRAW = new FileInfo(fileName + ".ids");
-            BinaryReader br = new BinaryReader(dataIsCompressed ? (Stream)new System.IO.Compression.GZipStream(fiRAW.OpenRead(), System.IO.Compression.CompressionMode.Decompress) : fiRAW.OpenRead());
+            using BinaryReader br = new BinaryReader(dataIsCompressed ? (Stream)new System.IO.Compression.GZipStream(fiRAW.OpenRead(), System.IO.Compression.CompressionMode.Decompress) : fiRAW.OpenRead());
             if (noOfBits == 8)
             {
                 for (int z = 0; z < sizeZ; z++)
@@ -660,7 +659,7 @@ namespace ImageClasses
                     {
                         for (int x = 0; x < sizeX; x++)
                         {
-                            sliceData8[z][y, x] = (byte)br.ReadUInt16();
+                            sliceData8[z][y, x] = (byte)Math.Min(255, (int)br.ReadUInt16());
                         }
                     }
 
@@ -878,7 +877,7 @@ namespace ImageClasses
                         tcVal = tricubicInterpolator.getValue(sample4, xd - p.x, yd - p.y, zd - p.z);
                     else
                         tcVal = triCatmullRomInterpolator.getValue(sample4, xd - p.x, yd - p.y, zd - p.z);
-                    return (byte)Math.Max(0, Math.Round(tcVal));
+                    return (byte)Math.Max(0, Math.Min(255, Math.Round(tcVal)));
                 }
                 else if (interpolationMode == InterpolationType.Franz_quadratic_cubic || interpolationMode == InterpolationType.triquadratic)
                 {
@@ -920,7 +919,7 @@ namespace ImageClasses
                         tcVal = triFranzQuadraticCubicInterpolator.getValue(sample3, xd - p.x, yd - p.y, zd - p.z);
                     else
                         tcVal = triQuadraticInterpolator.getValue(sample3, xd - p.x, yd - p.y, zd - p.z);
-                    return (byte)Math.Max(0, Math.Round(tcVal));
+                    return (byte)Math.Max(0, Math.Min(255, Math.Round(tcVal)));
                 }
                 else
                 {
@@ -984,7 +983,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             if (this == null)
@@ -1069,7 +1068,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             if (this == null)
@@ -1179,7 +1178,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             if (this == null)
@@ -1253,7 +1252,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             if (this == null)
@@ -1325,7 +1324,7 @@ namespace ImageClasses
             }
             catch
             {
-                return;
+                throw;
             }
 
             if (this == null)

@@ -106,6 +106,12 @@ namespace ImageClasses.Tests
             Assert.False(im.HasVoxelData);
             Assert.Equal(0, im[1, 1, 2]);
             Assert.False(im.SetVoxel(0, 0, 0, 1));
+
+            // cubic and quadratic interpolation overshoot beside an edge of 255: clipped to 255, not wrapped
+            var edge = new ImageRWslices8(6, 1, 1, 1, 1, 1);
+            for (int x = 2; x < 6; x++) edge[0, 0, x] = 255;
+            var modes = new[] { InterpolationType.tricubic, InterpolationType.Catmull_Rom, InterpolationType.triquadratic, InterpolationType.Franz_quadratic_cubic };
+            Assert.All(modes, m => { edge.interpolationMode = m; Assert.Equal(255, edge[0.0, 0.0, 2.25]); });
         }
 
         [Fact]
@@ -322,6 +328,11 @@ namespace ImageClasses.Tests
             Assert.Equal(new byte[] { 7, 255, 255, 255, 0, 3 }, new[] { q8[0, 0, 0], q8[0, 0, 1], q8[0, 0, 2], q8[0, 1, 0], q8[0, 1, 1], q8[0, 1, 2] });
             WriteIcs(b, 16, "");
             Assert.False(new ImageRWslices8(b).HasVoxelData);
+
+            // into a folder that does not exist: the 8- and 16-bit writers throw, not return as if written
+            string missing = Path.Combine(b + "_missing", "x");
+            Assert.ThrowsAny<Exception>(() => im.WriteIdsImage8bit(missing));
+            Assert.ThrowsAny<Exception>(() => q.WriteIdsImage(missing));
         }
 
         [Fact]
@@ -347,8 +358,8 @@ namespace ImageClasses.Tests
                 var q8 = new ImageRWslices8(b8 + ".mhd");
                 Assert.Equal(new[] { 0.5, 1.0, 2.0 }, Sizes(q8));
                 Assert.Equal(new byte[] { 9, 200, 0 }, new[] { q8[0, 0, 1], q8[1, 2, 3], q8[1, 2, 2] });
-                q8 = new ImageRWslices8(b16 + ".mhd");   // MET_USHORT into 8 bits keeps the low byte
-                Assert.Equal(new byte[] { 9, 40000 % 256, 0 }, new[] { q8[0, 0, 1], q8[1, 2, 3], q8[1, 2, 2] });
+                q8 = new ImageRWslices8(b16 + ".mhd");   // MET_USHORT into 8 bits is clipped to 255
+                Assert.Equal(new byte[] { 9, 255, 0 }, new[] { q8[0, 0, 1], q8[1, 2, 3], q8[1, 2, 2] });
 
                 // ElementDataFile names the data file
                 File.Move(b16 + ".ids", Path.Combine(Path.GetDirectoryName(b16), "data.bin"));
@@ -427,9 +438,16 @@ namespace ImageClasses.Tests
             h = new ICSHeader(b);
             Assert.Equal(new[] { 8, 5, 4, 3, 1 }, new[] { h.NrOfBits, h.NrOfVoxelsX, h.NrOfVoxelsY, h.NrOfVoxelsZ, (int)h.ComType });
             Assert.Equal(new[] { 0.5, 0.25, 3, 1, -2, 3.5 }, new[] { h.VoxelSizeX, h.VoxelSizeY, h.VoxelSizeZ, h.OriginX, h.OriginY, h.OriginZ });
-            w.OriginY = 0;   // the origin is written only when no coordinate is 0
+            w.OriginY = 0;   // an origin with one coordinate 0 is written too
             w.writeICS(b + ".ics");
-            Assert.Equal(0.0, new ICSHeader(b).OriginX);
+            h = new ICSHeader(b);
+            Assert.Equal(new[] { 1, 0, 3.5 }, new[] { h.OriginX, h.OriginY, h.OriginZ });
+
+            // axes turned about z (axisZ stays 0 0 1) are written again
+            File.WriteAllText(b + ".ics", "layout\tsizes\t8\t5\t4\t3\nparameter\taxisX\t0\t0\t1\t0\nparameter\taxisY\t0\t-1\t0\t0\nparameter\taxisZ\t0\t0\t0\t1\n");
+            new ICSHeader(b).writeICS(b);
+            h = new ICSHeader(b);
+            Assert.Equal(new[] { 0, 1, 0, -1, 0, 0, 0, 0, 1.0 }, new[] { h.AxisXx, h.AxisXy, h.AxisXz, h.AxisYx, h.AxisYy, h.AxisYz, h.AxisZx, h.AxisZy, h.AxisZz });
 
             // the volume writers' ImagePositionPatient line is read as the origin, and kept by reading and writing again
             var vol = new ImageRWslices16(2, 2, 1, 1, 1, 1) { ImagePositionPatient = new DoublePoint3D(10.5, -20, 30) };

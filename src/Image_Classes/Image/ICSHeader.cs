@@ -66,7 +66,7 @@ namespace ImageClasses
             {
                 return;
             }
-            TextReader tr = file.OpenText();
+            using TextReader tr = file.OpenText();
             string line;
             while ((line = tr.ReadLine()) != null)
             {
@@ -328,13 +328,13 @@ namespace ImageClasses
                 + "\t" + VoxelSizeY.ToString(ImageRW.culture_en_US) + "\t"
                 + VoxelSizeZ.ToString(ImageRW.culture_en_US));
             theWriter.WriteLine("parameter\tunits\trelative\tmm\tmm\tmm");
-            if (xOrigin != 0 && yOrigin != 0 && zOrigin != 0)
+            if (xOrigin != 0 || yOrigin != 0 || zOrigin != 0)
             {
                 theWriter.WriteLine("parameter\torigin\t0\t" + xOrigin.ToString(ImageRW.culture_en_US) + "\t"
                     + yOrigin.ToString(ImageRW.culture_en_US) + "\t"
                     + zOrigin.ToString(ImageRW.culture_en_US));
             }
-            if (xAxisX != 1.0 && yAxisY != 1.0 && zAxisZ != 1.0)
+            if (xAxisX != 1.0 || yAxisY != 1.0 || zAxisZ != 1.0)
             {
                 theWriter.WriteLine("parameter\taxisX\t0\t" + xAxisX.ToString(
                     ImageRW.culture_en_US) + "\t" + yAxisX.ToString(

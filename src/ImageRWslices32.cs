@@ -178,6 +178,7 @@ namespace ImageClasses
 			int readNrOfVoxelsX = -1;
 			int readNrOfVoxelsY = -1;
 			int readNrOfVoxelsZ = -1;
+			using (tr)
 			while((myLine = tr.ReadLine())!=null)
 			{	
 				tokens = myLine.Split('\t');
@@ -198,6 +199,7 @@ namespace ImageClasses
 			tr.Close();
 
 			tr = fi.OpenText();
+			using (tr)
 			while((myLine = tr.ReadLine())!=null)
 			{	
 				tokens = myLine.Split('\t');
@@ -216,6 +218,7 @@ namespace ImageClasses
 			tr.Close();
             //read Cava AABB in mm
 			tr = fi.OpenText();
+			using (tr)
 			while((myLine = tr.ReadLine())!=null)
 			{	
 				tokens = myLine.Split('\t');

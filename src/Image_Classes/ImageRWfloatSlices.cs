@@ -310,6 +310,7 @@ namespace ImageClasses
             int sizeX = -1;
             int sizeY = -1;
             int sizeZ = -1;
+            using (tr)
             while ((line = tr.ReadLine()) != null) {
                 parts = line.Split('\t', ' ');
                 if (parts[0] == "DimSize" && parts[1] == "=") {
@@ -325,6 +326,7 @@ namespace ImageClasses
             double voxelSizeZ = 1; // default value
             tr.Close();
             tr = fi.OpenText();
+            using (tr)
             while ((line = tr.ReadLine()) != null) {
                 parts = line.Split('\t', ' ');
                 if (parts[0] == "ElementSpacing" && parts[1] == "=") {
@@ -345,6 +347,7 @@ namespace ImageClasses
             int bitsPerPixel = 0;
             tr.Close();
             tr = fi.OpenText();
+            using (tr)
             while ((line = tr.ReadLine()) != null) {
                 parts = line.Split('\t', ' ');
                 if(parts[0] == "ElementType") {

@@ -165,6 +165,7 @@ namespace ImageClasses
             int sizeX = -1;
             int sizeY = -1;
             int sizeZ = -1;
+            using (tr)
             while ((line = tr.ReadLine()) != null)
             {
                 parts = line.Split('\t');
@@ -182,6 +183,7 @@ namespace ImageClasses
             double voxelSizeZ = 1; // default value
             tr.Close();
             tr = fi.OpenText();
+            using (tr)
             while ((line = tr.ReadLine()) != null)
             {
                 parts = line.Split('\t');
@@ -300,6 +302,7 @@ namespace ImageClasses
             double sy = this.VoxelSizeY;
             double sz = this.VoxelSizeZ;
 
+            using (bw)
             for (int z = 0; z < NrOfVoxelsZ; z++)
             {
                 for (int y = 0; y < NrOfVoxelsY; y++)
@@ -312,7 +315,7 @@ namespace ImageClasses
             }
             bw.Close();
             CultureInfo ci = ImageRW.culture_en_US;
-            StreamWriter sw = new StreamWriter(fileName + ".ics", false);
+            using StreamWriter sw = new StreamWriter(fileName + ".ics", false);
             sw.WriteLine("	");
             sw.WriteLine("ics_version	1.0");
             sw.WriteLine("filename	" + "unknown");

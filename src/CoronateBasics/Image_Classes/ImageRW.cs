@@ -573,6 +573,7 @@ namespace ImageClasses
             double tVoxelSizeX = im.VoxelSizeX, tVoxelSizeY = im.VoxelSizeY, tVoxelSizeZ = im.VoxelSizeZ;
 
             byte[] pix8 = new byte[2 * tNrOfVoxelsX * tNrOfVoxelsY];
+            using (bw)
             for (int s = 0; s < tNrOfVoxelsZ; s++)
             {
                 int c = 0;
@@ -589,7 +590,7 @@ namespace ImageClasses
             bw.Close();
             fi1 = new FileInfo(fileName + ".ics");
             if (fi1.Exists) fi1.Delete();
-            StreamWriter icsOut = new StreamWriter(fi1.OpenWrite());
+            using StreamWriter icsOut = new StreamWriter(fi1.OpenWrite());
 
             icsOut.WriteLine("	");
             icsOut.WriteLine("ics_version	1.0");

@@ -682,8 +682,8 @@ namespace ImageClasses
                             int xxx = xx;
                             while (xxx < 0)
                                 xxx += image.NrOfVoxelsX;
-                            for (; xxx >= image.NrOfVoxelsX; xxx -= image.NrOfVoxelsX)
-                                ;
+                            while (xxx >= image.NrOfVoxelsX)
+                                xxx -= image.NrOfVoxelsX;
                             {
                                 bufferV[x] += image[z, y, xxx] * kernel[i];
                             }
@@ -796,8 +796,8 @@ namespace ImageClasses
                             int xxx = xx;
                             while (xxx < 0)
                                 xxx += image.NrOfVoxelsX;
-                            for (; xxx >= image.NrOfVoxelsX; xxx -= image.NrOfVoxelsX)
-                                ;
+                            while (xxx >= image.NrOfVoxelsX)
+                                xxx -= image.NrOfVoxelsX;
                             {
                                 bufferV[x] += image[z, y, xxx] * kernel[i];
                             }
@@ -906,8 +906,8 @@ namespace ImageClasses
                             int yyy = yy;
                             while (yyy < 0)
                                 yyy += image.NrOfVoxelsY;
-                            for (; yyy >= image.NrOfVoxelsY; yyy -= image.NrOfVoxelsY)
-                                ;
+                            while (yyy >= image.NrOfVoxelsY)
+                                yyy -= image.NrOfVoxelsY;
                             {
                                 bufferV[y] += image[z, yyy, x] * kernel[i];
                             }
@@ -1018,8 +1018,8 @@ namespace ImageClasses
                             int yyy = yy;
                             while (yyy < 0)
                                 yyy += image.NrOfVoxelsY;
-                            for (; yyy >= image.NrOfVoxelsY; yyy -= image.NrOfVoxelsY)
-                                ;
+                            while (yyy >= image.NrOfVoxelsY)
+                                yyy -= image.NrOfVoxelsY;
                             {
                                 bufferV[y] += image[z, yyy, x] * kernel[i];
                             }
@@ -1140,8 +1140,8 @@ namespace ImageClasses
                                 int zzz = zz;
                                 while (zzz < 0)
                                     zzz += image.NrOfVoxelsZ;
-                                for (; zzz >= image.NrOfVoxelsZ; zzz -= image.NrOfVoxelsZ)
-                                    ;
+                                while (zzz >= image.NrOfVoxelsZ)
+                                    zzz -= image.NrOfVoxelsZ;
                                 {
                                     bufferV[z] += image[zzz, y, x] * kernel[i];
                                 }

@@ -14,17 +14,17 @@ namespace ImageClasses
 		
 		public ImageVec(string fileName)
 		{
-			ImageRWfloat imH = ImageRWfloat.readIdsImage(fileName + ".x");
-			ImageRWfloat imL = ImageRWfloat.readIdsImage(fileName + ".y");
-			ImageRWfloat imS = ImageRWfloat.readIdsImage(fileName + ".z");
+			ImageRWfloat imX = ImageRWfloat.readIdsImage(fileName + ".x");
+			ImageRWfloat imY = ImageRWfloat.readIdsImage(fileName + ".y");
+			ImageRWfloat imZ = ImageRWfloat.readIdsImage(fileName + ".z");
 
-			this.NrOfVoxelsX = imH.NrOfVoxelsX;
-			this.NrOfVoxelsY = imH.NrOfVoxelsY;
-			this.NrOfVoxelsZ = imH.NrOfVoxelsZ;
+			this.NrOfVoxelsX = imX.NrOfVoxelsX;
+			this.NrOfVoxelsY = imX.NrOfVoxelsY;
+			this.NrOfVoxelsZ = imX.NrOfVoxelsZ;
 		
-			this.VoxelSizeX = imH.VoxelSizeX;
-			this.VoxelSizeY = imH.VoxelSizeY;
-			this.VoxelSizeZ = imH.VoxelSizeZ;
+			this.VoxelSizeX = imX.VoxelSizeX;
+			this.VoxelSizeY = imX.VoxelSizeY;
+			this.VoxelSizeZ = imX.VoxelSizeZ;
 			try
 			{
 				sliceData = new DoubleVector3D[NrOfVoxelsZ][,];
@@ -39,9 +39,9 @@ namespace ImageClasses
 				for(int y = 0; y < NrOfVoxelsY; y++)
 					for(int x = 0; x < NrOfVoxelsX; x++)
 						sliceData[z][y,x] = new DoubleVector3D(
-							imH[z,y,x],
-							imL[z,y,x],
-							imS[z,y,x]);
+							imX[z,y,x],
+							imY[z,y,x],
+							imZ[z,y,x]);
 
 			}
 

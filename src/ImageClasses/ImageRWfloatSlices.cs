@@ -32,15 +32,15 @@ namespace ImageClasses
         public ImageRWfloatSlices(string fileName)
         {
             if (fileName.EndsWith("ics")) {
-                ImageRWfloatSlices im16 = (ImageRWfloatSlices)readIdsImage(fileName);
+                ImageRWfloatSlices im = (ImageRWfloatSlices)readIdsImage(fileName);
 
-                sliceData32 = im16.sliceData32;
-                NrOfVoxelsX = im16.NrOfVoxelsX;
-                NrOfVoxelsY = im16.NrOfVoxelsY;
-                NrOfVoxelsZ = im16.NrOfVoxelsZ;
-                VoxelSizeX = im16.VoxelSizeX;
-                VoxelSizeY = im16.VoxelSizeY;
-                VoxelSizeZ = im16.VoxelSizeZ;
+                sliceData32 = im.sliceData32;
+                NrOfVoxelsX = im.NrOfVoxelsX;
+                NrOfVoxelsY = im.NrOfVoxelsY;
+                NrOfVoxelsZ = im.NrOfVoxelsZ;
+                VoxelSizeX = im.VoxelSizeX;
+                VoxelSizeY = im.VoxelSizeY;
+                VoxelSizeZ = im.VoxelSizeZ;
                 imageType = ImageType.floatSlices;
             }
             else if (fileName.EndsWith("mhd")) {
@@ -275,14 +275,14 @@ namespace ImageClasses
                 yc = NrOfVoxelsY - 1;
             }
             float rx = x - xf;
-            float ryx = 1 - rx;
+            float rrx = 1 - rx;
             float ry = y - yf;
-            float rx_ = 1 - ry;
+            float rry = 1 - ry;
             float res;
                         
             if (xf >= 0 && xc < NrOfVoxelsX && yf >= 0 && yc < NrOfVoxelsY && z >= 0 && z < NrOfVoxelsZ) {
-                res = (ryx * GetVoxel(xf, yf, z) + rx * GetVoxel(xc, yf, z)) * rx_ + 
-                      (ryx * GetVoxel(xf, yc, z) + rx * GetVoxel(xc, yc, z)) * ry;
+                res = (rrx * GetVoxel(xf, yf, z) + rx * GetVoxel(xc, yf, z)) * rry + 
+                      (rrx * GetVoxel(xf, yc, z) + rx * GetVoxel(xc, yc, z)) * ry;
             }
             else {
                 res = 0.0f;

@@ -528,9 +528,9 @@ namespace ImageClasses
                         int voxVal = input.GetVoxel(x, y, z);
                         if (voxVal > 0)
                         {
-                            for (int zz = Math.Max(0, z - 1), z1 = zz - z + 1; zz <= Math.Min(z + 1, (int)zMax); z1++, zz++)
-                                for (int yy = Math.Max(0, y - 1), y1 = yy - y + 1; yy <= Math.Min(y + 1, (int)yMax); y1++, yy++)
-                                    for (int xx = Math.Max(0, x - 1), x1 = xx - x + 1; xx <= Math.Min(x + 1, (int)xMax); x1++, xx++)
+                            for (int zz = Math.Max(0, z - 1), z1 = zz - z + 1; zz <= Math.Min(z + 1, zMax); z1++, zz++)
+                                for (int yy = Math.Max(0, y - 1), y1 = yy - y + 1; yy <= Math.Min(y + 1, yMax); y1++, yy++)
+                                    for (int xx = Math.Max(0, x - 1), x1 = xx - x + 1; xx <= Math.Min(x + 1, xMax); x1++, xx++)
                                         voxVal = Math.Min(voxVal, voxelDist[x1, y1, z1] + input.GetVoxel(xx, yy, zz));
                             input.SetVoxel(x, y, z, voxVal);
                         }
@@ -544,9 +544,9 @@ namespace ImageClasses
                         int voxVal = input.GetVoxel(x, y, z);
                         if (voxVal > 0)
                         {
-                            for (int zz = Math.Max(0, z - 1), z1 = zz - z + 1; zz <= Math.Min(z + 1, (int)zMax); z1++, zz++)
-                                for (int yy = Math.Max(0, y - 1), y1 = yy - y + 1; yy <= Math.Min(y + 1, (int)yMax); y1++, yy++)
-                                    for (int xx = Math.Max(0, x - 1), x1 = xx - x + 1; xx <= Math.Min(x + 1, (int)xMax); x1++, xx++)
+                            for (int zz = Math.Max(0, z - 1), z1 = zz - z + 1; zz <= Math.Min(z + 1, zMax); z1++, zz++)
+                                for (int yy = Math.Max(0, y - 1), y1 = yy - y + 1; yy <= Math.Min(y + 1, yMax); y1++, yy++)
+                                    for (int xx = Math.Max(0, x - 1), x1 = xx - x + 1; xx <= Math.Min(x + 1, xMax); x1++, xx++)
                                         voxVal = Math.Min(voxVal, voxelDist[x1, y1, z1] + input.GetVoxel(xx, yy, zz));
                             input.SetVoxel(x, y, z, voxVal);
                         }
@@ -1065,7 +1065,7 @@ namespace ImageClasses
             int oldVoxVal = this[p];
             for (int i = 0; i < maxIter; i++)
             {
-                DoublePoint3D newPos = new DoublePoint3D() { };
+                DoublePoint3D newPos = new DoublePoint3D();
                 double newVoxVal = 0;
                 double voxNr = 0;
                 for (double zi = Math.Max(0, oldPos.z - 1); zi <= Math.Min(NrOfVoxelsZ - 1, oldPos.z + 1); zi++)

@@ -511,7 +511,7 @@ namespace ImageClasses
                 {
                     for (int x = 0; x < sizeX; x++)
                     {
-                        imSlices.sliceData32[z][y, x] = (float)br.ReadSingle();
+                        imSlices.sliceData32[z][y, x] = br.ReadSingle();
                     }
                 }
             }
@@ -700,8 +700,7 @@ namespace ImageClasses
         }
         public virtual void convolveSliceParX(int z, ImageRWfloat image, ImageRWfloat smoothIm, float[] kernel)
         {
-            int nCore = kernel.Length;
-            int nHalf = (nCore - 1) / 2;
+            int nHalf = (kernel.Length - 1) / 2;
             if (image.boundaryMode == BoundaryType.reflected)
                 Parallel.For(0, image.NrOfVoxelsY, y =>
                 {
@@ -924,8 +923,7 @@ namespace ImageClasses
 
         public virtual void convolveSliceParY(int z, ImageRWfloat image, ImageRWfloat smoothIm, float[] kernel)
         {
-            int nCore = kernel.Length;
-            int nHalf = (nCore - 1) / 2;
+            int nHalf = (kernel.Length - 1) / 2;
             if (image.boundaryMode == BoundaryType.reflected)
                 Parallel.For(0, image.NrOfVoxelsX, x =>
                 {
@@ -3201,9 +3199,8 @@ namespace ImageClasses
                 }
             }
 
-            BitmapSource slice = BitmapSource.Create(adaptedNrOfVoxelsX, adaptedNrOfVoxelsZ,
+            return BitmapSource.Create(adaptedNrOfVoxelsX, adaptedNrOfVoxelsZ,
     96, 96, pf, null, rawImage, rawStride);
-            return slice;
         }
 
         public BitmapSource toBitmapSourceScaledCoronal(int ySliceNr, float level, float window)
@@ -3242,9 +3239,8 @@ namespace ImageClasses
                 }
             }
 
-            BitmapSource slice = BitmapSource.Create(adaptedNrOfVoxelsX, adaptedNrOfVoxelsZ,
+            return BitmapSource.Create(adaptedNrOfVoxelsX, adaptedNrOfVoxelsZ,
     96, 96, pf, null, rawImage, rawStride);
-            return slice;
         }
 
         public BitmapSource toBitmapSourceScaledSagittal(int xSliceNr, float level, float window)
@@ -3283,9 +3279,8 @@ namespace ImageClasses
                 }
             }
 
-            BitmapSource slice = BitmapSource.Create(adaptedNrOfVoxelsY, adaptedNrOfVoxelsZ,
+            return BitmapSource.Create(adaptedNrOfVoxelsY, adaptedNrOfVoxelsZ,
     96, 96, pf, null, rawImage, rawStride);
-            return slice;
         }
     }
 }

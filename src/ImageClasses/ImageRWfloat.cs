@@ -23,7 +23,7 @@ namespace ImageClasses
         public int NrOfVoxelsXValid = -1;
         public int NrOfVoxelsYValid = -1;
         public int NrOfVoxelsZValid = -1;
-        public int HUoffset = 1000;
+        public int HUoffset = ImageRW.DefaultHUoffset;
         public int maxValidHU = 4000;
         public int maxValidValue = 5000;
         public const float nonDefVal = 0.0f;

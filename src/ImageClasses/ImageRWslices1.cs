@@ -199,14 +199,11 @@ namespace ImageClasses
             tr = fi.OpenText();
             tr.Close();
 
-            int nmrOfChords = sizeZ;
+            int nrOfSlices = sizeZ;
             
-            int ns = sizeX;
-            int nx = sizeY;
-            int ny = sizeZ;
-            this.NrOfVoxelsX = ns;
-            this.NrOfVoxelsY = nx;
-            this.NrOfVoxelsZ = ny;
+            this.NrOfVoxelsX = sizeX;
+            this.NrOfVoxelsY = sizeY;
+            this.NrOfVoxelsZ = sizeZ;
 
             FileInfo fiIds = new FileInfo(fileName + ".ids");
             if (!fiIds.Exists || (sizeX > 0 && sizeY > 0 && sizeZ > 0 &&
@@ -219,7 +216,7 @@ namespace ImageClasses
                 wordsPerRow = (this.NrOfVoxelsX + 31) / 32 + 1;
 
                 this.sliceData1 = new uint[this.NrOfVoxelsZ][,];
-                for (int z = 0; z < nmrOfChords; z++)
+                for (int z = 0; z < nrOfSlices; z++)
                 {
                     sliceData1[z] = new uint[this.NrOfVoxelsY, this.wordsPerRow];
                 }
@@ -239,7 +236,7 @@ namespace ImageClasses
                 {
                     this.sliceData1 = new uint[NrOfVoxelsZ][,];
                     wordsPerRow = (this.NrOfVoxelsX + 31) / 32 + 1;
-                    for (int z = 0; z < nmrOfChords; z++)
+                    for (int z = 0; z < nrOfSlices; z++)
                     {
                         sliceData1[z] = new uint[this.NrOfVoxelsY, this.wordsPerRow];
                     }

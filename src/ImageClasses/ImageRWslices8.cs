@@ -345,33 +345,33 @@ namespace ImageClasses
             using BinaryReader br = new BinaryReader(fi.OpenRead());
 
             //Read Header:
-            int Type = (int)br.ReadInt32();
+            int Type = br.ReadInt32();
             System.Console.WriteLine("Type " + Type);
-            int Xd = (int)br.ReadInt32();
+            int Xd = br.ReadInt32();
             System.Console.WriteLine("Xd " + Xd);
-            int Yd = (int)br.ReadInt32();
+            int Yd = br.ReadInt32();
             System.Console.WriteLine("Yd " + Yd);
-            int Zd = (int)br.ReadInt32();
+            int Zd = br.ReadInt32();
             System.Console.WriteLine("Zd " + Zd);
 
-            int nameLength = (int)br.ReadInt32();
+            int nameLength = br.ReadInt32();
             System.Console.WriteLine("NameLength " + nameLength);
             byte[] vector = br.ReadBytes(nameLength);
             for (int i = 0; i < nameLength; i++)
                 System.Console.Write((int)vector[i]);
             System.Console.WriteLine();
 
-            int physicalDepth = (int)br.ReadInt32();
+            int physicalDepth = br.ReadInt32();
             System.Console.WriteLine("PhysicalDepth " + physicalDepth);
-            int logicalDepth = (int)br.ReadInt32();
+            int logicalDepth = br.ReadInt32();
             System.Console.WriteLine("LogicalDepth " + logicalDepth);
-            long MaxVal = (long)br.ReadInt64();
+            long MaxVal = br.ReadInt64();
             System.Console.WriteLine("MaxVal " + MaxVal);
-            long MinVal = (long)br.ReadInt64();
+            long MinVal = br.ReadInt64();
             System.Console.WriteLine("MinVal " + MinVal);
-            int MinMaxValidFlag = (int)br.ReadInt32();
+            int MinMaxValidFlag = br.ReadInt32();
             System.Console.WriteLine("MinMaxValidFlag " + MinMaxValidFlag);
-            int rowLengthInPixels = (int)br.ReadInt32();
+            int rowLengthInPixels = br.ReadInt32();
             System.Console.WriteLine("rowLengthInPixels " + rowLengthInPixels);
             double xOrigin = br.ReadDouble();
             double yOrigin = br.ReadDouble();
@@ -474,7 +474,7 @@ namespace ImageClasses
                             }
                         }//i
                     }//wd
-                    int guBits = (int)br.ReadInt32();
+                    int guBits = br.ReadInt32();
                 }//y
                 for (int guBits = 0; guBits < rowLengthInWords; guBits++)
                 {
@@ -1374,9 +1374,9 @@ namespace ImageClasses
             vsrWriter.Write(0.0);
             vsrWriter.Write(1.0);
 
-            vsrWriter.Write((double)(VoxelSizeX * NrOfVoxelsX)); // extent: world length x in correct orientation
-            vsrWriter.Write((double)(VoxelSizeY * NrOfVoxelsY));
-            vsrWriter.Write((double)(VoxelSizeZ * NrOfVoxelsZ));
+            vsrWriter.Write(VoxelSizeX * NrOfVoxelsX); // extent: world length x in correct orientation
+            vsrWriter.Write(VoxelSizeY * NrOfVoxelsY);
+            vsrWriter.Write(VoxelSizeZ * NrOfVoxelsZ);
 
             #endregion
 
@@ -1391,7 +1391,7 @@ namespace ImageClasses
                 vsrWriter.Write((uint)sizeInWords * 4);
                 for (int rlP = 0; rlP < rowLengthInWords; rlP++)
                 {
-                    vsrWriter.Write((int)0);
+                    vsrWriter.Write(0);
                 }
                 for (int y = 0; y < NrOfVoxelsY; y++)
                 {
@@ -1405,7 +1405,7 @@ namespace ImageClasses
                         }//i
                         vsrWriter.Write(sixtyfourPixels);
                     }
-                    int remainingBits = (int)0;
+                    int remainingBits = 0;
                     vsrWriter.Write((uint)remainingBits);
                 }//y
                 for (int guBits = 0; guBits < rowLengthInWords; guBits++)
@@ -1505,7 +1505,7 @@ namespace ImageClasses
                                     }
                                 }
                             }
-                            dMap.SetVoxel(i, j, k, (float)(Convert.ToSingle(min)));
+                            dMap.SetVoxel(i, j, k, Convert.ToSingle(min));
                         }
                     }//i
                 }//j

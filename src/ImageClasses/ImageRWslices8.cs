@@ -1397,13 +1397,13 @@ namespace ImageClasses
                 {
                     for (int wd = 0; wd < (rowLengthInWords - 1); wd++)
                     {
-                        uint sixtyfourPixels = 0;
+                        uint thirtyTwoPixels = 0;
                         for (int i = 0; i < 32; i++)
                         {
                             if ((wd * 32 + i) < NrOfVoxelsX && sliceData8[z][y, (wd * 32 + i)] != 0)
-                                sixtyfourPixels = (0x80000000u >> i) | sixtyfourPixels;
+                                thirtyTwoPixels = (0x80000000u >> i) | thirtyTwoPixels;
                         }//i
-                        vsrWriter.Write(sixtyfourPixels);
+                        vsrWriter.Write(thirtyTwoPixels);
                     }
                     int remainingBits = 0;
                     vsrWriter.Write((uint)remainingBits);
@@ -1419,31 +1419,31 @@ namespace ImageClasses
 
         public void calcMapFastDT(ImageRWfloatSlices dMap)
         {
-            int mnsd = 3;
+            int maskSize = 3;
 
-            double[,,] distingmnsd = new double[mnsd, mnsd, mnsd];
+            double[,,] maskDistances = new double[maskSize, maskSize, maskSize];
 
             int mid = 1;
 
-            int ail = mid;
+            int ai = mid;
             int aj = mid;
             int ak = mid;
 
-            int aaa;
+            int aii;
             int ajj;
             int akk;
 
-            for (aaa = 0; aaa < mnsd; aaa++)
+            for (aii = 0; aii < maskSize; aii++)
             {
-                for (ajj = 0; ajj < mnsd; ajj++)
+                for (ajj = 0; ajj < maskSize; ajj++)
                 {
-                    for (akk = 0; akk < mnsd; akk++)
+                    for (akk = 0; akk < maskSize; akk++)
                     {
-                        double dx = voxelSizeX * (aaa - ail);
+                        double dx = voxelSizeX * (aii - ai);
                         double dy = VoxelSizeY * (ajj - aj);
                         double dz = voxelSizeZ * (akk - ak);
 
-                        distingmnsd[aaa, ajj, akk] = Math.Sqrt(dx * dx + dy * dy + dz * dz);
+                        maskDistances[aii, ajj, akk] = Math.Sqrt(dx * dx + dy * dy + dz * dz);
                     }
                 }
             }
@@ -1465,7 +1465,7 @@ namespace ImageClasses
                                 {
                                     for (int ii = -1; ii <= 1; ii++)
                                     {
-                                        double tmp = dMap.GetVoxel(im + ii, jm + jj, km + kk) + distingmnsd[ii + 1, jj + 1, kk + 1];
+                                        double tmp = dMap.GetVoxel(im + ii, jm + jj, km + kk) + maskDistances[ii + 1, jj + 1, kk + 1];
                                         if (tmp < minTmp)
                                         {
                                             minTmp = tmp;
@@ -1497,7 +1497,7 @@ namespace ImageClasses
                                 {
                                     for (int ii = -1; ii <= 1; ii++)
                                     {
-                                        double tmp = dMap.GetVoxel(i + ii, j + jj, k + kk) + distingmnsd[ii + 1, jj + 1, kk + 1];
+                                        double tmp = dMap.GetVoxel(i + ii, j + jj, k + kk) + maskDistances[ii + 1, jj + 1, kk + 1];
                                         if (tmp < min)
                                         {
                                             min = tmp;

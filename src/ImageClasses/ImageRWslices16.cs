@@ -524,15 +524,12 @@ namespace ImageClasses
             int NrOfVoxelsX = dimx;
             int NrOfVoxelsY = dimy;
             int NrOfVoxelsZ = dimz;
-            int NrOfVoxelsXY = NrOfVoxelsX;
-            int NrOfVoxelsXY2 = NrOfVoxelsY;
-            int NrOfVoxelsXY3 = NrOfVoxelsZ;
             try
             {
-                sliceData16 = new ushort[NrOfVoxelsXY3][,];
-                for (int i = 0; i < NrOfVoxelsXY3; i++)
+                sliceData16 = new ushort[NrOfVoxelsZ][,];
+                for (int i = 0; i < NrOfVoxelsZ; i++)
                 {
-                    sliceData16[i] = new ushort[NrOfVoxelsXY2, NrOfVoxelsXY];
+                    sliceData16[i] = new ushort[NrOfVoxelsY, NrOfVoxelsX];
                 }
             }
             catch (OutOfMemoryException ome)
@@ -547,10 +544,10 @@ namespace ImageClasses
                 catch { }
                 try
                 {
-                    sliceData16 = new ushort[NrOfVoxelsXY3][,];
-                    for (int i = 0; i < NrOfVoxelsXY3; i++)
+                    sliceData16 = new ushort[NrOfVoxelsZ][,];
+                    for (int i = 0; i < NrOfVoxelsZ; i++)
                     {
-                        sliceData16[i] = new ushort[NrOfVoxelsXY2, NrOfVoxelsXY];
+                        sliceData16[i] = new ushort[NrOfVoxelsY, NrOfVoxelsX];
                     }
                 }
                 catch (OutOfMemoryException ome2)
@@ -566,9 +563,9 @@ namespace ImageClasses
                 return;
             }
 
-            this.NrOfVoxelsX = NrOfVoxelsXY;
-            this.NrOfVoxelsY = NrOfVoxelsXY2;
-            this.NrOfVoxelsZ = NrOfVoxelsXY3;
+            this.NrOfVoxelsX = NrOfVoxelsX;
+            this.NrOfVoxelsY = NrOfVoxelsY;
+            this.NrOfVoxelsZ = NrOfVoxelsZ;
 
             this.VoxelSizeX = voxelSizeX;
             this.VoxelSizeY = voxelSizeY;

@@ -988,12 +988,12 @@ namespace ImageClasses
 
         public ImageRWslices16 Copy()
         {
-            ImageRWslices16 contours = ImageVolumeUtilities.newImageSlices16LikeThis(this);
+            ImageRWslices16 imageCopy = ImageVolumeUtilities.newImageSlices16LikeThis(this);
             for (int z = 0; z < NrOfVoxelsZ; z++)
                 for (int j = 0; j < NrOfVoxelsY; j++)
                     for (int i = 0; i < NrOfVoxelsX; i++)
-                        contours[z, j, i] = this[z, j, i];
-            return contours;
+                        imageCopy[z, j, i] = this[z, j, i];
+            return imageCopy;
         }
 
         public virtual int this[double zd, double yd, double xd]

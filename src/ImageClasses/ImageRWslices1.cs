@@ -370,7 +370,7 @@ namespace ImageClasses
                 {
                     uint word = sliceData1[z][y, wordIndex];
                     int bitIndex = x % 32;
-                    return ((uint)0x80000000 >> bitIndex) & word;
+                    return (0x80000000 >> bitIndex) & word;
                 }
                 return nonDefVal;
             }

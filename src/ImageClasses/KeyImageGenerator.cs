@@ -36,15 +36,15 @@ namespace ImageClasses
         {
             Bitmap bmp = new Bitmap(colorMIP.NrOfVoxelsX, colorMIP.NrOfVoxelsY);
             System.Drawing.Imaging.BitmapData data = bmp.LockBits(new Rectangle(0, 0, bmp.Width, bmp.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb);
-            byte* ptr = (byte*)(void*)(IntPtr)data.Scan0;
+            byte* ptr = (byte*)(void*)data.Scan0;
             for (int y = 0; y < data.Height; y++)
             {
                 for (int x = 0; x < data.Width; x++)
                 {
                     // Write: here orientation is z planes, y_width, x_height, hence use offset for x_width, y_height
-                    *ptr++ = (byte)colorMIP[0, y, x];
-                    *ptr++ = (byte)colorMIP[1, y, x];
-                    *ptr++ = (byte)colorMIP[2, y, x];
+                    *ptr++ = colorMIP[0, y, x];
+                    *ptr++ = colorMIP[1, y, x];
+                    *ptr++ = colorMIP[2, y, x];
                 }
                 ptr += (data.Stride - (data.Width * 3));
             }

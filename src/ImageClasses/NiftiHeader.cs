@@ -138,10 +138,10 @@ namespace ImageClasses
             //4 : store the voxelsizes
             for (int i = 0; i < pixdim.Length; i++)
             {
-                Array.Copy(BitConverter.GetBytes((float)pixdim[i]), 0, headerBytes, 76 + i * 4, 4);
+                Array.Copy(BitConverter.GetBytes(pixdim[i]), 0, headerBytes, 76 + i * 4, 4);
             }
             //5 store the vox_offset
-            Array.Copy(BitConverter.GetBytes((float)vox_offset), 0, headerBytes, 108, 4);
+            Array.Copy(BitConverter.GetBytes(vox_offset), 0, headerBytes, 108, 4);
             //6 store the units of the data
             Array.Copy(BitConverter.GetBytes((Int16)xyzt_units), 0, headerBytes, 123, 1);
 

@@ -324,7 +324,7 @@ namespace ImageClasses
                                                      allBytes[byteLocation + 2], allBytes[byteLocation + 3]};
                             if (littleEndian)
                                 Array.Reverse(bytes);
-                            im32[z, y, x] = (float)BitConverter.ToSingle(bytes, 0);
+                            im32[z, y, x] = BitConverter.ToSingle(bytes, 0);
                         }
 
                         if (nBytes == 2)
@@ -924,7 +924,7 @@ namespace ImageClasses
 
         private static void WriteFloatsIntoGZ(GZipStream zip, ImageRWfloat floatIm, int zz)
         {
-            int sizeofTransfer = BitConverter.GetBytes((float)(floatIm[zz, 0, 0])).Length;
+            int sizeofTransfer = BitConverter.GetBytes(floatIm[zz, 0, 0]).Length;
             int bytesBufferLength = floatIm.NrOfVoxelsX * floatIm.NrOfVoxelsY * sizeofTransfer;
             byte[] bytesBuffer = new byte[bytesBufferLength];
             int byteCount = 0;
@@ -942,7 +942,7 @@ namespace ImageClasses
 
 		private static void WriteVolIntoGZ(GZipStream zip, ImageRWfloat floatIm)
 		{      
-			int sizeofTransfer = BitConverter.GetBytes((float)(floatIm[0, 0, 0])).Length;
+			int sizeofTransfer = BitConverter.GetBytes(floatIm[0, 0, 0]).Length;
             int sliceBytes = floatIm.NrOfVoxelsX * floatIm.NrOfVoxelsY * sizeofTransfer;
             byte[] volBuf = new byte[floatIm.NrOfVoxelsZ * sliceBytes];
 			Parallel.For(0, floatIm.NrOfVoxelsZ, z =>

@@ -18,11 +18,11 @@ public class TamarListVolumeReader
 		Byte[] imUnknown = new Byte[] { 0xa1, 0x07, 0x09, 0x10 }; // ??
 		Byte[] imDescription = new Byte[] { 0x20, 0, 0, 0x40 }; // DESCRIPTION
 
-		int questDesc = findTagEnd(buff, imDescription);
+		int idesc = findTagEnd(buff, imDescription);
 		string descriptionText = "";
-		if (questDesc > 0)
+		if (idesc > 0)
 		{
-			descriptionText = readTagString(buff, questDesc) ?? "";
+			descriptionText = readTagString(buff, idesc) ?? "";
 
 			// remove trail space
 			descriptionText = descriptionText.TrimEnd(' ');

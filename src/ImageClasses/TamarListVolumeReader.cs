@@ -127,9 +127,7 @@ public class TamarListVolumeReader
 			b[j] = buff[i + j];
 		}
 
-		string text = Encoding.UTF8.GetString(b, 0, b.Length);
-
-		return text;
+		return Encoding.UTF8.GetString(b, 0, b.Length);
 
 	}
 

@@ -99,7 +99,7 @@ public class TamarListVolumeReader
 		return eightBitIm;
 	}
 
-	//how to read strings from Col136 tags, length of string is defined in two bytes
+	//how to read strings from DICOM tags, length of string is defined in two bytes
 	private static string readTagString(byte[] buff, int iTagEnd)
 	{
 		if (!hasBytes(buff, iTagEnd + 2, 2)) { return null; }

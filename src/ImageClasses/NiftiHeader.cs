@@ -200,7 +200,7 @@ namespace ImageClasses
             }
             else if (datatype == 128)
             {
-                // RGB triple (24 bits per voxel - 3 연속 unsigned chars)
+                // RGB triple (24 bits per voxel - 3 consecutive unsigned chars)
                 nBytesPerVoxel = 3;
             }
             else if (datatype == 256)
@@ -511,7 +511,7 @@ namespace ImageClasses
             }
             else if (datatype == 128)
             {
-                // RGB triple (24 bits per voxel - 3 연속 unsigned chars)
+                // RGB triple (24 bits per voxel - 3 consecutive unsigned chars)
                 nBytesPerVoxel = 3;
             }
             else if (datatype == 256)

@@ -239,7 +239,7 @@ namespace ImageClasses
         {
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             if (image is ImageRWslices16) (image as ImageRWslices16).boundaryMode = boundaryMode;
@@ -253,7 +253,7 @@ namespace ImageClasses
             Console.WriteLine("SmoothGaussXY ...  ");
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             if (image is ImageRWslices16) (image as ImageRWslices16).boundaryMode = boundaryMode;
@@ -273,7 +273,7 @@ namespace ImageClasses
             Console.WriteLine("SmoothGaussXYZ ...  ");
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
@@ -293,7 +293,7 @@ namespace ImageClasses
             Console.WriteLine("SmoothGaussXYZ ...  ");
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
@@ -314,7 +314,7 @@ namespace ImageClasses
             Console.WriteLine("SmoothGaussXYZ ...  ");
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
@@ -334,7 +334,7 @@ namespace ImageClasses
             Console.WriteLine("SmoothGaussXYZ BB...  ");
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
@@ -354,7 +354,7 @@ namespace ImageClasses
             Console.WriteLine("SmoothGaussYZ ...  ");
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);
 
@@ -374,7 +374,7 @@ namespace ImageClasses
                 return;
             if (sigma <= 0) return;
             int derivative = 0;
-            double support = 4;
+            double support = GaussSupport;
             float[] kernelX = KernelX(image, sigma, support, derivative);
             float[] kernelY = KernelY(image, sigma, support, derivative);
             float[] kernelZ = KernelZ(image, sigma, support, derivative);

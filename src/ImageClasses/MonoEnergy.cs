@@ -74,7 +74,7 @@ namespace ImageClasses
                             if (noiseIm != null)
                                 nn = (int)(noiseIm[zz, y, x] + noiseIm.Intercept);
 
-                            monoIm[zz, y, x] = Math.Max(0, (Int32)System.Math.Round((scatterIm[zz, y, x] + scatterIm.Intercept + 1000) * coeffs[1] + (photoIm[zz, y, x] + photoIm.Intercept + 1000) * coeffs[0] + nn - 1000 - monoIm.Intercept));
+                            monoIm[zz, y, x] = Math.Max(0, (Int32)System.Math.Round((scatterIm[zz, y, x] + scatterIm.Intercept + ImageRW.HUoffset) * coeffs[1] + (photoIm[zz, y, x] + photoIm.Intercept + ImageRW.HUoffset) * coeffs[0] + nn - ImageRW.HUoffset - monoIm.Intercept));
                         }
                     }
                 });

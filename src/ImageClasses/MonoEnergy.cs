@@ -121,16 +121,16 @@ namespace ImageClasses
             {
                 try
                 {
-                    string[] strs = e.ToLower().Split(' ', '\t');
-                    List<string> sss = new List<string>();
-                    foreach (var ee in strs)
+                    string[] splitLine = e.ToLower().Split(' ', '\t');
+                    List<string> fields = new List<string>();
+                    foreach (var ee in splitLine)
                     {
                         if (ee.Length > 0)
-                            sss.Add(ee);
+                            fields.Add(ee);
                     }
-                    double kv = Convert.ToDouble(sss[0], CultureInfo.InvariantCulture);
-                    double c1 = Convert.ToDouble(sss[1], CultureInfo.InvariantCulture);
-                    double c2 = Convert.ToDouble(sss[2], CultureInfo.InvariantCulture);
+                    double kv = Convert.ToDouble(fields[0], CultureInfo.InvariantCulture);
+                    double c1 = Convert.ToDouble(fields[1], CultureInfo.InvariantCulture);
+                    double c2 = Convert.ToDouble(fields[2], CultureInfo.InvariantCulture);
                     if (kv == kV)
                         return new double[] { c1, c2 };
                 }

@@ -456,7 +456,7 @@ namespace ImageClasses
 
                 int xi = (int)(((double)xSub * isoRes / image.VoxelSizeX) + 0.5);
                 if (xi < image.NrOfVoxelsX)
-                  isoIm[zSub, ySub, xSub] = (byte)image[zi, yi, xi];
+                  isoIm[zSub, ySub, xSub] = image[zi, yi, xi];
               }
           }
       }
@@ -482,7 +482,7 @@ namespace ImageClasses
           for (int xSub = 0; xSub < dimXIso; xSub++)
           {
             int xi = (int)Math.Min(Math.Round((double)xSub * isoRes / image.VoxelSizeX), image.NrOfVoxelsX - 1);
-            isoIm[zSub, ySub, xSub] = (byte)image[zi, yi, xi];
+            isoIm[zSub, ySub, xSub] = image[zi, yi, xi];
           }
         }
       }
@@ -554,7 +554,7 @@ namespace ImageClasses
               double B1 = -1.0 / 3.0 * sam1 + sam3 - 1.0 / 6.0 * sam4;
               double C1 = 0.5 * sam1 + 0.5 * sam3;
               double D1 = -1.0 / 6.0 * sam1 - 0.5 * sam3 + 1.0 / 6.0 * sam4;
-              int val = (int)Math.Round((double)(sam2 + B1 * ty + C1 * ty * ty + D1 * ty * ty * ty));
+              int val = (int)Math.Round(sam2 + B1 * ty + C1 * ty * ty + D1 * ty * ty * ty);
               tmpIm[zz, ySub, xSub] = Math.Max(0, val);
             }
           }
@@ -666,7 +666,7 @@ namespace ImageClasses
                 for (int j = Math.Max(0, y - 1); j <= Math.Min(y + 1, lastVoxelNrY); j++)
                   for (int i = Math.Max(0, x - 1); i <= Math.Min(x + 1, lastVoxelNrX); i++)
                     dist = Math.Min(dist, WT[i - (x - 1), j - (y - 1), k - (z - 1)] + distMap.GetVoxel(i, j, k));
-              distMap.SetVoxel(x, y, z, (int)dist);
+              distMap.SetVoxel(x, y, z, dist);
             }
           }
       return distMap;

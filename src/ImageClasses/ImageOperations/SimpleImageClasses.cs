@@ -154,7 +154,7 @@ namespace ImageClasses
                 {
                     for (int xx = 0; xx < image.NrOfVoxelsX; xx++)
                     {
-                        int val = (int)image[zz, yy, xx];
+                        int val = image[zz, yy, xx];
                         if (val > maxZ[zz])
                         {
                             maxZ[zz] = val;
@@ -198,7 +198,7 @@ namespace ImageClasses
                 {
                     for (int xx = 0; xx < image.NrOfVoxelsX; xx++)
                     {
-                        int val = (int)image[zz, yy, xx];
+                        int val = image[zz, yy, xx];
                         if (val < minZ[zz])
                         {
                             minZ[zz] = val;

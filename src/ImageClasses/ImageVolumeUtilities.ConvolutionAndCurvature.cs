@@ -517,8 +517,7 @@ namespace ImageClasses
             values[2] = evs[2];
 
            
-            double pp = Math.Sqrt(evs[0] * evs[0] + evs[1] * evs[1] + evs[2] * evs[2]);
-            values[3] = pp;            
+            values[3] = Math.Sqrt(evs[0] * evs[0] + evs[1] * evs[1] + evs[2] * evs[2]);
 
             return values;
         }
@@ -581,8 +580,7 @@ namespace ImageClasses
             values[2] = evs[2];
 
 
-            double pp = Math.Sqrt(evs[0] * evs[0] + evs[1] * evs[1] + evs[2] * evs[2]);
-            values[3] = pp;
+            values[3] = Math.Sqrt(evs[0] * evs[0] + evs[1] * evs[1] + evs[2] * evs[2]);
 
             return values;
         }

@@ -231,8 +231,7 @@ namespace ImageClasses
             /* The matrix is nolonger invertible */
             if (Math.Abs(a) < TOL && Math.Abs(c) < TOL)
             {
-                double[] Lambda = new double[3];
-                return Lambda;
+                return new double[3];
             }
 
             //+ Step 2

@@ -393,9 +393,8 @@ public static class Upsampling
 	private static double getCubicValue(double[] p, double x)
 	{
 		//evaluates tricubic upsampling value from given parameters
-		var val = p[1] + .5 * x * (p[2] - p[0] + x *
+		return p[1] + .5 * x * (p[2] - p[0] + x *
 								(2 * p[0] - 5 * p[1] + 4 * p[2] - p[3] + x * (3 * (p[1] - p[2]) + p[3] - p[0])));
-		return val;
 	}
 
 	private static double getCatmullRomValue(double[] p, double x)
@@ -406,8 +405,7 @@ public static class Upsampling
 		var c = -.5 * p[0] + .5 * p[2];
 		var d = p[1];
 
-		var val = a * x * x * x + b * x * x + c * x + d;
-		return val;
+		return a * x * x * x + b * x * x + c * x + d;
 	}
 
 	public static ImageRWslices16 resamplingIso16_CatmullRomSpline(this IImageVolume16bitSlices im)

@@ -228,8 +228,7 @@ namespace ImageClasses
                     rawImage[id] = 255;
                 }
             }
-            BitmapSource bmpSource = BitmapSource.Create(width, height, 96, 96, pf, null, rawImage, rawStride);
-            return bmpSource;
+            return BitmapSource.Create(width, height, 96, 96, pf, null, rawImage, rawStride);
         }
 
 

@@ -679,9 +679,8 @@ namespace ImageClasses
         //****************************************************************************************************
         public static ImageRWslices8 newImageSlices8LikeThis(this IImageVolume image)
         {
-            ImageRWslices8 iim = new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY, image.NrOfVoxelsZ,
+            return new ImageRWslices8(image.NrOfVoxelsX, image.NrOfVoxelsY, image.NrOfVoxelsZ,
                 image.VoxelSizeX, image.VoxelSizeY, image.VoxelSizeZ);
-            return iim;
         }
         //****************************************************************************************************
         public static int GetLaplaceSimple(this IImageVolume16bitSlices image, IntPoint3D p)

@@ -52,21 +52,21 @@ namespace ImageClasses
 									int yy2 = Math.Min(isoIm.NrOfVoxelsY - 1, Math.Max(0, yl - 1 + j));
 									double v1 = (double)isoIm[zz, yy2, Math.Max(0, xl)];
 									double d1 = (double)isoIm[zz, yy2, Math.Max(0, xl - 1)] - v1;
-									double d2_ = (double)isoIm[zz, yy2, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 1)] - v1;
-									double d3_ = (double)isoIm[zz, yy2, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 2)] - v1;
-									double a1 = (-1.0 / 3.0) * d1 + d2_ - (1.0 / 6.0) * d3_;
-									double a2 = 0.5 * d1 + 0.5 * d2_;
-									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2_ + (1.0 / 6.0) * d3_;
+									double d2 = (double)isoIm[zz, yy2, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 1)] - v1;
+									double d3 = (double)isoIm[zz, yy2, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 2)] - v1;
+									double a1 = (-1.0 / 3.0) * d1 + d2 - (1.0 / 6.0) * d3;
+									double a2 = 0.5 * d1 + 0.5 * d2;
+									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2 + (1.0 / 6.0) * d3;
 									temp[j] = v1 + a1 * dx + a2 * dx * dx + a3 * dx * dx * dx;
 								}
-								double d1_ = temp[0] - temp[1];
-								double d2 = temp[2] - temp[1];
-								double d3 = temp[3] - temp[1];
-								double v1_ = temp[1];
-								double a1_ = (-1.0 / 3.0) * d1_ + d2 - (1.0 / 6.0) * d3;
-								double a2_ = 0.5 * d1_ + 0.5 * d2;
-								double a3_ = -(1.0 / 6.0) * d1_ - 0.5 * d2 + (1.0 / 6.0) * d3;
-								int v = (int)Math.Round(v1_ + a1_ * dy + a2_ * dy * dy + a3_ * dy * dy * dy);
+								double dt1 = temp[0] - temp[1];
+								double dt2 = temp[2] - temp[1];
+								double dt3 = temp[3] - temp[1];
+								double vt1 = temp[1];
+								double at1 = (-1.0 / 3.0) * dt1 + dt2 - (1.0 / 6.0) * dt3;
+								double at2 = 0.5 * dt1 + 0.5 * dt2;
+								double at3 = -(1.0 / 6.0) * dt1 - 0.5 * dt2 + (1.0 / 6.0) * dt3;
+								int v = (int)Math.Round(vt1 + at1 * dy + at2 * dy * dy + at3 * dy * dy * dy);
 								rotIm[zz, yy - min.y, xx - min.x] = Math.Max(0, v);
 							}
 						}
@@ -132,21 +132,21 @@ namespace ImageClasses
 									int zz2 = Math.Min(isoIm.NrOfVoxelsZ - 1, Math.Max(0, zl - 1 + j));
 									double v1 = (double)isoIm[zz2, yy, Math.Max(0, xl)];
 									double d1 = (double)isoIm[zz2, yy, Math.Max(0, xl - 1)] - v1;
-									double d2_ = (double)isoIm[zz2, yy, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 1)] - v1;
-									double d3_ = (double)isoIm[zz2, yy, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 2)] - v1;
-									double a1 = (-1.0 / 3.0) * d1 + d2_ - (1.0 / 6.0) * d3_;
-									double a2 = 0.5 * d1 + 0.5 * d2_;
-									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2_ + (1.0 / 6.0) * d3_;
+									double d2 = (double)isoIm[zz2, yy, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 1)] - v1;
+									double d3 = (double)isoIm[zz2, yy, Math.Min(isoIm.NrOfVoxelsX - 1, xl + 2)] - v1;
+									double a1 = (-1.0 / 3.0) * d1 + d2 - (1.0 / 6.0) * d3;
+									double a2 = 0.5 * d1 + 0.5 * d2;
+									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2 + (1.0 / 6.0) * d3;
 									temp[j] = v1 + a1 * dx + a2 * dx * dx + a3 * dx * dx * dx;
 								}
-								double d1_ = temp[0] - temp[1];
-								double d2 = temp[2] - temp[1];
-								double d3 = temp[3] - temp[1];
-								double v1_ = temp[1];
-								double a1_ = (-1.0 / 3.0) * d1_ + d2 - (1.0 / 6.0) * d3;
-								double a2_ = 0.5 * d1_ + 0.5 * d2;
-								double a3_ = -(1.0 / 6.0) * d1_ - 0.5 * d2 + (1.0 / 6.0) * d3;
-								int v = (int)Math.Round(v1_ + a1_ * dz + a2_ * dz * dz + a3_ * dz * dz * dz);
+								double dt1 = temp[0] - temp[1];
+								double dt2 = temp[2] - temp[1];
+								double dt3 = temp[3] - temp[1];
+								double vt1 = temp[1];
+								double at1 = (-1.0 / 3.0) * dt1 + dt2 - (1.0 / 6.0) * dt3;
+								double at2 = 0.5 * dt1 + 0.5 * dt2;
+								double at3 = -(1.0 / 6.0) * dt1 - 0.5 * dt2 + (1.0 / 6.0) * dt3;
+								int v = (int)Math.Round(vt1 + at1 * dz + at2 * dz * dz + at3 * dz * dz * dz);
 								rotIm[zz - min.z, yy, xx - min.x] = Math.Max(0, v);
 							}
 						}
@@ -204,7 +204,7 @@ namespace ImageClasses
 				Parallel.For(0, rotIm.NrOfVoxelsX, xx =>
 				{
 					for (int zz = min.z; zz <= max.z; zz++) {
-						for (int yy = min.y; yy <= max.y; yy++) {
+						for (int yy = min.x; yy <= max.x; yy++) {
 							double x = cosa * yy + sina * zz;
 							double z = -sina * yy + cosa * zz;
 							if (Math.Round(x) >= 0 && Math.Round(x) < isoIm.NrOfVoxelsY && Math.Round(z) >= 0 && Math.Round(z) < isoIm.NrOfVoxelsZ) {
@@ -217,22 +217,22 @@ namespace ImageClasses
 									int zz2 = Math.Min(isoIm.NrOfVoxelsZ - 1, Math.Max(0, zl - 1 + j));
 									double v1 = (double)isoIm[zz2, Math.Max(0, xl), xx];
 									double d1 = (double)isoIm[zz2, Math.Max(0, xl - 1), xx] - v1;
-									double d2_ = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, xl + 1), xx] - v1;
-									double d3_ = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, xl + 2), xx] - v1;
-									double a1 = (-1.0 / 3.0) * d1 + d2_ - (1.0 / 6.0) * d3_;
-									double a2 = 0.5 * d1 + 0.5 * d2_;
-									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2_ + (1.0 / 6.0) * d3_;
+									double d2 = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, xl + 1), xx] - v1;
+									double d3 = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, xl + 2), xx] - v1;
+									double a1 = (-1.0 / 3.0) * d1 + d2 - (1.0 / 6.0) * d3;
+									double a2 = 0.5 * d1 + 0.5 * d2;
+									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2 + (1.0 / 6.0) * d3;
 									temp[j] = v1 + a1 * dx + a2 * dx * dx + a3 * dx * dx * dx;
 								}
-								double d1_ = temp[0] - temp[1];
-								double d2 = temp[2] - temp[1];
-								double d3 = temp[3] - temp[1];
-								double v1_ = temp[1];
-								double a1_ = (-1.0 / 3.0) * d1_ + d2 - (1.0 / 6.0) * d3;
-								double a2_ = 0.5 * d1_ + 0.5 * d2;
-								double a3_ = -(1.0 / 6.0) * d1_ - 0.5 * d2 + (1.0 / 6.0) * d3;
-								int v = (int)Math.Round(v1_ + a1_ * dz + a2_ * dz * dz + a3_ * dz * dz * dz);
-								rotIm[zz - min.z, yy - min.y, xx] = Math.Max(0, v);
+								double dt1 = temp[0] - temp[1];
+								double dt2 = temp[2] - temp[1];
+								double dt3 = temp[3] - temp[1];
+								double vt1 = temp[1];
+								double at1 = (-1.0 / 3.0) * dt1 + dt2 - (1.0 / 6.0) * dt3;
+								double at2 = 0.5 * dt1 + 0.5 * dt2;
+								double at3 = -(1.0 / 6.0) * dt1 - 0.5 * dt2 + (1.0 / 6.0) * dt3;
+								int v = (int)Math.Round(vt1 + at1 * dz + at2 * dz * dz + at3 * dz * dz * dz);
+								rotIm[zz - min.z, yy - min.x, xx] = Math.Max(0, v);
 							}
 						}
 					}

@@ -204,25 +204,25 @@ namespace ImageClasses
 				Parallel.For(0, rotIm.NrOfVoxelsX, xx =>
 				{
 					for (int zz = min.z; zz <= max.z; zz++) {
-						for (int yy = min.x; yy <= max.x; yy++) {
-							double x = cosa * yy + sina * zz;
+						for (int yy = min.y; yy <= max.y; yy++) {
+							double y = cosa * yy + sina * zz;
 							double z = -sina * yy + cosa * zz;
-							if (Math.Round(x) >= 0 && Math.Round(x) < isoIm.NrOfVoxelsY && Math.Round(z) >= 0 && Math.Round(z) < isoIm.NrOfVoxelsZ) {
-								int xl = (int)Math.Floor(x);
-								double dx = x - xl;
+							if (Math.Round(y) >= 0 && Math.Round(y) < isoIm.NrOfVoxelsY && Math.Round(z) >= 0 && Math.Round(z) < isoIm.NrOfVoxelsZ) {
+								int yl = (int)Math.Floor(y);
+								double dy = y - yl;
 								int zl = (int)Math.Floor(z);
 								double dz = z - zl;
 								double[] temp = new double[4];
 								for (int j = 0; j <= 3; j++) {
 									int zz2 = Math.Min(isoIm.NrOfVoxelsZ - 1, Math.Max(0, zl - 1 + j));
-									double v1 = (double)isoIm[zz2, Math.Max(0, xl), xx];
-									double d1 = (double)isoIm[zz2, Math.Max(0, xl - 1), xx] - v1;
-									double d2 = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, xl + 1), xx] - v1;
-									double d3 = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, xl + 2), xx] - v1;
+									double v1 = (double)isoIm[zz2, Math.Max(0, yl), xx];
+									double d1 = (double)isoIm[zz2, Math.Max(0, yl - 1), xx] - v1;
+									double d2 = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, yl + 1), xx] - v1;
+									double d3 = (double)isoIm[zz2, Math.Min(isoIm.NrOfVoxelsY - 1, yl + 2), xx] - v1;
 									double a1 = (-1.0 / 3.0) * d1 + d2 - (1.0 / 6.0) * d3;
 									double a2 = 0.5 * d1 + 0.5 * d2;
 									double a3 = -(1.0 / 6.0) * d1 - 0.5 * d2 + (1.0 / 6.0) * d3;
-									temp[j] = v1 + a1 * dx + a2 * dx * dx + a3 * dx * dx * dx;
+									temp[j] = v1 + a1 * dy + a2 * dy * dy + a3 * dy * dy * dy;
 								}
 								double dt1 = temp[0] - temp[1];
 								double dt2 = temp[2] - temp[1];
@@ -232,7 +232,7 @@ namespace ImageClasses
 								double at2 = 0.5 * dt1 + 0.5 * dt2;
 								double at3 = -(1.0 / 6.0) * dt1 - 0.5 * dt2 + (1.0 / 6.0) * dt3;
 								int v = (int)Math.Round(vt1 + at1 * dz + at2 * dz * dz + at3 * dz * dz * dz);
-								rotIm[zz - min.z, yy - min.x, xx] = Math.Max(0, v);
+								rotIm[zz - min.z, yy - min.y, xx] = Math.Max(0, v);
 							}
 						}
 					}

@@ -163,13 +163,13 @@ namespace ImageClasses
 
         public static void drawLine(this IImageVolume16bitSlices image, IntPoint3D p, IntPoint3D pp, int fillVal)
         {
-            int NN = Math.Max(1, Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z)));
+            int nSteps = Math.Max(1, Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z)));
 
-            for (double NNN = 0; NNN <= NN; NNN++)
+            for (double stepNr = 0; stepNr <= nSteps; stepNr++)
             {
-                IntPoint3D pointAlongLine = new IntPoint3D((p.x * NNN + pp.x * (NN - NNN)) / NN,
-                                                           (p.y * NNN + pp.y * (NN - NNN)) / NN,
-                                                           (p.z * NNN + pp.z * (NN - NNN)) / NN);
+                IntPoint3D pointAlongLine = new IntPoint3D((p.x * stepNr + pp.x * (nSteps - stepNr)) / nSteps,
+                                                           (p.y * stepNr + pp.y * (nSteps - stepNr)) / nSteps,
+                                                           (p.z * stepNr + pp.z * (nSteps - stepNr)) / nSteps);
 
                 if (pointAlongLine.x < 0 || pointAlongLine.x >= image.NrOfVoxelsX ||
                     pointAlongLine.y < 0 || pointAlongLine.y >= image.NrOfVoxelsY ||
@@ -182,13 +182,13 @@ namespace ImageClasses
         public static List<DoublePoint3D> drawLineCollectPoints(this IImageVolume16bitSlices image, IntPoint3D p, IntPoint3D pp)
         {
             List<DoublePoint3D> points = new List<DoublePoint3D>();
-            int NN = Math.Max(1, Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z)));
+            int nSteps = Math.Max(1, Math.Max(Math.Max(Math.Abs(p.x - pp.x), Math.Abs(p.y - pp.y)), Math.Abs(p.z - pp.z)));
 
-            for (double NNN = 0; NNN <= NN; NNN++)
+            for (double stepNr = 0; stepNr <= nSteps; stepNr++)
             {
-                DoublePoint3D pointAlongLine = new DoublePoint3D((p.x * NNN + pp.x * (NN - NNN)) / NN,
-                                                           (p.y * NNN + pp.y * (NN - NNN)) / NN,
-                                                           (p.z * NNN + pp.z * (NN - NNN)) / NN);
+                DoublePoint3D pointAlongLine = new DoublePoint3D((p.x * stepNr + pp.x * (nSteps - stepNr)) / nSteps,
+                                                           (p.y * stepNr + pp.y * (nSteps - stepNr)) / nSteps,
+                                                           (p.z * stepNr + pp.z * (nSteps - stepNr)) / nSteps);
 
                 if (pointAlongLine.x < 0 || pointAlongLine.x >= image.NrOfVoxelsX ||
                     pointAlongLine.y < 0 || pointAlongLine.y >= image.NrOfVoxelsY ||
@@ -203,13 +203,13 @@ namespace ImageClasses
         {
             List<DoublePoint3D> points = new List<DoublePoint3D>();
             double minPixDistance = Math.Min(Math.Min(Math.Abs(image.VoxelSizeX), Math.Abs(image.VoxelSizeY)), Math.Abs(image.VoxelSizeZ));
-            int NN = Math.Max(1, (int)Math.Round(Math.Sqrt((x - x2) * (x - x2) + (y - y2) * (y - y2) + (z - z2) * (z - z2)) / minPixDistance));
+            int nSteps = Math.Max(1, (int)Math.Round(Math.Sqrt((x - x2) * (x - x2) + (y - y2) * (y - y2) + (z - z2) * (z - z2)) / minPixDistance));
 
-            for (double NNN = 0; NNN <= NN; NNN++)
+            for (double stepNr = 0; stepNr <= nSteps; stepNr++)
             {
-                DoublePoint3D pointAlongLine = new DoublePoint3D((x * NNN + x2 * (NN - NNN)) / NN,
-                                                           (y * NNN + y2 * (NN - NNN)) / NN,
-                                                           (z * NNN + z2 * (NN - NNN)) / NN);
+                DoublePoint3D pointAlongLine = new DoublePoint3D((x * stepNr + x2 * (nSteps - stepNr)) / nSteps,
+                                                           (y * stepNr + y2 * (nSteps - stepNr)) / nSteps,
+                                                           (z * stepNr + z2 * (nSteps - stepNr)) / nSteps);
 
                 if (pointAlongLine.x < 0 || pointAlongLine.x >= image.NrOfVoxelsX * image.VoxelSizeX ||
                     pointAlongLine.y < 0 || pointAlongLine.y >= image.NrOfVoxelsY * image.VoxelSizeY ||

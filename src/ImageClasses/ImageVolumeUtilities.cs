@@ -390,9 +390,9 @@ namespace ImageClasses
       Parallel.For(0, dimZ,        // Do the work in a parallel for loop
         delegate(int zz)
         {
-          for (int colSub = 0; colSub < dimYSub; colSub++)
-            for (int rowSub = 0; rowSub < dimXSub; rowSub++)
-              subIm[zz, colSub, rowSub] = image[zz, colSub * 2, rowSub * 2];
+          for (int ySub = 0; ySub < dimYSub; ySub++)
+            for (int xSub = 0; xSub < dimXSub; xSub++)
+              subIm[zz, ySub, xSub] = image[zz, ySub * 2, xSub * 2];
         } // End work for a single z value
       );  // End parallel for over all z
 
@@ -415,9 +415,9 @@ namespace ImageClasses
       Parallel.For(0, dimZSub,        // Do the work in a parallel for loop
         delegate(int zz)
         {
-          for (int colSub = 0; colSub < dimY; colSub++)
-            for (int rowSub = 0; rowSub < dimX; rowSub++)
-              subIm[zz, colSub, rowSub] = image[zz * 2, colSub, rowSub];
+          for (int y = 0; y < dimY; y++)
+            for (int x = 0; x < dimX; x++)
+              subIm[zz, y, x] = image[zz * 2, y, x];
         } // End work for a single z value
       );  // End parallel for over all z
 

@@ -261,17 +261,17 @@ public static class Upsampling
 
 			zz -= zsmall;
 
-			for (var y = 0; y < xdimBig; y++)
+			for (var x = 0; x < xdimBig; x++)
 			{
-				for (var x = 0; x < ydimBig; x++)
+				for (var y = 0; y < ydimBig; y++)
 				{
-					p[0] = smallIm16[zmin, x, y];
-					p[1] = smallIm16[zsmall, x, y];
-					p[2] = smallIm16[zmax1, x, y];
-					p[3] = smallIm16[zmax2, x, y];
+					p[0] = smallIm16[zmin, y, x];
+					p[1] = smallIm16[zsmall, y, x];
+					p[2] = smallIm16[zmax1, y, x];
+					p[3] = smallIm16[zmax2, y, x];
 
 					var val = getCubicValue(p, zz);
-					bigIm[z0, x, y] = (int)Math.Max(0, Math.Min(65535, Math.Round(val)));
+					bigIm[z0, y, x] = (int)Math.Max(0, Math.Min(65535, Math.Round(val)));
 				}
 			}
 		});

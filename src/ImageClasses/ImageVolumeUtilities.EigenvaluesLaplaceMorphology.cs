@@ -608,15 +608,15 @@ namespace ImageClasses
                     {
                         if (image[z, y, x] == (byte)0)
                         {
-                            int temp1 = image[z, y, x + 1];
-                            int temp2 = image[z, y, x - 1];
-                            int temp3 = image[z, y + 1, x];
-                            int temp4 = image[z, y - 1, x];
+                            int nextX = image[z, y, x + 1];
+                            int prevX = image[z, y, x - 1];
+                            int nextY = image[z, y + 1, x];
+                            int prevY = image[z, y - 1, x];
 
-                            if (temp1 != 0 || temp2 != 0 || temp3 != 0 || temp4 != 0)
+                            if (nextX != 0 || prevX != 0 || nextY != 0 || prevY != 0)
                             {
-                                int ctemp = Math.Max(Math.Max(temp1, temp2), Math.Max(temp3, temp4));
-                                layer[x + image.NrOfVoxelsX * y] = (byte)ctemp;
+                                int maxNeighbor = Math.Max(Math.Max(nextX, prevX), Math.Max(nextY, prevY));
+                                layer[x + image.NrOfVoxelsX * y] = (byte)maxNeighbor;
                             }
                         }
                         else

@@ -53,7 +53,7 @@ namespace ImageClasses.Filters
 			int generation = 4;
 			int label = 0;
 
-			int minAreaInPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeY * image.VoxelSizeZ));
+			int maxBBinPixels = (int)Math.Round(Math.PI * maxBBmm * maxBBmm / (4 * image.VoxelSizeY * image.VoxelSizeZ));
 
 			Island outSideLung = null; //to be removed in the end
 
@@ -84,7 +84,7 @@ namespace ImageClasses.Filters
 						sliceIm[z, y, 0] = goodBlobLabel;
 						voxelList.Add(first);
 
-						bool oustide = z <= 0 || z >= image.NrOfVoxelsZ - 1 || y <= 0 || y >= image.NrOfVoxelsY - 1;
+						bool outside = z <= 0 || z >= image.NrOfVoxelsZ - 1 || y <= 0 || y >= image.NrOfVoxelsY - 1;
 						IntPoint3D minBB = new IntPoint3D(xSag, y, z);
 						IntPoint3D maxBB = minBB;
 
@@ -103,7 +103,7 @@ namespace ImageClasses.Filters
 										if (zz <= 0 || zz >= image.NrOfVoxelsZ - 1 ||
 											yy <= 0 || yy >= image.NrOfVoxelsY - 1)
 										{
-											oustide = true;
+											outside = true;
 										}
 										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag, yy, zz));
 										hnb.dist = 0;
@@ -124,14 +124,14 @@ namespace ImageClasses.Filters
 
 						}
 
-						if (voxelList.Count > minAreaInPixels || oustide)
+						if (voxelList.Count > maxBBinPixels || outside)
 						{
 							label--;
 							foreach (IntPoint3D vox in voxelList)
 							{
 								sliceIm[vox.z, vox.y, 0] = badBlobLabel;
 							}
-							if ((outSideLung == null && oustide) ||
+							if ((outSideLung == null && outside) ||
 								(outSideLung != null && voxelList.Count > outSideLung.voxelList.Count))
 							{
 								outSideLung = new Island();
@@ -224,12 +224,12 @@ namespace ImageClasses.Filters
 				}
 			}
 			//fill air
-			int x1 = 0;
+			int z0 = 0;
 			for (int y=0;y<image.NrOfVoxelsY;y++)
 			{
-				if(sliceImAir[x1,y,0] < HUthreshAir)
+				if(sliceImAir[z0,y,0] < HUthreshAir)
 				{
-					fillAirSagittal(image, sliceImAir, HUthreshAir, heap, xSag, y, x1);
+					fillAirSagittal(image, sliceImAir, HUthreshAir, heap, xSag, y, z0);
 				}
 			}
 
@@ -254,7 +254,7 @@ namespace ImageClasses.Filters
 						sliceIm[z, y, 0] = goodBlobLabel;
 						voxelList.Add(first);
 
-						bool oustide = z <= 0 || z >= image.NrOfVoxelsZ - 1 || y <= 0 || y >= image.NrOfVoxelsY - 1;
+						bool outside = z <= 0 || z >= image.NrOfVoxelsZ - 1 || y <= 0 || y >= image.NrOfVoxelsY - 1;
 						IntPoint3D minBB = new IntPoint3D(xSag, y, z);
 						IntPoint3D maxBB = minBB;
 
@@ -273,7 +273,7 @@ namespace ImageClasses.Filters
 										if (zz <= 0 || zz >= image.NrOfVoxelsZ - 1 ||
 											yy <= 0 || yy >= image.NrOfVoxelsY - 1)
 										{
-											oustide = true;
+											outside = true;
 										}
 										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag_copy, yy, zz));
 										hnb.dist = 0;
@@ -294,14 +294,14 @@ namespace ImageClasses.Filters
 
 						}
 
-						if (voxelList.Count > maxBBinPixels || oustide)
+						if (voxelList.Count > maxBBinPixels || outside)
 						{
 							label--;
 							foreach (IntPoint3D vox in voxelList)
 							{
 								sliceIm[vox.z, vox.y, 0] = badBlobLabel;
 							}
-							if((outSideLung == null && oustide)
+							if((outSideLung == null && outside)
 								|| (outSideLung != null && voxelList.Count > outSideLung.voxelList.Count))
 							{
 								outSideLung = new Island();
@@ -426,12 +426,12 @@ namespace ImageClasses.Filters
 				}
 			}
 			//fill air
-			int x1 = 0;
+			int z0 = 0;
 			for (int y = 0; y < image.NrOfVoxelsY; y++)
 			{
-				if (sliceImAir[x1, y, 0] < HUthreshAir)
+				if (sliceImAir[z0, y, 0] < HUthreshAir)
 				{
-					fillAirSagittal(image, sliceImAir, HUthreshAir, heap, xSag, y, x1);
+					fillAirSagittal(image, sliceImAir, HUthreshAir, heap, xSag, y, z0);
 				}
 			}
 
@@ -457,7 +457,7 @@ namespace ImageClasses.Filters
 						sliceIm[z, y, 0] = goodBlobLabel;
 						voxelList.Add(first);
 
-						bool oustide = false;
+						bool outside = false;
 						IntPoint3D minBB = new IntPoint3D(xSag, y, z);
 						IntPoint3D maxBB = minBB;
 
@@ -476,7 +476,7 @@ namespace ImageClasses.Filters
 										if (zz <= 0 || zz >= image.NrOfVoxelsZ - 1 ||
 											yy <= 0 || yy >= image.NrOfVoxelsY - 1)
 										{
-											oustide = true;
+											outside = true;
 										}
 										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag_copy, yy, zz));
 										hnb.dist = 0;
@@ -497,14 +497,14 @@ namespace ImageClasses.Filters
 						}
 
 						// outside or too big
-						if (voxelList.Count > maxBBinPixels || oustide)
+						if (voxelList.Count > maxBBinPixels || outside)
 						{
 							label--;
 							foreach (IntPoint3D vox in voxelList)
 							{
 								sliceIm[vox.z, vox.y, 0] = badBlobLabel;
 							}
-							if ((outSideLung == null && oustide) ||
+							if ((outSideLung == null && outside) ||
 								(outSideLung != null && voxelList.Count > outSideLung.voxelList.Count))
 							{
 								outSideLung = new Island();

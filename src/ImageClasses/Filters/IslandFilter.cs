@@ -262,20 +262,19 @@ namespace ImageClasses.Filters
 						{
 							HeapVoxel hvox = heap.getSmallest();
 							IntPoint3D visit = new IntPoint3D(hvox.x, hvox.y, hvox.z);
-							int xSag_copy = xSag;
 							for (int zz = Math.Max(0, visit.z - 1); zz <= Math.Min(image.NrOfVoxelsZ - 1, visit.z + 1); zz++)
 							{
 								for (int yy = Math.Max(0, visit.y - 1); yy <= Math.Min(image.NrOfVoxelsY - 1, visit.y + 1); yy++)
 								{
 									if (sliceImAir[zz, yy, 0] >= HUthreshVessel && sliceIm[zz, yy,0] <= badBlobLabel)
 									{
-										IntPoint3D nb = new IntPoint3D(xSag_copy, yy, zz);
+										IntPoint3D nb = new IntPoint3D(xSag, yy, zz);
 										if (zz <= 0 || zz >= image.NrOfVoxelsZ - 1 ||
 											yy <= 0 || yy >= image.NrOfVoxelsY - 1)
 										{
 											outside = true;
 										}
-										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag_copy, yy, zz));
+										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag, yy, zz));
 										hnb.dist = 0;
 										hnb.generation = hvox.generation;
 										heap.insert(hnb);
@@ -465,20 +464,19 @@ namespace ImageClasses.Filters
 						{
 							HeapVoxel hvox = heap.getSmallest();
 							IntPoint3D visit = new IntPoint3D(hvox.x, hvox.y, hvox.z);
-							int xSag_copy = xSag;
 							for (int zz = Math.Max(0, visit.z - 1); zz <= Math.Min(image.NrOfVoxelsZ - 1, visit.z + 1); zz++)
 							{
 								for (int yy = Math.Max(0, visit.y - 1); yy <= Math.Min(image.NrOfVoxelsY - 1, visit.y + 1); yy++)
 								{
 									if (getLaplaceSimpleClamped(sliceImAir, 0, yy, zz,clampVal) > lapThresh && sliceIm[zz, yy, 0] <= badBlobLabel)
 									{
-										IntPoint3D nb = new IntPoint3D(xSag_copy, yy, zz);
+										IntPoint3D nb = new IntPoint3D(xSag, yy, zz);
 										if (zz <= 0 || zz >= image.NrOfVoxelsZ - 1 ||
 											yy <= 0 || yy >= image.NrOfVoxelsY - 1)
 										{
 											outside = true;
 										}
-										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag_copy, yy, zz));
+										HeapVoxel hnb = Heap.HeapVoxelFrom(new IntPoint3D(xSag, yy, zz));
 										hnb.dist = 0;
 										hnb.generation = hvox.generation;
 										heap.insert(hnb);

@@ -339,11 +339,11 @@ namespace ImageClasses.Filters
 					{
 						if (sliceIm[z, y, 0] == goodBlobLabel)
 						{
-							islandVolumeIm[z, y, xSag] = 2;
+							islandVolumeIm[z, y, xSag] = goodBlobLabel;
 						}
 						else if (sliceIm[z, y, 0] == badBlobLabel)
 						{
-							islandVolumeIm[z, y, xSag] = 1;
+							islandVolumeIm[z, y, xSag] = badBlobLabel;
 						}
 					}
 				}

@@ -24,7 +24,7 @@ namespace ImageClasses.Filters
         {
             bool squeezeValues = false;
             fillHistImCoronal(image, ySlice, minVal, maxVal, patchSize, squeezeValues);
-            dominalModeFromHist(histSmoothWidth);
+            dominantModeFromHist(histSmoothWidth);
         }
 
         void fillHistImCoronal(Interfaces.IImageVolume16bitSlices image, int ySlice, int minVal, int maxVal,
@@ -116,7 +116,7 @@ namespace ImageClasses.Filters
                 }
         }
 
-        void dominalModeFromHist(int histSmoothWidth)
+        void dominantModeFromHist(int histSmoothWidth)
         {
             int nv = histImSub.NrOfVoxelsZ;
             for (int zs = 0; zs < histImSub.NrOfVoxelsY; zs++)

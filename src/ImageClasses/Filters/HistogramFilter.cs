@@ -78,8 +78,7 @@ namespace ImageClasses.Filters
                     int zs = z / patchSize;
                     for (int x = 0; x < image.NrOfVoxelsX; x++)
                     {
-                        int vv = image[z, ySlice, x];
-                        int v = vv;
+                        int v = image[z, ySlice, x];
                         if (v >= minVal && v < maxVal)
                         {
                             int xs = x / patchSize;

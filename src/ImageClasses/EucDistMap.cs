@@ -22,7 +22,7 @@ namespace ImageClasses
 			Parallel.For(0, distImLong.zdim, zz => {
 				for (int yy = 0; yy < distImLong.ydim; yy++) {
 					for (int xx=0; xx < distImLong.xdim; xx++) {
-						if ((((int)isoIm[zz, yy, xx] - threshold) * threshSign) >= 0) {
+						if (((isoIm[zz, yy, xx] - threshold) * threshSign) >= 0) {
 							distImLong[zz, yy, xx] = maxDist;
 						}
 					}

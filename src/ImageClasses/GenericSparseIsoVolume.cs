@@ -356,7 +356,7 @@ namespace ImageClasses
             if (lastBlockYZi < 0)
             {
                 lastBlockYZi = blockListsYZ[z0, y0].Count-1;
-                lastBlockYZx = (int)bDim;
+                lastBlockYZx = bDim;
             }
             GenericVolume<T> bc = blockListsYZ[z0, y0][lastBlockYZi];
             int yc = y0 % bDim;

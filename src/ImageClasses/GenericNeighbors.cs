@@ -169,8 +169,7 @@ namespace ImageClasses
             int x = (int)Math.Floor(pMM.x / boxMM);
             int y = (int)Math.Floor(pMM.y / boxMM);
             int z = (int)Math.Floor(pMM.z / boxMM);
-            T best;
-            best = default(T);
+            T best = default(T);
             double minDist = radMM;
             for (int zz = Math.Max(0, z - boxrad); zz <= Math.Min(coo.zdim - 1, z + boxrad); zz++)
                 for (int yy = Math.Max(0, y - boxrad); yy <= Math.Min(coo.ydim - 1, y + boxrad); yy++)
